@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Communications.Messages;
 using Communications.Utils;
-using LocalModel;
 using TransferConnector.Utils;
 using Logger = log4net.Repository.Hierarchy.Logger;
 

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Communications.Messages;
 using Communications.Utils;
-using LocalModel;
 using TransferConnector.LocalModel;
 using TransferConnector.Utils;
 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TransferConnector.Interfaces;
 using TransferConnector.RemoteModel;
-using TransferConnector.Serialization;
 using TransferConnector.Utils;
 
 namespace TransferConnector.Communications

@@ -1,6 +1,5 @@
 using Communications;
 using Communications.Messages;
-using Communications.RemoteModel;
 using log4net;
 using System;
 using System.Collections.Generic;

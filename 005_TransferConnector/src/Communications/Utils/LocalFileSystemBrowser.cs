@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Reflection;
 
-using Transfer;
 using TransferConnector.Interfaces;
 using TransferConnector.LocalModel;
 using TransferConnector.Utils;

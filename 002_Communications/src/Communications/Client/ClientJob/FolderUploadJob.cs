@@ -1,5 +1,4 @@
 using Communications.Dialogs;
-using Communications.Exceptions;
 using Communications.Job;
 using Communications.Layers;
 using Communications.Messages;

@@ -82,7 +82,7 @@ namespace Communications.Client.ClientJob
                         else if (!OverwriteDialog.AllIgnore.Contains(_parentJob))
                         {
                             var fi = new FileInfo(destFileName);
-                            var item = _rfi[0];
+                            var item = _rfi[index];
                             OverwriteDialog.Show(item.Name, item.CreateDateTime, item.Length, fi.DirectoryName, fi.CreationTime, fi.Length, _parentJob);
                             if (OverwriteDialog.Instance.Cancel)
                             {
