@@ -135,7 +135,7 @@ namespace Communications.Utils
                     // The system disk is found by a lowercase substring test. For example, a
                     // system directory of C:\Windows\system32 gives the root "c:\", which matches
                     // drive "c:\".
-                    bool isSystemDisk = Path.GetPathRoot(Environment.SystemDirectory).ToLower().Contains(drive.Name.ToLower());
+                    bool isSystemDisk = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar).ToLower().Contains(drive.Name.ToLower());
                     LocalDirectoryInfo directoryInfo = new LocalDirectoryInfo
                         {
                             IsDisk = true,

@@ -1,0 +1,153 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Communications.Utils;
+using Communications.WebSockets;
+using TransferConnector.Communications;
+using Xunit;
+
+namespace Tests.Transfer
+{
+    /// <summary>
+    /// The relay stand-in and a host process of the transfer program, with this process as the
+    /// viewer connected through the relay, as the transfer window connects.
+    /// </summary>
+    public class TransferSession : IDisposable
+    {
+        private static readonly string TestsFolder = Path.GetDirectoryName(new Uri(typeof(TransferSession).Assembly.CodeBase).LocalPath);
+        public static readonly string Root = FindRoot();
+        public string HostHome { get; } = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
+        public string Work { get; } = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
+        public TransferClient Client { get; }
+        public Process Host { get; private set; }
+        private readonly Process _relay;
+        private readonly string[] _settings;
+        private readonly string _topic = Guid.NewGuid().ToString("N");
+        private readonly RelayOutput _relayLines = new RelayOutput();
+
+        public TransferSession()
+        {
+            Directory.CreateDirectory(Path.Combine(HostHome, "Desktop"));
+            Directory.CreateDirectory(Work);
+            var port = FreePort();
+            _relay = Start("dotnet", Quote(Built("stubs/relay", "net10.0", "Relay.dll")) + " " + port, null);
+            _relay.OutputDataReceived += (s, e) => _relayLines.Add(e.Data);
+            _relay.BeginOutputReadLine();
+            _settings = new[] { "RelayAddress=ws://127.0.0.1:" + port, "Proxy_topic=" + _topic, "SocketCount=2" };
+            StartHost();
+
+            Settings.Instance.LoadFromArgs(_settings);
+            Client = new TransferClient(Settings.Instance.ClientAddress);
+            Assert.True(Client.Connect(CancellationToken.None, 0, false).Wait(20000));
+            ClientTransferManager.Instance.Initialize().Wait();
+        }
+
+        /// <summary>
+        /// Starts the host process and waits until its command and transfer connections are at
+        /// the relay.
+        /// </summary>
+        public void StartHost()
+        {
+            _relayLines.Clear();
+            Host = Start("mono", Quote(Built("006_TransferConnectorControls/src", "net48", "TransferConnector.exe")) + " mode=host " + string.Join(" ", _settings), HostHome);
+            Host.BeginOutputReadLine();
+            foreach (var channel in new[] { "command", "transfer0", "transfer1" })
+                Assert.True(_relayLines.WaitFor("/" + _topic + "/" + channel + "/host connected", 30000), channel + " of the host did not connect");
+        }
+
+        public static async Task<T> Within<T>(Task<T> task, int seconds = 30)
+        {
+            Assert.True(await Task.WhenAny(task, Task.Delay(seconds * 1000)) == task, "timed out");
+            return await task;
+        }
+
+        public static async Task Within(Task task, int seconds = 30)
+        {
+            Assert.True(await Task.WhenAny(task, Task.Delay(seconds * 1000)) == task, "timed out");
+            await task;
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in new[] { Host, _relay })
+            {
+                try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { }
+            }
+            Directory.Delete(HostHome, true);
+            Directory.Delete(Work, true);
+        }
+
+        private static Process Start(string file, string arguments, string home)
+        {
+            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            if (home != null)
+                info.EnvironmentVariables["HOME"] = home;
+            return Process.Start(info);
+        }
+
+        private static string Built(string project, string framework, string file)
+        {
+            var config = TestsFolder.Contains("Release") ? "Release" : "Debug";
+            return Path.Combine(Root, project, "bin", config, framework, file);
+        }
+
+        private static string Quote(string path) => "\"" + path + "\"";
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static string FindRoot()
+        {
+            var dir = new DirectoryInfo(TestsFolder);
+            while (!dir.GetFiles("RemoteSupport.slnx").Any())
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        private class RelayOutput
+        {
+            private readonly System.Collections.Generic.List<string> _lines = new System.Collections.Generic.List<string>();
+
+            public void Add(string line)
+            {
+                lock (_lines) { _lines.Add(line); Monitor.PulseAll(_lines); }
+            }
+
+            public void Clear()
+            {
+                lock (_lines) _lines.Clear();
+            }
+
+            public bool WaitFor(string text, int milliseconds)
+            {
+                var until = DateTime.Now.AddMilliseconds(milliseconds);
+                lock (_lines)
+                {
+                    while (!_lines.Any(l => l != null && l.Contains(text)))
+                    {
+                        var left = until - DateTime.Now;
+                        if (left <= TimeSpan.Zero || !Monitor.Wait(_lines, left))
+                            return _lines.Any(l => l != null && l.Contains(text));
+                    }
+                    return true;
+                }
+            }
+        }
+    }
+
+    [CollectionDefinition("transfer")]
+    public class TransferCollection : ICollectionFixture<TransferSession>
+    {
+    }
+}
