@@ -938,9 +938,9 @@ namespace TransferConnector.Controls
                         }
                         else
                         {
-                            // Expand(false) returning false leaves the cleared list in place.
+                            // Expand returning false leaves the cleared list in place.
                             // NavigateEnd still runs from finally.
-                            if (!shellItem.Expand(false))
+                            if (!shellItem.Expand(true, true))
                             {
                                 listView1.EndUpdate();
                                 return;
@@ -961,9 +961,9 @@ namespace TransferConnector.Controls
                                         // For folders this text is passed as the extension
                                         // argument, but createListViewItem only uses that argument
                                         // for items it sees as files.
-                                        string safeDisp = shi.IsDisk ? Loc.Translate("Disk") :
-                                            shi.IsFolder ? Loc.Translate("Folder") :
-                                            shi.IsLink ? Loc.Translate("Link") : "";
+                                        string safeDisp = shi.IsDisk ? ResourceLoader.Instance.LoadString("Disk") :
+                                            shi.IsFolder ? ResourceLoader.Instance.LoadString("Folder") :
+                                            shi.IsLink ? ResourceLoader.Instance.LoadString("Link") : "";
                                         DateTime dt;
                                         dt = default(DateTime);
                                         // modifiedTime becomes the raw Tag of the date cell. If

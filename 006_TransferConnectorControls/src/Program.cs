@@ -2,7 +2,10 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
+using Communications.Dialogs;
 using Communications.Utils;
+using Communications.WebSockets;
 using log4net;
 using log4net.Config;
 using TransferConnector.Communications;
@@ -11,8 +14,8 @@ namespace TransferConnector
 {
     /// <summary>
     /// Start of the transfer program. With mode=host it is the host of a session: it answers the
-    /// viewer's commands and transfers until the viewer closes it. Other arguments are key=value
-    /// settings.
+    /// viewer's commands and transfers until the viewer closes it. Otherwise it is the viewer: the
+    /// transfer window connected to the host. Other arguments are key=value settings.
     /// </summary>
     static class Program
     {
@@ -25,6 +28,19 @@ namespace TransferConnector
             Settings.Instance.LoadFromArgs(args);
             if (args.Contains("mode=host"))
                 RunHost();
+            else
+                RunViewer();
+        }
+
+        private static void RunViewer()
+        {
+            Application.EnableVisualStyles();
+            var client = new TransferClient(Settings.Instance.ClientAddress);
+            client.Connect(CancellationToken.None, 0, false).Wait();
+            ClientTransferManager.Instance.Initialize().Wait();
+            var form = new MainForm(client);
+            OverwriteDialog.ParentForm = form;
+            Application.Run(form);
         }
 
         private static void RunHost()

@@ -1,0 +1,180 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Communications.Job;
+using TransferConnector.Interfaces;
+using TransferConnector.Utils;
+
+namespace TransferConnector.Controls
+{
+    /// <summary>
+    /// One transfer in the queue of the transfer window: its name, direction, progress and state,
+    /// and a button that cancels it. Updates may come from any thread.
+    /// </summary>
+    public class QueueControl : UserControl, IQueueControl
+    {
+        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger
+                                                (MethodBase.GetCurrentMethod().DeclaringType);
+
+        private IContainer components;
+        private Label nameLabel;
+        private Label directionLabel;
+        private Label statusLabel;
+        private ProgressBar progressBar1;
+        private Button cancelButton;
+        private bool _failed;
+
+        public ClientTransferJob Job { get; set; }
+
+        public bool IsRunning => Job != null && !Job.IsCompleted && !Job.IsCancelled;
+
+        public QueueControl()
+        {
+            InitializeComponent();
+        }
+
+        public async Task Proceed()
+        {
+            try
+            {
+                await Job.RunJobAsync().ConfigureAwait(false);
+            }
+            catch (Exception exe)
+            {
+                Log.Error(exe.Message, exe);
+                SetErrorState(exe.Message);
+            }
+        }
+
+        public void SetCustomText(string text)
+        {
+            OnUi(() => nameLabel.Text = text);
+        }
+
+        public void SetTransmitName(string name, bool isDownload)
+        {
+            OnUi(() => directionLabel.Text = ResourceLoader.Instance.LoadString(isDownload ? "Downloading" : "Uploading") + " " + name);
+        }
+
+        public void UpdateStatuse(long bytesTransferred, int progress, string fileName)
+        {
+            OnUi(() =>
+            {
+                progressBar1.Value = Math.Max(0, Math.Min(100, progress));
+                if (!_failed)
+                    statusLabel.Text = fileName + " " + SizeFormat.GetSuffix(bytesTransferred, 1);
+            });
+        }
+
+        public void SetErrorState(string errorMsg)
+        {
+            OnUi(() =>
+            {
+                _failed = true;
+                statusLabel.ForeColor = Color.Firebrick;
+                statusLabel.Text = errorMsg;
+            });
+        }
+
+        /// <summary>
+        /// Shows the end of the job: done, cancelled, or the failure already shown.
+        /// </summary>
+        public void MarkCompleted()
+        {
+            OnUi(() =>
+            {
+                cancelButton.Enabled = false;
+                if (_failed)
+                    return;
+                if (Job != null && Job.IsCancelled)
+                {
+                    statusLabel.Text = ResourceLoader.Instance.LoadString("Cancelled");
+                    return;
+                }
+                progressBar1.Value = 100;
+                statusLabel.Text = ResourceLoader.Instance.LoadString("Completed");
+            });
+        }
+
+        private void cancelButton_Click(object sender, EventArgs e)
+        {
+            cancelButton.Enabled = false;
+            Job?.Cancel();
+            statusLabel.Text = ResourceLoader.Instance.LoadString("Cancelled");
+        }
+
+        private void OnUi(Action action)
+        {
+            if (InvokeRequired)
+                BeginInvoke(action);
+            else
+                action();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && components != null)
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            components = new Container();
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(QueueControl));
+            nameLabel = new Label();
+            directionLabel = new Label();
+            statusLabel = new Label();
+            progressBar1 = new ProgressBar();
+            cancelButton = new Button();
+            SuspendLayout();
+            // 
+            // nameLabel
+            // 
+            resources.ApplyResources(nameLabel, "nameLabel");
+            nameLabel.Name = "nameLabel";
+            // 
+            // directionLabel
+            // 
+            resources.ApplyResources(directionLabel, "directionLabel");
+            directionLabel.ForeColor = Color.FromArgb(64, 64, 64);
+            directionLabel.Name = "directionLabel";
+            // 
+            // statusLabel
+            // 
+            resources.ApplyResources(statusLabel, "statusLabel");
+            statusLabel.ForeColor = Color.FromArgb(64, 64, 64);
+            statusLabel.Name = "statusLabel";
+            // 
+            // progressBar1
+            // 
+            resources.ApplyResources(progressBar1, "progressBar1");
+            progressBar1.Name = "progressBar1";
+            // 
+            // cancelButton
+            // 
+            resources.ApplyResources(cancelButton, "cancelButton");
+            cancelButton.Name = "cancelButton";
+            cancelButton.UseVisualStyleBackColor = true;
+            cancelButton.Click += cancelButton_Click;
+            // 
+            // QueueControl
+            // 
+            resources.ApplyResources(this, "$this");
+            AutoScaleMode = AutoScaleMode.Font;
+            BackColor = Color.White;
+            Controls.Add(cancelButton);
+            Controls.Add(progressBar1);
+            Controls.Add(statusLabel);
+            Controls.Add(directionLabel);
+            Controls.Add(nameLabel);
+            Name = "QueueControl";
+            ResumeLayout(false);
+        }
+    }
+}
