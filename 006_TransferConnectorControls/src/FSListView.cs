@@ -1489,7 +1489,7 @@ namespace TransferConnector.Controls
             // The image key "New folder" is registered once and shared by every placeholder row.
             if (!imageList1.Images.ContainsKey(folderName))
             {
-                imageList1.Images.Add(folderName, IconService.GetSmallFolderIcon());
+                imageList1.Images.Add(folderName, IconService.GetSmallFolderIcon() ?? SystemIcons.Application);
             }
             int counter = 1;
             if (!IsRemote)

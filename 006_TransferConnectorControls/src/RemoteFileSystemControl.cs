@@ -723,13 +723,6 @@ namespace TransferConnector.Controls
             {
                 if (e.KeyCode == Keys.Enter)
                 {
-                    if (!Directory.Exists(navAddressBox.Text))
-                    {
-                        MessageBox.Show(ResourceLoader.Instance.LoadString("FailedToRetrieveDirectoryLocal"),
-                   ResourceLoader.Instance.LoadString("Failure"),
-                   MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
-                        return;
-                    }
                     char separator = Path.DirectorySeparatorChar;
 
                     if (navAddressBox.Text.StartsWith("/"))//Linux path
@@ -738,7 +731,7 @@ namespace TransferConnector.Controls
                     }
 
                     // Ensures a trailing separator, so the split always ends with an empty element
-                    // that the loop skips.
+                    // that the loop skips; the typed folder is the element before it.
                     if (!navAddressBox.Text.EndsWith(separator.ToString()))
                     {
                         navAddressBox.Text += separator.ToString();
@@ -784,7 +777,7 @@ namespace TransferConnector.Controls
                             currentItem.ParentItem = parentItem;
                             parentItem = currentItem;
                             currentItem.Icon = IconService.GetSmallFolderIcon();
-                            setComboItem(fullAddress, currentItem, i == v.Length - 1);
+                            setComboItem(fullAddress, currentItem, i == v.Length - 2);
                         }
                     }
 

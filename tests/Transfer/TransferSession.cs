@@ -6,8 +6,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using Communications.Dialogs;
 using Communications.Utils;
 using Communications.WebSockets;
+using TransferConnector;
 using TransferConnector.Communications;
 using Xunit;
 
@@ -29,6 +32,8 @@ namespace Tests.Transfer
         private readonly string[] _settings;
         private readonly string _topic = Guid.NewGuid().ToString("N");
         private readonly RelayOutput _relayLines = new RelayOutput();
+        private MainForm _window;
+        private Thread _ui;
 
         public TransferSession()
         {
@@ -60,6 +65,32 @@ namespace Tests.Transfer
                 Assert.True(_relayLines.WaitFor("/" + _topic + "/" + channel + "/host connected", 30000), channel + " of the host did not connect");
         }
 
+        /// <summary>
+        /// The transfer window on this client, opened on its own UI thread at first use; one
+        /// window for the whole run, as the program has.
+        /// </summary>
+        public MainForm Window
+        {
+            get
+            {
+                if (_window == null)
+                {
+                    var shown = new ManualResetEventSlim();
+                    _ui = new Thread(() =>
+                    {
+                        _window = new MainForm(Client);
+                        OverwriteDialog.ParentForm = _window;
+                        _window.Shown += (s, e) => shown.Set();
+                        Application.Run(_window);
+                    });
+                    _ui.SetApartmentState(ApartmentState.STA);
+                    _ui.Start();
+                    Assert.True(shown.Wait(30000));
+                }
+                return _window;
+            }
+        }
+
         public static async Task<T> Within<T>(Task<T> task, int seconds = 30)
         {
             Assert.True(await Task.WhenAny(task, Task.Delay(seconds * 1000)) == task, "timed out");
@@ -74,6 +105,8 @@ namespace Tests.Transfer
 
         public void Dispose()
         {
+            _window?.Invoke(new Action(Application.ExitThread));
+            _ui?.Join(10000);
             foreach (var process in new[] { Host, _relay })
             {
                 try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { }

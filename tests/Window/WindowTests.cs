@@ -1,0 +1,273 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Communications.Dialogs;
+using Tests.Transfer;
+using TransferConnector;
+using TransferConnector.Controls;
+using TransferConnector.Interfaces;
+using TransferConnector.LocalModel;
+using TransferConnector.RemoteModel;
+using Communications.Utils;
+using TransferConnector.Utils;
+using Xunit;
+
+namespace Tests.Window
+{
+    /// <summary>
+    /// The transfer window on its own UI thread, connected to the host process through the relay,
+    /// driven through its panes' buttons and lists. Message boxes and the overwrite prompt are
+    /// answered as a user would.
+    /// </summary>
+    [Collection("transfer")]
+    public class WindowTests
+    {
+        private readonly TransferSession _session;
+        private readonly MainForm _form;
+        private readonly string _remote;
+        private readonly string _local;
+
+        public WindowTests(TransferSession session)
+        {
+            _session = session;
+            _remote = Path.Combine(session.HostHome, Guid.NewGuid().ToString("N"));
+            _local = Path.Combine(session.Work, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(_remote);
+            Directory.CreateDirectory(_local);
+            _form = session.Window;
+            WaitFor(() => Remote.CurrentShellItem != null && Local.CurrentShellItem != null);
+        }
+
+        private FSListView Remote => On(() => _form.RemoteFileSystemControl1.fsListView1);
+        private FSListView Local => On(() => _form.LocalFileSystemControl1.fsListView1);
+
+        private T On<T>(Func<T> func) => (T)_form.Invoke(func);
+
+        private static T Field<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(owner);
+
+        private static void WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, "timed out");
+                Thread.Sleep(100);
+            }
+        }
+
+        private string[] Rows(FSListView view) =>
+            On(() => Field<ListView>(view, "listView1").Items.Cast<ListViewItem>().Select(x => x.Text).ToArray());
+
+        /// <summary>
+        /// Types the path into the pane's address box and presses Enter.
+        /// </summary>
+        private void TypeAddress(UserControl pane, FSListView view, string path)
+        {
+            On(() =>
+            {
+                var box = Field<FolderBrowserCombobox>(pane, "navAddressBox");
+                box.Text = path;
+                pane.GetType().GetMethod("navAddressBox_KeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pane, new object[] { box, new KeyEventArgs(Keys.Enter) });
+                return 0;
+            });
+            WaitFor(() => On(() => view.CurrentShellItem?.Path.TrimEnd('/') == path && !Field<bool>(view, "navigateInProgress")));
+        }
+
+        private void OpenRemote(string path) => TypeAddress(_form.RemoteFileSystemControl1, Remote, path);
+
+        private void OpenLocal(string path) => TypeAddress(_form.LocalFileSystemControl1, Local, path);
+
+        private void Select(FSListView view, params string[] names)
+        {
+            On(() =>
+            {
+                foreach (ListViewItem row in Field<ListView>(view, "listView1").Items)
+                    row.Selected = names.Contains(row.Text);
+                return 0;
+            });
+            Thread.Sleep(300);
+        }
+
+        private void Click(object owner, string name)
+        {
+            On(() =>
+            {
+                var control = Field<object>(owner, name);
+                if (control is ToolStripItem item)
+                    item.PerformClick();
+                else
+                    ((Button)control).PerformClick();
+                return 0;
+            });
+        }
+
+        private void EndLabelEdit(FSListView view, string label, string editedRow)
+        {
+            On(() =>
+            {
+                var list = Field<ListView>(view, "listView1");
+                var handler = typeof(FSListView).GetMethod("ListView1_AfterLabelEdit", BindingFlags.NonPublic | BindingFlags.Instance);
+                var row = list.Items.Cast<ListViewItem>().First(x => x.Text == editedRow);
+                handler.Invoke(view, new object[] { list, new LabelEditEventArgs(row.Index, label) });
+                return 0;
+            });
+        }
+
+        /// <summary>
+        /// Answers the next modal window of the given type, as a click on its button would.
+        /// </summary>
+        private Task Answer(string typeName, Action<Form> answer)
+        {
+            return Task.Run(() =>
+            {
+                Form dialog = null;
+                WaitFor(() => (dialog = On(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains(typeName) && f.Visible))) != null);
+                dialog.Invoke(new Action(() => answer(dialog)));
+            });
+        }
+
+        private QueueControl LastQueueEntry() =>
+            On(() => Field<FlowLayoutPanel>(_form, "queueList").Controls.OfType<QueueControl>().LastOrDefault());
+
+        private void WaitCompleted(QueueControl entry) =>
+            WaitFor(() => On(() => Field<Label>(entry, "statusLabel").Text) == "Completed" && On(() => Field<ProgressBar>(entry, "progressBar1").Value) == 100);
+
+        [Fact]
+        public void OpensAndBrowsesBothSides()
+        {
+            Click(_form.RemoteFileSystemControl1, "homeButton");
+            Click(_form.LocalFileSystemControl1, "homeButton");
+            WaitFor(() => On(() => Remote.CurrentShellItem.IsPC && !Field<bool>(Remote, "navigateInProgress")));
+            Assert.True(Remote.CurrentShellItem.IsPC);
+            Assert.Contains("Desktop", Rows(Remote));
+            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Local.CurrentShellItem.Path);
+
+            Directory.CreateDirectory(Path.Combine(_remote, "inner"));
+            File.WriteAllText(Path.Combine(_remote, "r.txt"), "r");
+            OpenRemote(_remote);
+            Assert.Equal(new[] { "inner", "r.txt" }, Rows(Remote).OrderBy(x => x));
+            Click(_form.RemoteFileSystemControl1, "levelUpButton");
+            WaitFor(() => Rows(Remote).Contains(Path.GetFileName(_remote)));
+            Click(_form.RemoteFileSystemControl1, "backButton");
+            WaitFor(() => Rows(Remote).Contains("r.txt"));
+
+            File.WriteAllText(Path.Combine(_local, "l.txt"), "l");
+            OpenLocal(_local);
+            Assert.Equal(new[] { "l.txt" }, Rows(Local));
+        }
+
+        [Fact]
+        public void CreatesRenamesAndDeletesOnBothSides()
+        {
+            OpenRemote(_remote);
+            OpenLocal(_local);
+            foreach (var (pane, view, folder) in new[] { ((object)_form.RemoteFileSystemControl1, Remote, _remote), (_form.LocalFileSystemControl1, Local, _local) })
+            {
+                Click(pane, "newFolderButton");
+                WaitFor(() => Rows(view).Contains("New folder"));
+                EndLabelEdit(view, "made", "New folder");
+                WaitFor(() => Directory.Exists(Path.Combine(folder, "made")) && Rows(view).Contains("made"));
+
+                Select(view, "made");
+                Click(view, "renameToolStripMenuItem");
+                EndLabelEdit(view, "renamed", "made");
+                WaitFor(() => Directory.Exists(Path.Combine(folder, "renamed")) && !Directory.Exists(Path.Combine(folder, "made")));
+
+                WaitFor(() => Rows(view).Contains("renamed"));
+                Select(view, "renamed");
+                var confirm = Answer("MessageBox", dialog => dialog.DialogResult = DialogResult.Yes);
+                Click(pane, "deleteButton");
+                Assert.True(confirm.Wait(30000));
+                WaitFor(() => !Directory.Exists(Path.Combine(folder, "renamed")));
+            }
+        }
+
+        [Fact]
+        public void DownloadsAndUploadsFilesAndFoldersThroughTheQueue()
+        {
+            File.WriteAllBytes(Path.Combine(_remote, "down.bin"), new byte[300000]);
+            Directory.CreateDirectory(Path.Combine(_remote, "downdir"));
+            File.WriteAllText(Path.Combine(_remote, "downdir", "x.txt"), "x");
+            File.WriteAllText(Path.Combine(_local, "up.txt"), "up");
+            Directory.CreateDirectory(Path.Combine(_local, "updir"));
+            File.WriteAllText(Path.Combine(_local, "updir", "y.txt"), "y");
+            OpenRemote(_remote);
+            OpenLocal(_local);
+
+            foreach (var name in new[] { "down.bin", "downdir" })
+            {
+                Select(Remote, name);
+                Click(_form.RemoteFileSystemControl1, "downloadButton");
+                WaitFor(() => LastQueueEntry() != null && On(() => Field<Label>(LastQueueEntry(), "nameLabel").Text).StartsWith(name));
+                WaitCompleted(LastQueueEntry());
+            }
+            Assert.Equal(300000, new FileInfo(Path.Combine(_local, "down.bin")).Length);
+            Assert.Equal("x", File.ReadAllText(Path.Combine(_local, "downdir", "x.txt")));
+
+            foreach (var name in new[] { "up.txt", "updir" })
+            {
+                Select(Local, name);
+                Click(_form.LocalFileSystemControl1, "uploadButton");
+                WaitFor(() => On(() => Field<Label>(LastQueueEntry(), "nameLabel").Text).StartsWith(name));
+                WaitCompleted(LastQueueEntry());
+            }
+            Assert.Equal("up", File.ReadAllText(Path.Combine(_remote, "up.txt")));
+            Assert.Equal("y", File.ReadAllText(Path.Combine(_remote, "updir", "y.txt")));
+        }
+
+        [Fact]
+        public void ANameConflictAsksBeforeReplacing()
+        {
+            File.WriteAllText(Path.Combine(_remote, "same.txt"), "remote");
+            File.WriteAllText(Path.Combine(_local, "same.txt"), "local");
+            OpenRemote(_remote);
+            OpenLocal(_local);
+
+            Select(Remote, "same.txt");
+            var skip = Answer("OverwriteDialog", dialog => dialog.Close());
+            Click(_form.RemoteFileSystemControl1, "downloadButton");
+            Assert.True(skip.Wait(30000));
+            WaitFor(() => On(() => Field<Label>(LastQueueEntry(), "statusLabel").Text) == "Cancelled");
+            Assert.Equal("local", File.ReadAllText(Path.Combine(_local, "same.txt")));
+
+            var replace = Answer("OverwriteDialog", dialog => typeof(OverwriteDialog).GetMethod("button1_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty }));
+            Select(Remote, "same.txt");
+            Click(_form.RemoteFileSystemControl1, "downloadButton");
+            Assert.True(replace.Wait(30000));
+            WaitFor(() => File.ReadAllText(Path.Combine(_local, "same.txt")) == "remote");
+        }
+
+        [Fact]
+        public void NameChecksFollowTheRemoteSystem()
+        {
+            var check = typeof(FSListView).GetMethod("ContainsInvalidCharacters", BindingFlags.NonPublic | BindingFlags.Instance);
+            var remote = Remote;
+            var local = Local;
+            Func<FSListView, string, bool> invalid = (view, name) => On(() => (bool)check.Invoke(view, new object[] { name }));
+            var os = Settings.Instance.RemoteOS;
+            try
+            {
+                Settings.Instance.RemoteOS = (int)SysType.Win;
+                Assert.True(invalid(remote, "."));
+                Assert.True(invalid(remote, "a:b"));
+                Assert.True(invalid(remote, "a|b"));
+                Assert.False(invalid(remote, ".profile"));
+
+                Settings.Instance.RemoteOS = (int)SysType.Mac;
+                Assert.True(invalid(remote, ".profile"));
+                Assert.True(invalid(remote, "a:b"));
+                Assert.False(invalid(remote, "a*b"));
+                Assert.True(invalid(local, "a*b"));
+            }
+            finally
+            {
+                Settings.Instance.RemoteOS = os;
+            }
+        }
+    }
+}
