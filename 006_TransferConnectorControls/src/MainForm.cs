@@ -21,6 +21,7 @@ namespace TransferConnector
     {
         private readonly TransferClient _client;
         private readonly List<QueueControl> _queue = new List<QueueControl>();
+        private bool _disconnected;
 
         private IContainer components;
         private SplitContainer splitContainer1;
@@ -54,11 +55,24 @@ namespace TransferConnector
             await remoteFileSystemControl1.InitTransferClient(_client, "");
         }
 
+        /// <summary>
+        /// Closing the window ends the session: the host is told to close, then the window closes.
+        /// </summary>
+        private async void MainForm_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (_disconnected)
+                return;
+            e.Cancel = true;
+            _disconnected = true;
+            await remoteFileSystemControl1.Disconnect(true);
+            Close();
+        }
+
         public IQueueControl AddQueueControl()
         {
             if (InvokeRequired)
                 return (IQueueControl)Invoke(new Func<IQueueControl>(AddQueueControl));
-            var queueControl = new QueueControl { Width = queueList.ClientSize.Width - SystemInformation.VerticalScrollBarWidth };
+            var queueControl = new QueueControl { Client = _client, Width = queueList.ClientSize.Width - SystemInformation.VerticalScrollBarWidth };
             _queue.Add(queueControl);
             queueList.Controls.Add(queueControl);
             queueList.ScrollControlIntoView(queueControl);
@@ -189,6 +203,7 @@ namespace TransferConnector
             Controls.Add(queuePanel);
             Name = "MainForm";
             Load += MainForm_Load;
+            FormClosing += MainForm_FormClosing;
             splitContainer1.Panel1.ResumeLayout(false);
             splitContainer1.Panel2.ResumeLayout(false);
             ((ISupportInitialize)splitContainer1).EndInit();

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Communications.Dialogs;
+using Communications.LogRecordAPI;
 using Communications.Utils;
 using Communications.WebSockets;
 using log4net;
@@ -38,9 +39,12 @@ namespace TransferConnector
             var client = new TransferClient(Settings.Instance.ClientAddress);
             client.Connect(CancellationToken.None, 0, false).Wait();
             ClientTransferManager.Instance.Initialize().Wait();
+            if (!string.IsNullOrWhiteSpace(Settings.Instance.LogApiUrl))
+                FTLogRecord.Init();
             var form = new MainForm(client);
             OverwriteDialog.ParentForm = form;
             Application.Run(form);
+            FTLogRecord._instance?.Close();
         }
 
         private static void RunHost()
@@ -51,7 +55,17 @@ namespace TransferConnector
             server.Connect(cancellation.Token, 0, false).Wait();
             server.BeginReceiveMessageAsync(cancellation.Token).Wait();
             Log.Info("Host started on " + Settings.Instance.ServerAddress);
-            closed.Wait();
+            // The host has no window, but runs the message loop that serves what it puts on the
+            // clipboard, until the viewer closes it.
+            var context = new ApplicationContext();
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (sender, e) =>
+            {
+                if (closed.IsSet)
+                    context.ExitThread();
+            };
+            timer.Start();
+            Application.Run(context);
             // Lets the answer to the close request reach the viewer before the connections go.
             Thread.Sleep(500);
             cancellation.Cancel();

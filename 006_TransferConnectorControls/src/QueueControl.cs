@@ -2,9 +2,13 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Communications.Job;
+using Communications.LogRecordAPI;
+using Communications.Utils;
+using TransferConnector.Communications;
 using TransferConnector.Interfaces;
 using TransferConnector.Utils;
 
@@ -26,8 +30,15 @@ namespace TransferConnector.Controls
         private ProgressBar progressBar1;
         private Button cancelButton;
         private bool _failed;
+        private bool _isDownload;
+        private string _transmitName;
 
         public ClientTransferJob Job { get; set; }
+
+        /// <summary>
+        /// The connection that the cancel button tells the host through.
+        /// </summary>
+        public TransferClient Client { get; set; }
 
         public bool IsRunning => Job != null && !Job.IsCompleted && !Job.IsCancelled;
 
@@ -56,6 +67,8 @@ namespace TransferConnector.Controls
 
         public void SetTransmitName(string name, bool isDownload)
         {
+            _isDownload = isDownload;
+            _transmitName = name;
             OnUi(() => directionLabel.Text = ResourceLoader.Instance.LoadString(isDownload ? "Downloading" : "Uploading") + " " + name);
         }
 
@@ -71,6 +84,8 @@ namespace TransferConnector.Controls
 
         public void SetErrorState(string errorMsg)
         {
+            if (!_failed)
+                LogTransfer(TransferStatus.FAILED);
             OnUi(() =>
             {
                 _failed = true;
@@ -84,6 +99,8 @@ namespace TransferConnector.Controls
         /// </summary>
         public void MarkCompleted()
         {
+            if (!_failed)
+                LogTransfer(Job != null && Job.IsCancelled ? TransferStatus.ABORTED : TransferStatus.SUCCESS);
             OnUi(() =>
             {
                 cancelButton.Enabled = false;
@@ -99,11 +116,46 @@ namespace TransferConnector.Controls
             });
         }
 
-        private void cancelButton_Click(object sender, EventArgs e)
+        /// <summary>
+        /// Stops the job here first, so its own socket ends without an error, then tells the host
+        /// to stop sending on the job's channel.
+        /// </summary>
+        private async void cancelButton_Click(object sender, EventArgs e)
         {
             cancelButton.Enabled = false;
             Job?.Cancel();
             statusLabel.Text = ResourceLoader.Instance.LoadString("Cancelled");
+            try
+            {
+                if (Job != null && Job.ChannelId >= 0 && Client != null)
+                    await Client.CancelTransferAsync(Job.ChannelId, CancellationToken.None);
+            }
+            catch (Exception exe)
+            {
+                Log.Error(exe.Message, exe);
+            }
+        }
+
+        /// <summary>
+        /// Records the end of the transfer with the transfer-log service, when one is set up.
+        /// </summary>
+        private void LogTransfer(TransferStatus status)
+        {
+            if (FTLogRecord._instance == null || Job == null)
+                return;
+            FTLogRecord._instance.LogMsg(Settings.Instance.Session_id, Settings.Instance.Token, Settings.Instance.Proxy_topic, new FTULogMessage
+            {
+                file_name = _transmitName,
+                file_size = Job.TotalLength.ToString(),
+                transferred_size = (_isDownload ? Job.BytesReceivedTotal : Job.BytesSentTotal).ToString(),
+                transfer_type = (_isDownload ? TransferType.DOWNLOAD : TransferType.UPLOAD).ToString(),
+                transfer_status = status.ToString(),
+                viewer_type = Settings.Instance.ViewerType,
+                machine_id = Settings.Instance.HostMachineId,
+                host_name = Settings.Instance.RemoteMachineName,
+                host_ip = Settings.Instance.HostIp,
+                viewer_name = Settings.Instance.LocalMachineName
+            });
         }
 
         private void OnUi(Action action)

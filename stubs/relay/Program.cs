@@ -4,7 +4,11 @@
 // first told "Connection established with ..." with its connection_id (the host's first command
 // connection of a topic gets one ending in "_new"). When the host drops, the viewer is told
 // "Host disconnected"; when the viewer drops, the host's connection is closed so that it
-// reconnects. Host connections get a PING every 20 seconds, and their PONG is not forwarded.
+// reconnects; what the viewer sends while no host is connected waits for the host. Host
+// connections get a PING every 20 seconds, and their PONG is not forwarded.
+// It is also the stand-in for the transfer-log API that FTLogRecord posts to: POST /log/session
+// answers a new log session id, POST /log/records takes the records and POST /log/end ends the
+// session; each is printed to the console.
 // Usage: dotnet run --project stubs/relay -- <port>
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
@@ -21,7 +25,25 @@ app.UseWebSockets();
 var pairs = new ConcurrentDictionary<string, Pair>();
 var startedTopics = new ConcurrentDictionary<string, bool>();
 
-app.Run(async context =>
+app.MapPost("/log/session", () =>
+{
+    var id = Guid.NewGuid().ToString("N");
+    Console.WriteLine("log session " + id);
+    return Results.Json(new { status = "success", code = 200, message = new { log_session_id = id } });
+});
+app.MapPost("/log/records", async (HttpContext context) =>
+{
+    var records = await new StreamReader(context.Request.Body).ReadToEndAsync();
+    Console.WriteLine("log records " + context.Request.Query["session_id"] + " " + records);
+    return Results.Ok();
+});
+app.MapPost("/log/end", (HttpContext context) =>
+{
+    Console.WriteLine("log end " + context.Request.Query["log_session_id"]);
+    return Results.Ok();
+});
+
+app.Map("/{topic}/{channel}/{side}", async (HttpContext context) =>
 {
     var parts = context.Request.Path.Value.Trim('/').Split('/');
     if (!context.WebSockets.IsWebSocketRequest || parts.Length != 3 || (parts[2] != "host" && parts[2] != "viewer"))
@@ -36,7 +58,16 @@ app.Run(async context =>
     if (isHost && parts[1] == "command" && startedTopics.TryAdd(parts[0], true))
         id += "_new";
     await me.SendAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { message = "Connection established with relay", connection_id = id })), WebSocketMessageType.Text);
-    if (isHost) pair.Host = me; else pair.Viewer = me;
+    if (isHost)
+    {
+        pair.Host = me;
+        while (pair.Waiting.TryDequeue(out var waiting))
+            await me.SendAsync(waiting.Bytes, waiting.Type);
+    }
+    else
+    {
+        pair.Viewer = me;
+    }
     Console.WriteLine($"{context.Request.Path} connected {id}");
 
     using var pinger = isHost ? new Timer(_ => _ = me.SendAsync(Encoding.UTF8.GetBytes("PING"), WebSocketMessageType.Text), null, 20000, 20000) : null;
@@ -60,6 +91,8 @@ app.Run(async context =>
             var peer = isHost ? pair.Viewer : pair.Host;
             if (peer != null)
                 await peer.SendAsync(bytes, result.MessageType);
+            else if (!isHost)
+                pair.Waiting.Enqueue((bytes, result.MessageType));
         }
     }
     catch (Exception e) when (e is WebSocketException || e is IOException)
@@ -84,6 +117,7 @@ class Pair
 {
     public Side Host;
     public Side Viewer;
+    public ConcurrentQueue<(byte[] Bytes, WebSocketMessageType Type)> Waiting = new ConcurrentQueue<(byte[] Bytes, WebSocketMessageType Type)>();
 }
 
 class Side

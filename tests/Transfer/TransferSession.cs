@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Communications.Dialogs;
+using Communications.LogRecordAPI;
 using Communications.Utils;
 using Communications.WebSockets;
 using TransferConnector;
@@ -27,7 +28,7 @@ namespace Tests.Transfer
         public string HostHome { get; } = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
         public string Work { get; } = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
         public TransferClient Client { get; }
-        public Process Host { get; private set; }
+        public Process Host { get; }
         private readonly Process _relay;
         private readonly string[] _settings;
         private readonly string _topic = Guid.NewGuid().ToString("N");
@@ -43,27 +44,39 @@ namespace Tests.Transfer
             _relay = Start("dotnet", Quote(Built("stubs/relay", "net10.0", "Relay.dll")) + " " + port, null);
             _relay.OutputDataReceived += (s, e) => _relayLines.Add(e.Data);
             _relay.BeginOutputReadLine();
-            _settings = new[] { "RelayAddress=ws://127.0.0.1:" + port, "Proxy_topic=" + _topic, "SocketCount=2" };
-            StartHost();
+            var relay = "127.0.0.1:" + port;
+            _settings = new[] { "RelayAddress=ws://" + relay, "Proxy_topic=" + _topic, "SocketCount=2",
+                "SessionIdFetchUrl=http://" + relay + "/log/session", "SessionIdEndUrl=http://" + relay + "/log/end",
+                "LogApiUrl=http://" + relay + "/log/records?session_id=<file_session_id>&token=<token>&proxy_topic=<proxy_topic>" };
+            Host = StartHost(_topic);
 
             Settings.Instance.LoadFromArgs(_settings);
+            FTLogRecord.Init();
             Client = new TransferClient(Settings.Instance.ClientAddress);
             Assert.True(Client.Connect(CancellationToken.None, 0, false).Wait(20000));
             ClientTransferManager.Instance.Initialize().Wait();
         }
 
         /// <summary>
-        /// Starts the host process and waits until its command and transfer connections are at
-        /// the relay.
+        /// Starts a host process for the topic and waits until its command and transfer
+        /// connections are at the relay.
         /// </summary>
-        public void StartHost()
+        public Process StartHost(string topic)
         {
-            _relayLines.Clear();
-            Host = Start("mono", Quote(Built("006_TransferConnectorControls/src", "net48", "TransferConnector.exe")) + " mode=host " + string.Join(" ", _settings), HostHome);
-            Host.BeginOutputReadLine();
+            var arguments = string.Join(" ", _settings.Select(x => "\"" + x.Replace(_topic, topic) + "\""));
+            var host = Start("mono", Quote(Built("006_TransferConnectorControls/src", "net48", "TransferConnector.exe")) + " mode=host " + arguments, HostHome);
+            host.BeginOutputReadLine();
             foreach (var channel in new[] { "command", "transfer0", "transfer1" })
-                Assert.True(_relayLines.WaitFor("/" + _topic + "/" + channel + "/host connected", 30000), channel + " of the host did not connect");
+                Assert.True(RelayPrinted("/" + topic + "/" + channel + "/host connected"), channel + " of the host did not connect");
+            return host;
         }
+
+        public string RelayAddress => _settings[0].Substring("RelayAddress=".Length);
+
+        /// <summary>
+        /// Whether the relay printed a line with the text, waiting for it up to 30 seconds.
+        /// </summary>
+        public bool RelayPrinted(string text) => _relayLines.WaitFor(text, 30000);
 
         /// <summary>
         /// The transfer window on this client, opened on its own UI thread at first use; one
@@ -155,11 +168,6 @@ namespace Tests.Transfer
             public void Add(string line)
             {
                 lock (_lines) { _lines.Add(line); Monitor.PulseAll(_lines); }
-            }
-
-            public void Clear()
-            {
-                lock (_lines) _lines.Clear();
             }
 
             public bool WaitFor(string text, int milliseconds)

@@ -218,6 +218,7 @@ namespace Tests.Window
             }
             Assert.Equal("up", File.ReadAllText(Path.Combine(_remote, "up.txt")));
             Assert.Equal("y", File.ReadAllText(Path.Combine(_remote, "updir", "y.txt")));
+            Assert.True(_session.RelayPrinted("\"file_name\":\"up.txt\",\"file_size\":\"2\",\"transferred_size\":\"2\",\"transfer_type\":\"UPLOAD\",\"transfer_status\":\"SUCCESS\""));
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace Communications.Handlers
             tmpFiles.Add(toFile);
             try
             {
-                File.Create(toFile).Dispose();
+                File.WriteAllBytes(toFile, Convert.FromBase64String(msg.Data ?? ""));
                 return ExchangeMessageResponse.CreateResponse(true, msg.MsgId, "ACK");
             }
             catch (Exception e)
@@ -100,15 +100,37 @@ namespace Communications.Handlers
         private async Task<ExchangeMessageResponse> ProceedClipboardImageAsync(ExchangeMessage msg,
             CancellationToken token)
         {
-            MemoryStream ms = new MemoryStream();
+            MemoryStream ms = new MemoryStream(Convert.FromBase64String(msg.Data));
+            SetClipboard(() => Clipboard.SetImage(System.Drawing.Image.FromStream(ms)));
             return ExchangeMessageResponse.CreateResponse(true, msg.MsgId, "ACK");
         }
 
         private async Task<ExchangeMessageResponse> ProceedClipboardTextAsync(ExchangeMessage msg,
             CancellationToken token)
         {
-            MemoryStream ms = new MemoryStream();
+            SetClipboard(() => Clipboard.SetText(msg.Data));
             return ExchangeMessageResponse.CreateResponse(true, msg.MsgId, "ACK");
+        }
+
+        /// <summary>
+        /// The clipboard takes data only on an STA thread; this one ends when it is set.
+        /// </summary>
+        private void SetClipboard(Action set)
+        {
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    set();
+                }
+                catch (Exception e)
+                {
+                    Log.Error(e.Message, e);
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
         }
     }
 }

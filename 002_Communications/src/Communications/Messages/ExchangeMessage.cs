@@ -23,6 +23,10 @@ namespace Communications.Messages
         public bool IsRecursive { get; set; }
         public bool IncludeIcons { get; set; }
         public int ChannelId { get; set; }
+        /// <summary>
+        /// Clipboard content: the text, or the image or file bytes in base64.
+        /// </summary>
+        public string Data { get; set; }
 
         public static ExchangeMessage CreateFolder(string path)
         {
@@ -76,6 +80,26 @@ namespace Communications.Messages
         public static ExchangeMessage UploadBatch(List<FileInformation> files, string path)
         {
             return new ExchangeMessage { MessageType = MessageType.FILE_UPLOAD, Path = path, BatchFiles = files };
+        }
+
+        public static ExchangeMessage CancelTransfer(int channelId)
+        {
+            return new ExchangeMessage { MessageType = MessageType.CANCEL_TRANSFER, ChannelId = channelId };
+        }
+
+        public static ExchangeMessage ClipboardText(string text)
+        {
+            return new ExchangeMessage { MessageType = MessageType.CLIPBOARD_TEXT, Data = text };
+        }
+
+        public static ExchangeMessage ClipboardImage(byte[] png)
+        {
+            return new ExchangeMessage { MessageType = MessageType.CLIPBOARD_IMAGE, Data = Convert.ToBase64String(png) };
+        }
+
+        public static ExchangeMessage ClipboardFile(string name, byte[] content)
+        {
+            return new ExchangeMessage { MessageType = MessageType.CLIPBOARD_FILE, Name = name, Length = content.Length, Data = Convert.ToBase64String(content) };
         }
 
         public static ExchangeMessage CloseHost()

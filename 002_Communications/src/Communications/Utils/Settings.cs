@@ -27,7 +27,7 @@ namespace Communications.Utils
         public string LocalMachineName { get; set; } = Environment.MachineName;
         public string RemoteMachineName { get; set; }
         public string MachineId { get; set; }
-        public string HostMachineId { get; set; }
+        public string HostMachineId { get; set; } = "";
         public string LocalIp { get; set; }
         public string HostIp { get; set; }
         public string ViewerIp { get; set; }

@@ -135,6 +135,17 @@ namespace TransferConnector.Communications
             return null;
         }
 
+        /// <summary>
+        /// Tells the host to stop the transfer running on the given channel.
+        /// </summary>
+        public async Task<bool> CancelTransferAsync(int channelId, CancellationToken token)
+        {
+            Logger.Instance.Log("Cancelling the transfer on channel " + channelId);
+
+            var response = await _transportLayer.SendMessageAsync(ExchangeMessage.CancelTransfer(channelId), token, true).ConfigureAwait(false);
+            return response?.IsOK == true;
+        }
+
         #endregion
 
         #region Transfers
@@ -264,18 +275,38 @@ namespace TransferConnector.Communications
         #region Clipboard One Way
         public async Task SendClipboardTextAsync(string text, CancellationToken token)
         {
+            await _transportLayer.SendMessageAsync(ExchangeMessage.ClipboardText(text), token, true).ConfigureAwait(false);
         }
 
         public async Task SendClipboardImageAsync(Image image, CancellationToken token)
         {
+            using (var png = new MemoryStream())
+            {
+                image.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                await _transportLayer.SendMessageAsync(ExchangeMessage.ClipboardImage(png.ToArray()), token, true).ConfigureAwait(false);
+            }
         }
+
+        /// <summary>
+        /// Sends one file of the clipboard, length bytes read from stream; file is its name.
+        /// </summary>
         public async Task UploadClipboardFileAsync(string file, FileStream stream, long length, CancellationToken token)
         {
+            var content = new byte[length];
+            int read = 0;
+            while (read < length)
+            {
+                int count = await stream.ReadAsync(content, read, (int)(length - read), token).ConfigureAwait(false);
+                if (count == 0)
+                    break;
+                read += count;
+            }
+            await _transportLayer.SendMessageAsync(ExchangeMessage.ClipboardFile(Path.GetFileName(file), content), token, true).ConfigureAwait(false);
         }
 
         public async Task CompleteClipboardFileUpload(CancellationToken token)
         {
-            await _transportLayer.SendMessageAsync(ExchangeMessage.ClipboardComplete(), token, true).ConfigureAwait(false);
+            await _transportLayer.SendMessageAsync(ExchangeMessage.ClipboardComplete(), token, false).ConfigureAwait(false);
         }
 
         #endregion
