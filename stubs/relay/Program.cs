@@ -1,11 +1,12 @@
 // Stand-in for the product's WebSocket relay (proxy) that the transfer host and the viewer both
-// connect to. A connection on /{topic}/{channel}/{host|viewer} is paired with the other side of
-// the same /{topic}/{channel}; text is forwarded as text and binary as binary. Each connection is
-// first told "Connection established with ..." with its connection_id (the host's first command
-// connection of a topic gets one ending in "_new"). When the host drops, the viewer is told
-// "Host disconnected"; when the viewer drops, the host's connection is closed so that it
-// reconnects; what the viewer sends while no host is connected waits for the host. Host
-// connections get a PING every 20 seconds, and their PONG is not forwarded.
+// connect to. A connection on /{topic}/{channel}/{host|viewer} is paired with an unpaired
+// connection of the other side of the same /{topic}/{channel}; text is forwarded as text and
+// binary as binary. Each connection is first told "Connection established with ..." with its
+// connection_id (the host's first command connection of a topic gets one ending in "_new").
+// When the host's command connection drops, its viewer is told "Host disconnected" and waits for
+// the next host; when either side of a transfer connection drops, the relay drops the other side
+// too. What a viewer sends while it has no host waits for the next host. Host connections get a
+// PING every 20 seconds, and their PONG is not forwarded.
 // It is also the stand-in for the transfer-log API that FTLogRecord posts to: POST /log/session
 // answers a new log session id, POST /log/records takes the records and POST /log/end ends the
 // session; each is printed to the console.
@@ -58,15 +59,23 @@ app.Map("/{topic}/{channel}/{side}", async (HttpContext context) =>
     if (isHost && parts[1] == "command" && startedTopics.TryAdd(parts[0], true))
         id += "_new";
     await me.SendAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { message = "Connection established with relay", connection_id = id })), WebSocketMessageType.Text);
+    lock (pair)
+    {
+        if (isHost)
+            pair.Host = me;
+        else
+            pair.Viewer = me;
+        var other = isHost ? pair.Viewer : pair.Host;
+        if (other != null && other.Peer == null)
+        {
+            me.Peer = other;
+            other.Peer = me;
+        }
+    }
     if (isHost)
     {
-        pair.Host = me;
         while (pair.Waiting.TryDequeue(out var waiting))
             await me.SendAsync(waiting.Bytes, waiting.Type);
-    }
-    else
-    {
-        pair.Viewer = me;
     }
     Console.WriteLine($"{context.Request.Path} connected {id}");
 
@@ -88,7 +97,7 @@ app.Map("/{topic}/{channel}/{side}", async (HttpContext context) =>
             var bytes = message.ToArray();
             if (isHost && result.MessageType == WebSocketMessageType.Text && Encoding.UTF8.GetString(bytes) == "PONG")
                 continue;
-            var peer = isHost ? pair.Viewer : pair.Host;
+            var peer = me.Peer;
             if (peer != null)
                 await peer.SendAsync(bytes, result.MessageType);
             else if (!isHost)
@@ -99,15 +108,33 @@ app.Map("/{topic}/{channel}/{side}", async (HttpContext context) =>
     {
     }
     Console.WriteLine($"{context.Request.Path} disconnected {id}");
-    if (isHost)
+    Side told = null;
+    lock (pair)
     {
-        if (Interlocked.CompareExchange(ref pair.Host, null, me) == me && pair.Viewer != null)
-            await pair.Viewer.SendAsync(Encoding.UTF8.GetBytes("Host disconnected"), WebSocketMessageType.Text);
+        if (pair.Host == me)
+            pair.Host = null;
+        if (pair.Viewer == me)
+            pair.Viewer = null;
+        var peer = me.Peer;
+        if (peer != null)
+        {
+            peer.Peer = null;
+            if (parts[1] != "command")
+            {
+                if (pair.Host == peer)
+                    pair.Host = null;
+                if (pair.Viewer == peer)
+                    pair.Viewer = null;
+                peer.Socket.Abort();
+            }
+            else if (isHost)
+            {
+                told = peer;
+            }
+        }
     }
-    else if (Interlocked.CompareExchange(ref pair.Viewer, null, me) == me)
-    {
-        pair.Host?.Socket.Abort();
-    }
+    if (told != null)
+        await told.SendAsync(Encoding.UTF8.GetBytes("Host disconnected"), WebSocketMessageType.Text);
     me.Socket.Abort();
 });
 
@@ -123,6 +150,7 @@ class Pair
 class Side
 {
     private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+    public Side Peer;
     public WebSocket Socket { get; }
 
     public Side(WebSocket socket)

@@ -42,6 +42,13 @@ namespace Communications.Utils
         public string SessionIdFetchUrl { get; set; }
         public string SessionIdEndUrl { get; set; }
 
+        /// <summary>
+        /// Chat: the host side listens on ChatEndpoint (address:port), the viewer side connects
+        /// to it.
+        /// </summary>
+        public string ChatEndpoint { get; set; }
+        public bool ChatListen { get; set; }
+
         public string ClientAddress => CreateAddress(RelayAddress, "command", "viewer");
         public string ServerAddress => CreateAddress(RelayAddress, "command", "host");
 

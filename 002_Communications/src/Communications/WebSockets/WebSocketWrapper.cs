@@ -269,8 +269,6 @@ namespace Communications.WebSockets
     {
       if (text.StartsWith("NACK"))
         throw new IOException(text.Substring(4));
-      if (text.Contains("Host disconnected"))
-        throw new IOException(text);
     }
 
     private static void ApplyFileInformation(string file, FileInformation info)
