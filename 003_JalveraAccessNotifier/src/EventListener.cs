@@ -14,6 +14,15 @@ namespace JalveraAccessNotifier
         public static Action SetTopmost;
 
         /// <summary>
+        /// The exit flag the listener loops on; setting it ends the loop within a second.
+        /// </summary>
+        public static bool IsAppExit
+        {
+            get { return Global.isAppExit; }
+            set { Global.isAppExit = value; }
+        }
+
+        /// <summary>
         /// Runs on a background thread, so it never keeps the process alive after the window
         /// closes.
         /// </summary>

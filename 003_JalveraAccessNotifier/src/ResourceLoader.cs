@@ -13,6 +13,7 @@ namespace JalveraAccessNotifier
     public sealed class ResourceLoader
     {
         ResourceDictionary resourceDictionary;
+        private string languageSelected;
         private static ResourceLoader instance;
         public Action ResourceLoadNotify;
 
@@ -47,6 +48,14 @@ namespace JalveraAccessNotifier
                 return String.Empty;
             }
         }
+        /// <summary>
+        /// The two-letter code of the language that the latest SetCulture loaded.
+        /// </summary>
+        public string GetLanguageSelected()
+        {
+            return languageSelected;
+        }
+
         /// <summary>
         /// Maps a two-letter language code to a XAML file in this assembly's Resources folder.
         /// Unknown or empty codes fall back to English.xaml.
@@ -108,8 +117,10 @@ namespace JalveraAccessNotifier
                         break;
                     default:
                         path += "English.xaml";
+                        language = "en";
                         break;
                 }
+                languageSelected = language;
                 resourceDictionary = new ResourceDictionary();
                 resourceDictionary.Source = new Uri(path);
                 // Each call appends another merged dictionary and leaves earlier ones in place.
@@ -198,7 +209,7 @@ namespace JalveraAccessNotifier
                     string prmLang = cmptsParts[0];
                     string countrylang = cmptsParts[1].ToUpper();
                     string uriString = prmLang + "-" + countrylang;
-                    SetCulture(prmLang, uriString);
+                    SetCulture(prmLang, countrylang);
 
                     if (ResourceLoadNotify != null)
                     {
