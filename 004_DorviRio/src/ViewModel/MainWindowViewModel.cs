@@ -1,4 +1,6 @@
+using CalvaBexSuit.Common;
 using DorviRio.Model;
+using JalveraAccessNotifier;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
