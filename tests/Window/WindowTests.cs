@@ -241,6 +241,15 @@ namespace Tests.Window
             Click(_form.RemoteFileSystemControl1, "downloadButton");
             Assert.True(replace.Wait(30000));
             WaitFor(() => File.ReadAllText(Path.Combine(_local, "same.txt")) == "remote");
+
+            File.WriteAllText(Path.Combine(_local, "sent.txt"), "new");
+            File.WriteAllText(Path.Combine(_remote, "sent.txt"), "old");
+            OpenLocal(_local);
+            Select(Local, "sent.txt");
+            var replaceOnHost = Answer("OverwriteDialog", dialog => typeof(OverwriteDialog).GetMethod("button1_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty }));
+            Click(_form.LocalFileSystemControl1, "uploadButton");
+            Assert.True(replaceOnHost.Wait(30000));
+            WaitFor(() => File.ReadAllText(Path.Combine(_remote, "sent.txt")) == "new");
         }
 
         [Fact]
