@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Communications.Utils;
+using TransferConnector;
 using TransferConnector.Communications;
 using Xunit;
 using static Tests.Transfer.TransferSession;
@@ -74,15 +76,26 @@ namespace Tests.Transfer
             }
         }
 
+        /// <summary>
+        /// A transfer window of its own, on its own session, closed as soon as it shows.
+        /// </summary>
         [Fact]
-        public async Task ClosingTheSessionEndsTheHost()
+        public async Task ClosingTheWindowEndsTheHost()
         {
             var settings = new Settings { RelayAddress = _session.RelayAddress, Proxy_topic = Guid.NewGuid().ToString("N") };
             var host = _session.StartHost(settings.Proxy_topic);
             var client = new TransferClient(settings.ClientAddress);
             Assert.True(await Within(client.Connect(CancellationToken.None, 0, false)));
-            await Within(client.Disconnect(true, CancellationToken.None));
+            var ui = new Thread(() =>
+            {
+                var window = new MainForm(client);
+                window.Shown += (s, e) => window.Close();
+                Application.Run(window);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
             Assert.True(host.WaitForExit(20000));
+            Assert.True(ui.Join(20000));
         }
 
         [Fact]

@@ -84,6 +84,7 @@ namespace Tests.Window
 
         private void Select(FSListView view, params string[] names)
         {
+            WaitFor(() => !On(() => Field<bool>(view, "navigateInProgress")));
             On(() =>
             {
                 foreach (ListViewItem row in Field<ListView>(view, "listView1").Items)
@@ -241,6 +242,7 @@ namespace Tests.Window
             Click(_form.RemoteFileSystemControl1, "downloadButton");
             Assert.True(replace.Wait(30000));
             WaitFor(() => File.ReadAllText(Path.Combine(_local, "same.txt")) == "remote");
+            WaitCompleted(LastQueueEntry());
 
             File.WriteAllText(Path.Combine(_local, "sent.txt"), "new");
             File.WriteAllText(Path.Combine(_remote, "sent.txt"), "old");
