@@ -47,8 +47,6 @@ namespace TransferConnector
 
         public LocalFileSystemControl LocalFileSystemControl1 => localFileSystemControl1;
 
-        public RemoteFileSystemControl RemoteFileSystemControl1 => remoteFileSystemControl1;
-
         private async void MainForm_Load(object sender, EventArgs e)
         {
             localFileSystemControl1.InitLocalBrowser(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));

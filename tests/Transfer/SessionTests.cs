@@ -26,10 +26,8 @@ namespace Tests.Transfer
         public SessionTests(TransferSession session)
         {
             _session = session;
-            _remote = Path.Combine(session.HostHome, Guid.NewGuid().ToString("N"));
-            _local = Path.Combine(session.Work, Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_remote);
-            Directory.CreateDirectory(_local);
+            _remote = session.NewFolder(true);
+            _local = session.NewFolder(false);
         }
 
         private static string Run(string file, string arguments)

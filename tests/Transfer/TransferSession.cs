@@ -79,6 +79,16 @@ namespace Tests.Transfer
         public bool RelayPrinted(string text) => _relayLines.WaitFor(text, 30000);
 
         /// <summary>
+        /// A new empty folder for one test: on the host's side, or on this viewer's side.
+        /// </summary>
+        public string NewFolder(bool onHost)
+        {
+            var folder = Path.Combine(onHost ? HostHome : Work, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
         /// The transfer window on this client, opened on its own UI thread at first use; one
         /// window for the whole run, as the program has.
         /// </summary>

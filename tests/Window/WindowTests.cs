@@ -34,15 +34,15 @@ namespace Tests.Window
         public WindowTests(TransferSession session)
         {
             _session = session;
-            _remote = Path.Combine(session.HostHome, Guid.NewGuid().ToString("N"));
-            _local = Path.Combine(session.Work, Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_remote);
-            Directory.CreateDirectory(_local);
+            _remote = session.NewFolder(true);
+            _local = session.NewFolder(false);
             _form = session.Window;
             WaitFor(() => Remote.CurrentShellItem != null && Local.CurrentShellItem != null);
         }
 
-        private FSListView Remote => On(() => _form.RemoteFileSystemControl1.fsListView1);
+        private RemoteFileSystemControl RemotePane => On(() => Field<RemoteFileSystemControl>(_form, "remoteFileSystemControl1"));
+
+        private FSListView Remote => On(() => Field<RemoteFileSystemControl>(_form, "remoteFileSystemControl1").fsListView1);
         private FSListView Local => On(() => _form.LocalFileSystemControl1.fsListView1);
 
         private T On<T>(Func<T> func) => (T)_form.Invoke(func);
@@ -78,7 +78,7 @@ namespace Tests.Window
             WaitFor(() => On(() => view.CurrentShellItem?.Path.TrimEnd('/') == path && !Field<bool>(view, "navigateInProgress")));
         }
 
-        private void OpenRemote(string path) => TypeAddress(_form.RemoteFileSystemControl1, Remote, path);
+        private void OpenRemote(string path) => TypeAddress(RemotePane, Remote, path);
 
         private void OpenLocal(string path) => TypeAddress(_form.LocalFileSystemControl1, Local, path);
 
@@ -141,7 +141,7 @@ namespace Tests.Window
         [Fact]
         public void OpensAndBrowsesBothSides()
         {
-            Click(_form.RemoteFileSystemControl1, "homeButton");
+            Click(RemotePane, "homeButton");
             Click(_form.LocalFileSystemControl1, "homeButton");
             WaitFor(() => On(() => Remote.CurrentShellItem.IsPC && !Field<bool>(Remote, "navigateInProgress")));
             Assert.True(Remote.CurrentShellItem.IsPC);
@@ -152,9 +152,9 @@ namespace Tests.Window
             File.WriteAllText(Path.Combine(_remote, "r.txt"), "r");
             OpenRemote(_remote);
             Assert.Equal(new[] { "inner", "r.txt" }, Rows(Remote).OrderBy(x => x));
-            Click(_form.RemoteFileSystemControl1, "levelUpButton");
+            Click(RemotePane, "levelUpButton");
             WaitFor(() => Rows(Remote).Contains(Path.GetFileName(_remote)));
-            Click(_form.RemoteFileSystemControl1, "backButton");
+            Click(RemotePane, "backButton");
             WaitFor(() => Rows(Remote).Contains("r.txt"));
 
             File.WriteAllText(Path.Combine(_local, "l.txt"), "l");
@@ -167,7 +167,7 @@ namespace Tests.Window
         {
             OpenRemote(_remote);
             OpenLocal(_local);
-            foreach (var (pane, view, folder) in new[] { ((object)_form.RemoteFileSystemControl1, Remote, _remote), (_form.LocalFileSystemControl1, Local, _local) })
+            foreach (var (pane, view, folder) in new[] { ((UserControl)RemotePane, Remote, _remote), (_form.LocalFileSystemControl1, Local, _local) })
             {
                 Click(pane, "newFolderButton");
                 WaitFor(() => Rows(view).Contains("New folder"));
@@ -203,7 +203,7 @@ namespace Tests.Window
             foreach (var name in new[] { "down.bin", "downdir" })
             {
                 Select(Remote, name);
-                Click(_form.RemoteFileSystemControl1, "downloadButton");
+                Click(RemotePane, "downloadButton");
                 WaitFor(() => LastQueueEntry() != null && On(() => Field<Label>(LastQueueEntry(), "nameLabel").Text).StartsWith(name));
                 WaitCompleted(LastQueueEntry());
             }
@@ -232,14 +232,14 @@ namespace Tests.Window
 
             Select(Remote, "same.txt");
             var skip = Answer("OverwriteDialog", dialog => dialog.Close());
-            Click(_form.RemoteFileSystemControl1, "downloadButton");
+            Click(RemotePane, "downloadButton");
             Assert.True(skip.Wait(30000));
             WaitFor(() => On(() => Field<Label>(LastQueueEntry(), "statusLabel").Text) == "Cancelled");
             Assert.Equal("local", File.ReadAllText(Path.Combine(_local, "same.txt")));
 
             var replace = Answer("OverwriteDialog", dialog => typeof(OverwriteDialog).GetMethod("button1_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty }));
             Select(Remote, "same.txt");
-            Click(_form.RemoteFileSystemControl1, "downloadButton");
+            Click(RemotePane, "downloadButton");
             Assert.True(replace.Wait(30000));
             WaitFor(() => File.ReadAllText(Path.Combine(_local, "same.txt")) == "remote");
             WaitCompleted(LastQueueEntry());

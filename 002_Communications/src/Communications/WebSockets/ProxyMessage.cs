@@ -6,7 +6,6 @@ namespace Communications.WebSockets
   /// </summary>
   public class ProxyMessage
   {
-    public string message { get; set; }
     public string connection_id { get; set; }
   }
 }

@@ -127,6 +127,15 @@ namespace Communications.Client.ClientJob
             }
         }
 
+        /// <summary>
+        /// A failed file stops the jobs not started yet and withholds OnComplete.
+        /// </summary>
+        private void ChildFailed(string localPath, string remotePath, string errorMsg)
+        {
+            _isError = true;
+            OnError?.Invoke(localPath, remotePath, errorMsg);
+        }
+
         private void NotifyProgress(string fileName, int bytesReceived)
         {
             int progress = (int)(((_bytesReceivedTotal + bytesReceived) * 1f / TotalLength) * 100);
@@ -190,11 +199,7 @@ namespace Communications.Client.ClientJob
 
                     var multipleJob = new MultipleFileDownloadJob(infos, _remoteClient._transportLayer, this, rdi.FullName, destFiles, batchSize);
                     multipleJob.OnProgress += (fileName, x, y, z) => NotifyProgress(fileName, z);
-                    multipleJob.OnError += (ag1, ag2, ag3) =>
-                    {
-                        _isError = true;
-                        OnError?.Invoke(ag1, ag2, ag3);
-                    };
+                    multipleJob.OnError += ChildFailed;
                     multipleJob.DownloadStarted += OnFileStart;
                     job = multipleJob;
                     i = count;
@@ -204,11 +209,7 @@ namespace Communications.Client.ClientJob
                     var rfi = files[i];
                     var fileJob = new FileDownloadJob(rfi, _remoteClient._transportLayer, this, rfi.FullName, PathEx.Combine(localFolder, rfi.Name), rfi.Length);
                     fileJob.OnProgress += (fileName, x, y, z) => NotifyProgress(fileName, z);
-                    fileJob.OnError += (ag1, ag2, ag3) =>
-                    {
-                        _isError = true;
-                        OnError?.Invoke(ag1, ag2, ag3);
-                    };
+                    fileJob.OnError += ChildFailed;
                     fileJob.DownloadStarted += OnFileStart;
                     job = fileJob;
                     i++;
