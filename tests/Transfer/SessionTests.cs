@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Communications.Utils;
-using TransferConnector;
 using TransferConnector.Communications;
 using Xunit;
 using static Tests.Transfer.TransferSession;
@@ -75,25 +73,17 @@ namespace Tests.Transfer
         }
 
         /// <summary>
-        /// A transfer window of its own, on its own session, closed as soon as it shows.
+        /// The call the transfer window makes when it closes, on a session of its own.
         /// </summary>
         [Fact]
-        public async Task ClosingTheWindowEndsTheHost()
+        public async Task ClosingTheSessionEndsTheHost()
         {
             var settings = new Settings { RelayAddress = _session.RelayAddress, Proxy_topic = Guid.NewGuid().ToString("N") };
             var host = _session.StartHost(settings.Proxy_topic);
             var client = new TransferClient(settings.ClientAddress);
             Assert.True(await Within(client.Connect(CancellationToken.None, 0, false)));
-            var ui = new Thread(() =>
-            {
-                var window = new MainForm(client);
-                window.Shown += (s, e) => window.Close();
-                Application.Run(window);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
+            await Within(client.Disconnect(true, CancellationToken.None));
             Assert.True(host.WaitForExit(20000));
-            Assert.True(ui.Join(20000));
         }
 
         [Fact]

@@ -37,7 +37,8 @@ namespace Tests.Window
             _remote = session.NewFolder(true);
             _local = session.NewFolder(false);
             _form = session.Window;
-            WaitFor(() => Remote.CurrentShellItem != null && Local.CurrentShellItem != null);
+            WaitFor(() => On(() => Remote.CurrentShellItem != null && Local.CurrentShellItem != null
+                && !Field<bool>(Remote, "navigateInProgress") && !Field<bool>(Local, "navigateInProgress")));
         }
 
         private RemoteFileSystemControl RemotePane => On(() => Field<RemoteFileSystemControl>(_form, "remoteFileSystemControl1"));
@@ -84,7 +85,7 @@ namespace Tests.Window
 
         private void Select(FSListView view, params string[] names)
         {
-            WaitFor(() => !On(() => Field<bool>(view, "navigateInProgress")));
+            WaitFor(() => !On(() => Field<bool>(view, "navigateInProgress")) && names.All(Rows(view).Contains));
             On(() =>
             {
                 foreach (ListViewItem row in Field<ListView>(view, "listView1").Items)
@@ -94,11 +95,15 @@ namespace Tests.Window
             Thread.Sleep(300);
         }
 
+        /// <summary>
+        /// Clicks the button or tool strip item once it is enabled, as a user would.
+        /// </summary>
         private void Click(object owner, string name)
         {
+            var control = Field<object>(owner, name);
+            WaitFor(() => On(() => control is ToolStripItem item ? item.Enabled : ((Button)control).Enabled));
             On(() =>
             {
-                var control = Field<object>(owner, name);
                 if (control is ToolStripItem item)
                     item.PerformClick();
                 else
