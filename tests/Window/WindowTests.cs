@@ -232,6 +232,13 @@ namespace Tests.Window
         {
             File.WriteAllText(Path.Combine(_remote, "same.txt"), "remote");
             File.WriteAllText(Path.Combine(_local, "same.txt"), "local");
+            foreach (var side in new[] { _remote, _local })
+            {
+                Directory.CreateDirectory(Path.Combine(side, "many"));
+                for (int i = 0; i < 5; i++)
+                    File.WriteAllText(Path.Combine(side, "many", i + ".txt"), side == _remote ? "remote" : "local");
+            }
+            Action<Form> replace = dialog => typeof(OverwriteDialog).GetMethod("button1_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
             OpenRemote(_remote);
             OpenLocal(_local);
 
@@ -242,10 +249,18 @@ namespace Tests.Window
             WaitFor(() => On(() => Field<Label>(LastQueueEntry(), "statusLabel").Text) == "Cancelled");
             Assert.Equal("local", File.ReadAllText(Path.Combine(_local, "same.txt")));
 
-            var replace = Answer("OverwriteDialog", dialog => typeof(OverwriteDialog).GetMethod("button1_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty }));
+            // One answer for all conflicts of a folder, asked once.
+            var replaceAll = Answer("OverwriteDialog", dialog => { Field<CheckBox>(dialog, "cbDoThisForAllConflicts").Checked = true; replace(dialog); });
+            Select(Remote, "many");
+            Click(RemotePane, "downloadButton");
+            Assert.True(replaceAll.Wait(30000));
+            WaitCompleted(LastQueueEntry());
+            Assert.All(Directory.GetFiles(Path.Combine(_local, "many")), file => Assert.Equal("remote", File.ReadAllText(file)));
+
+            var replaceFile = Answer("OverwriteDialog", replace);
             Select(Remote, "same.txt");
             Click(RemotePane, "downloadButton");
-            Assert.True(replace.Wait(30000));
+            Assert.True(replaceFile.Wait(30000));
             WaitFor(() => File.ReadAllText(Path.Combine(_local, "same.txt")) == "remote");
             WaitCompleted(LastQueueEntry());
 
@@ -253,7 +268,7 @@ namespace Tests.Window
             File.WriteAllText(Path.Combine(_remote, "sent.txt"), "old");
             OpenLocal(_local);
             Select(Local, "sent.txt");
-            var replaceOnHost = Answer("OverwriteDialog", dialog => typeof(OverwriteDialog).GetMethod("button1_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty }));
+            var replaceOnHost = Answer("OverwriteDialog", replace);
             Click(_form.LocalFileSystemControl1, "uploadButton");
             Assert.True(replaceOnHost.Wait(30000));
             WaitFor(() => File.ReadAllText(Path.Combine(_remote, "sent.txt")) == "new");

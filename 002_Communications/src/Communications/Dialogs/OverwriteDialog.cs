@@ -46,9 +46,12 @@ namespace Communications.Dialogs
         public static void Show(string srcname, DateTime srcDate, long srcSize, string destinationPath, DateTime destinationDate, long destnationSize, ClientTransferJob job)
         {
             // From a worker thread, the call is re-posted to the UI thread. The worker then blocks
-            // until the dialog closes, so Instance holds the answer once this returns.
+            // until the dialog closes, so Instance holds the answer once this returns. A dialog shown
+            // directly on the UI thread also sets the event, with no worker waiting, so it is
+            // cleared first.
             if (ParentForm.InvokeRequired)
             {
+                IsFormClosed.Reset();
                 ParentForm.BeginInvoke(new ShowForm(Show), srcname, srcDate, srcSize, destinationPath, destinationDate, destnationSize, job);
                 IsFormClosed.WaitOne();
                 return;
@@ -142,7 +145,8 @@ namespace Communications.Dialogs
 
         private void pnlReplace_MouseLeave(object sender, EventArgs e)
         {
-            pnlReplace.BorderStyle = BorderStyle.None;
+            if (!pnlReplace.ClientRectangle.Contains(pnlReplace.PointToClient(Cursor.Position)))
+                pnlReplace.BorderStyle = BorderStyle.None;
         }
 
         private void panel2_MouseEnter(object sender, EventArgs e)
@@ -152,7 +156,8 @@ namespace Communications.Dialogs
 
         private void panel2_MouseLeave(object sender, EventArgs e)
         {
-            panel2.BorderStyle = BorderStyle.None;
+            if (!panel2.ClientRectangle.Contains(panel2.PointToClient(Cursor.Position)))
+                panel2.BorderStyle = BorderStyle.None;
         }
 
         /// <summary>
