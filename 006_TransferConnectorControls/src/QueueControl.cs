@@ -32,6 +32,8 @@ namespace TransferConnector.Controls
         private bool _failed;
         private bool _isDownload;
         private string _transmitName;
+        private int _shownProgress = -1;
+        private string _shownFileName;
 
         public ClientTransferJob Job { get; set; }
 
@@ -72,8 +74,16 @@ namespace TransferConnector.Controls
             OnUi(() => directionLabel.Text = ResourceLoader.Instance.LoadString(isDownload ? "Downloading" : "Uploading") + " " + name);
         }
 
+        /// <summary>
+        /// Posts to the window only when the percentage or the file name changes, so per-chunk
+        /// calls do not queue up ahead of the user's input.
+        /// </summary>
         public void UpdateStatuse(long bytesTransferred, int progress, string fileName)
         {
+            if (progress == _shownProgress && fileName == _shownFileName)
+                return;
+            _shownProgress = progress;
+            _shownFileName = fileName;
             OnUi(() =>
             {
                 progressBar1.Value = Math.Max(0, Math.Min(100, progress));
