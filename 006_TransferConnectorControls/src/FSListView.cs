@@ -325,6 +325,18 @@ namespace TransferConnector.Controls
         }
 
         /// <summary>
+        /// Where the label editor is a managed control inside the list view (Mono), its keys do
+        /// not reach ListView1_PreviewKeyDown; Escape still marks the edit cancelled here. The list
+        /// view is the only child here that takes keys.
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == Keys.Escape)
+                cancelEdit = true;
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
+        /// <summary>
         /// Exceptions here, including those from the awaited delete, are caught and logged, since
         /// nothing else observes an async void handler.
         /// </summary>
