@@ -137,7 +137,7 @@ namespace TransferConnector.Controls
             statusLabel.Text = ResourceLoader.Instance.LoadString("Cancelled");
             try
             {
-                if (Job != null && Job.ChannelId >= 0 && Client != null)
+                if (Job != null && Job.ChannelId >= 0)
                     await Client.CancelTransferAsync(Job.ChannelId, CancellationToken.None);
             }
             catch (Exception exe)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Input;
+using CalvaBexSuit.Common;
 
 namespace ChatAppWpf
 {
@@ -16,7 +17,11 @@ namespace ChatAppWpf
         public EmojiPickerViewModel(List<Emojis> emojis)
         {
             Emojis = emojis;
-            SelectCommand = new PickCommand(this);
+            SelectCommand = new DelegateCommand(parameter =>
+            {
+                ShowEmojiPicker(false);
+                SelectAction?.Invoke(char.ConvertFromUtf32(((Emojis)parameter).UtfValue));
+            });
         }
 
         public List<Emojis> Emojis { get; }
@@ -39,25 +44,5 @@ namespace ChatAppWpf
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
-
-        private class PickCommand : ICommand
-        {
-            private readonly EmojiPickerViewModel _owner;
-
-            public PickCommand(EmojiPickerViewModel owner)
-            {
-                _owner = owner;
-            }
-
-            public event EventHandler CanExecuteChanged { add { } remove { } }
-
-            public bool CanExecute(object parameter) => parameter is Emojis;
-
-            public void Execute(object parameter)
-            {
-                _owner.ShowEmojiPicker(false);
-                _owner.SelectAction?.Invoke(char.ConvertFromUtf32(((Emojis)parameter).UtfValue));
-            }
-        }
     }
 }
