@@ -1,5 +1,8 @@
+using System;
 using System.Windows;
+using System.Windows.Data;
 using DorviRio.ViewModel;
+using JalveraAccessNotifier;
 
 namespace DorviRio
 {
@@ -14,7 +17,23 @@ namespace DorviRio
         public MainWindow()
         {
             InitializeComponent();
+            // The view model changes ViewerLists on its pipe thread.
+            BindingOperations.EnableCollectionSynchronization(_viewModel.ViewerLists, _viewModel.ViewerLists);
             DataContext = _viewModel;
+            EventListener.SetTopmost += OnSetTopmost;
+        }
+
+        /// <summary>
+        /// Called from the listener thread. Topmost is cleared first, as setting true again
+        /// changes nothing.
+        /// </summary>
+        void OnSetTopmost()
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                Topmost = false;
+                Topmost = true;
+            }));
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
