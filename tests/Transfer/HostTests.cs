@@ -142,9 +142,12 @@ namespace Tests.Transfer
             await Within(fileJob.RunJobAsync());
             AssertSameFile(file, Path.Combine(_remote, "up.bin"));
 
+            var temps = Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp");
             var folderJob = _session.Client.StartUploadFolderJob(Path.Combine(_remote, "f"), new DirectoryInfo(tree), 0,
                 (n, total, percent, chunk) => { }, () => done++, (a, b) => { }, (a, b, c) => throw new Exception(c));
             await Within(folderJob.RunJobAsync());
+            // The five small files went as one batch through a temp file of their 260 bytes.
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Except(temps), f => new FileInfo(f).Length == 260);
             for (int i = 0; i < 5; i++)
                 AssertSameFile(Path.Combine(tree, "s" + i + ".txt"), Path.Combine(_remote, "f", "tree", "s" + i + ".txt"));
             AssertSameFile(Path.Combine(tree, "inner", "i.txt"), Path.Combine(_remote, "f", "tree", "inner", "i.txt"));
@@ -170,6 +173,19 @@ namespace Tests.Transfer
             await Within(job.RunJobAsync());
             Assert.True(job.IsCancelled);
             Assert.False(File.Exists(Path.Combine(_local, "gone.txt")));
+
+            // A group whose folder is gone fails, and still ends; so does a job cancelled before it runs.
+            var folder = new RemoteDirectoryInfo { Name = "gone", FullName = Path.Combine(_remote, "gone") };
+            var group = _session.Client.StartDownloadGroupJob(_local, new List<IShellItem> { new RemoteShellItem(folder) },
+                (n, total, percent) => { }, () => { }, (a, b) => { }, (a, b, c) => { });
+            await Assert.ThrowsAnyAsync<Exception>(() => Within(group.RunJobAsync()));
+            Assert.True(group.IsCompleted);
+            Assert.True(group.Done.WaitOne(0));
+            var cancelled = _session.Client.StartDownloadSingleFileJob(rfi, rfi.FullName, rfi.Name, Path.Combine(_local, "gone.txt"), rfi.FullName, 5,
+                (n, total, percent, chunk) => { }, () => { }, (a, b) => { }, (a, b, c) => { });
+            cancelled.Cancel();
+            await Within(cancelled.RunJobAsync());
+            Assert.True(cancelled.Done.WaitOne(0));
         }
     }
 }

@@ -39,12 +39,21 @@ namespace Communications.Job
             
             if (!IsCancelled)
             {
-                await Run().ConfigureAwait(false);
+                try
+                {
+                    await Run().ConfigureAwait(false);
+                }
+                finally
+                {
+                    IsCompleted = true;
+                    Done.Set();
+                }
+            }
+            else
+            {
                 IsCompleted = true;
                 Done.Set();
             }
-            else
-                IsCompleted = true;
         }
     }
 }

@@ -105,15 +105,18 @@ namespace Communications.Client.ClientJob
 
             string fullPath = DestFileName;
 
-            if (!transferFiles.Contains(fullPath))
+            lock (transferFiles)
             {
-                transferFiles.Add(fullPath);
-            }
-            else
-            {
-                OnError?.Invoke(DestFileName, RemotePath, "File "+DestFileName+" is already being transmitted.");
-                OnComplete?.Invoke();
-                return;
+                if (!transferFiles.Contains(fullPath))
+                {
+                    transferFiles.Add(fullPath);
+                }
+                else
+                {
+                    OnError?.Invoke(DestFileName, RemotePath, "File "+DestFileName+" is already being transmitted.");
+                    OnComplete?.Invoke();
+                    return;
+                }
             }
 
             try
@@ -124,6 +127,8 @@ namespace Communications.Client.ClientJob
                     var requestMessage = ExchangeMessage.DownloadFile(RemotePath);
                     var resultMessage = await _transportLayer.SendMessageAsync(requestMessage, _streamReceiveCancellation.Token, true).ConfigureAwait(false);
                     rc = resultMessage?.IsOK ?? false;
+                    if (!rc)
+                        OnError?.Invoke(DestFileName, fullPath, resultMessage?.Description ?? "The host did not answer");
                 }
                 else
                 {
@@ -168,7 +173,8 @@ namespace Communications.Client.ClientJob
             }
             finally
             {
-              transferFiles.Remove(fullPath);
+              lock (transferFiles)
+                transferFiles.Remove(fullPath);
             }
 
             

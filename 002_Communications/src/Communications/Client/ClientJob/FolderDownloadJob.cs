@@ -50,12 +50,15 @@ namespace Communications.Client.ClientJob
 
         protected override async Task Run()
         {
-            if (!transferFolders.Contains(SrcPath))
-                transferFolders.Add(SrcPath);
-            else
+            lock (transferFolders)
             {
-                OnError?.Invoke(SrcPath, DestPath, "Folder is already being transmitted.");
-                return;
+                if (!transferFolders.Contains(SrcPath))
+                    transferFolders.Add(SrcPath);
+                else
+                {
+                    OnError?.Invoke(SrcPath, DestPath, "Folder is already being transmitted.");
+                    return;
+                }
             }
 
             try
@@ -111,14 +114,18 @@ namespace Communications.Client.ClientJob
             }
             finally
             {
-                transferFolders.Remove(SrcPath);
+                lock (transferFolders)
+                    transferFolders.Remove(SrcPath);
             }
         }
 
         public override void Cancel()
         {
             base.Cancel();
-            foreach (ClientTransferJob job in jobs.ToArray())
+            ClientTransferJob[] children;
+            lock (jobs)
+                children = jobs.ToArray();
+            foreach (ClientTransferJob job in children)
             {
                 if (!job.IsCancelled && !job.IsCompleted)
                 {
@@ -138,9 +145,13 @@ namespace Communications.Client.ClientJob
 
         private void NotifyProgress(string fileName, int bytesReceived)
         {
-            int progress = (int)(((_bytesReceivedTotal + bytesReceived) * 1f / TotalLength) * 100);
-            _bytesReceivedTotal += bytesReceived;
-            BytesReceivedTotal = _bytesReceivedTotal;
+            int progress;
+            lock (jobs)
+            {
+                progress = (int)(((_bytesReceivedTotal + bytesReceived) * 1f / TotalLength) * 100);
+                _bytesReceivedTotal += bytesReceived;
+                BytesReceivedTotal = _bytesReceivedTotal;
+            }
             OnProgress?.Invoke(fileName, _bytesReceivedTotal, progress, bytesReceived);
         }
 

@@ -44,12 +44,15 @@ namespace Communications.Client.ClientJob
 
         protected override async Task Run()
         {
-            if (!transferFolders.Contains(SrcPath))
-                transferFolders.Add(SrcPath);
-            else
+            lock (transferFolders)
             {
-                OnError?.Invoke(SrcPath, DestPath, "Folder is already being transmitted.");
-                return;
+                if (!transferFolders.Contains(SrcPath))
+                    transferFolders.Add(SrcPath);
+                else
+                {
+                    OnError?.Invoke(SrcPath, DestPath, "Folder is already being transmitted.");
+                    return;
+                }
             }
 
             try
@@ -77,7 +80,7 @@ namespace Communications.Client.ClientJob
                                     foreach (var transferJob in jobs)
                                     {
                                         if (transferJob is MultipleFileUploadJob mfj)
-                                            mfj.FileInfo.RemoveAll(information => information.Name.Equals(f.Name, StringComparison.InvariantCultureIgnoreCase));
+                                            mfj.FileInfo.RemoveAll(information => PathEx.Combine(mfj.RemotePath, information.Name) == f.FullName);
                                     }
 
                                     jobs.RemoveAll(j => (j as MultipleFileUploadJob)?.FileInfo.Count == 0);
@@ -109,7 +112,7 @@ namespace Communications.Client.ClientJob
                                                     var skipped = false;
                                                     foreach (var fileInfo in mfj.FileInfo)
                                                     {
-                                                        if (fileInfo.Name == f.Name)
+                                                        if (PathEx.Combine(mfj.RemotePath, fileInfo.Name) == f.FullName)
                                                         {
                                                             mfj.FileInfo.Remove(fileInfo);
                                                             skipped = true;
@@ -190,7 +193,8 @@ namespace Communications.Client.ClientJob
             }
             finally
             {
-                transferFolders.Remove(SrcPath);
+                lock (transferFolders)
+                    transferFolders.Remove(SrcPath);
             }
 
             return;
@@ -206,7 +210,10 @@ namespace Communications.Client.ClientJob
         public override void Cancel()
         {
             base.Cancel();
-            foreach (Job.ClientTransferJob job in jobs.ToArray())
+            Job.ClientTransferJob[] children;
+            lock (jobs)
+                children = jobs.ToArray();
+            foreach (Job.ClientTransferJob job in children)
             {
                 if (!job.IsCancelled && !job.IsCompleted)
                 {
@@ -217,10 +224,15 @@ namespace Communications.Client.ClientJob
 
         private void NotifyProgress(string fileName, int bytesSent)
         {
-            int progress = (int)(((this._bytesSentTotal + bytesSent) * 1f / TotalLength) * 100);
-            long bytesTransferred = this._bytesSentTotal + bytesSent;
-            this._bytesSentTotal += bytesSent;
-            BytesSentTotal = this._bytesSentTotal;
+            int progress;
+            long bytesTransferred;
+            lock (jobs)
+            {
+                progress = (int)(((this._bytesSentTotal + bytesSent) * 1f / TotalLength) * 100);
+                bytesTransferred = this._bytesSentTotal + bytesSent;
+                this._bytesSentTotal += bytesSent;
+                BytesSentTotal = this._bytesSentTotal;
+            }
             OnProgress?.Invoke(fileName, bytesTransferred, progress, bytesSent);
         }
 
@@ -322,7 +334,7 @@ namespace Communications.Client.ClientJob
 
                         var file = fi[i];
                         var subFolderUri = new Uri(file.DirectoryName);
-                        var destFolderUri = new Uri(ldi.Parent.FullName);
+                        var destFolderUri = new Uri((ldi.Parent ?? ldi).FullName);
                         var fileInfo = new FileInformation()
                         {
                             CreateDateTime = file.CreationTime,

@@ -136,7 +136,10 @@ namespace Communications.Client.ClientJob
         public override void Cancel()
         {
             base.Cancel();
-            foreach (var job in jobs.ToArray())
+            ClientTransferJob[] children;
+            lock (jobs)
+                children = jobs.ToArray();
+            foreach (var job in children)
             {
                 if (!job.IsCancelled && !job.IsCompleted)
                 {
@@ -150,9 +153,14 @@ namespace Communications.Client.ClientJob
             // Percentage uses the total before this chunk plus the chunk, e.g. 300 done + 100 new
             // of 1000 gives 40. A TotalLength of zero makes the float division infinite or NaN
             // before the int cast.
-            var progress = (int)((this.BytesReceivedTotal + bytesTransmitted) * 1f / this.TotalLength * 100);
-            var totalBytes = this.BytesReceivedTotal + bytesTransmitted;
-            this.BytesReceivedTotal += bytesTransmitted;
+            int progress;
+            long totalBytes;
+            lock (jobs)
+            {
+                progress = (int)((this.BytesReceivedTotal + bytesTransmitted) * 1f / this.TotalLength * 100);
+                totalBytes = this.BytesReceivedTotal + bytesTransmitted;
+                this.BytesReceivedTotal += bytesTransmitted;
+            }
             OnProgress?.Invoke(fileName, totalBytes, progress);
         }
 
@@ -182,8 +190,11 @@ namespace Communications.Client.ClientJob
                     {
                         // The child's folder and file counts are added only when it completes, so
                         // these totals grow as folders finish.
-                        this.FoldersDownloaded += job.FoldersDownloaded;
-                        this.FilesDownloaded += job.FilesDownloaded;
+                        lock (jobs)
+                        {
+                            this.FoldersDownloaded += job.FoldersDownloaded;
+                            this.FilesDownloaded += job.FilesDownloaded;
+                        }
                         Logger.Instance.Log("Folder received: " + rdi.Name);
                     };
                     lock (jobs)

@@ -71,6 +71,7 @@ namespace Communications.Client.ClientJob
         private readonly string _destPath;
         private readonly string _srcDirectory;
         private readonly List<FileSystemInfo> _uploadList;
+        private readonly List<FileStream> _openedFiles = new List<FileStream>();
         private bool _isError = false;
 
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
@@ -148,7 +149,7 @@ namespace Communications.Client.ClientJob
                                     if (fileUploadJob != null)
                                     {
                                         fileUploadJob.FileInfo.RemoveAll(information =>
-                                           information.Name.Equals(file.Name, StringComparison.InvariantCultureIgnoreCase));
+                                           PathEx.Combine(fileUploadJob.RemotePath, information.Name) == file.FullName);
                                     }
                                 }
                                 // A batch emptied by the removal above is dropped so no job runs
@@ -177,9 +178,9 @@ namespace Communications.Client.ClientJob
                             }
                             if (OverwriteDialog.Instance.Overwrite == false || OverwriteDialog.Instance.DoForAll == false)
                             {
-                                // Declining removes only the first job or batch entry that matches
-                                // this file; batch entries match by exact name while the
-                                // ignore-all path ignores case.
+                                // Declining removes only the job or batch entry of this file;
+                                // batch entries match by their folder and name, as on the
+                                // ignore-all path.
                                 if (!OverwriteDialog.Instance.Overwrite)
                                 {
                                     lock (Jobs)
@@ -203,7 +204,7 @@ namespace Communications.Client.ClientJob
                                                     bool rm = false;
                                                     foreach (FileInfo fileInfo in multipleFileUploadJob.FileInfo)
                                                     {
-                                                        if (fileInfo.Name == file.Name)
+                                                        if (PathEx.Combine(multipleFileUploadJob.RemotePath, fileInfo.Name) == file.FullName)
                                                         {
                                                             multipleFileUploadJob.FileInfo.Remove(fileInfo);
                                                             rm = true;
@@ -286,6 +287,8 @@ namespace Communications.Client.ClientJob
             {
                 Jobs.Clear();
             }
+            // Files of jobs that were skipped or never started are closed here.
+            _openedFiles.ForEach(stream => stream.Close());
             // OnComplete is withheld when any child reported an error, so listeners see either
             // OnError or completion.
             if (!_isError )
@@ -312,7 +315,10 @@ namespace Communications.Client.ClientJob
         public override void Cancel()
         {
             base.Cancel();
-            foreach (var job in Jobs.ToArray())
+            ClientTransferJob[] children;
+            lock (Jobs)
+                children = Jobs.ToArray();
+            foreach (var job in children)
             {
                 if (!job.IsCancelled && !job.IsCompleted)
                 {
@@ -323,9 +329,14 @@ namespace Communications.Client.ClientJob
 
         private void NotifyProgress(string fileName, long bytesSentPerFile, int bytesSent)
         {
-            var progress = (int)((this.BytesSentTotal + bytesSent) * 1f / this.TotalLength * 100);
-            var totalBytes = this.BytesSentTotal + bytesSent;
-            this.BytesSentTotal += bytesSent;
+            int progress;
+            long totalBytes;
+            lock (Jobs)
+            {
+                progress = (int)((this.BytesSentTotal + bytesSent) * 1f / this.TotalLength * 100);
+                totalBytes = this.BytesSentTotal + bytesSent;
+                this.BytesSentTotal += bytesSent;
+            }
             OnProgress?.Invoke(fileName, totalBytes, progress);
         }
 
@@ -359,9 +370,10 @@ namespace Communications.Client.ClientJob
                         FilesDownloaded++;
                         try
                         {
-                            // The stream stays open while the job is queued and is closed only
-                            // from the job's OnComplete handler.
+                            // The stream stays open while the job is queued and is closed from
+                            // the job's OnComplete handler, or when the group ends.
                             var fs = file.OpenRead();
+                            _openedFiles.Add(fs);
                             var job = new FileUploadJob(_transportLayer, this, file.FullName, file.Name, _destPath, file.Length, file);
                             FileInformation fi = new FileInformation
                             {
@@ -578,7 +590,7 @@ namespace Communications.Client.ClientJob
                     Logger.Instance.Log("File " + files[batchStart].Name + " read failure!");
                     Cancel();
                     _isError = true;
-                    OnError.Invoke(files[batchStart].Name, "", "Fail to read File " + files[batchStart].Name + "." + ex.Message);
+                    OnError?.Invoke(files[batchStart].Name, "", "Fail to read File " + files[batchStart].Name + "." + ex.Message);
                     return;
                 }
             }

@@ -76,7 +76,7 @@ namespace Communications.Client.ClientJob
                     {
                         if (OverwriteDialog.AllIgnore.Contains(_parentJob) || _allIgnored)
                         {
-                            return;
+                            continue;
                         }
                         else if (OverwriteDialog.AllOverWrite.Contains(_parentJob)) { }
                         else if (!OverwriteDialog.AllIgnore.Contains(_parentJob))
@@ -92,7 +92,7 @@ namespace Communications.Client.ClientJob
 
                             if (OverwriteDialog.Instance.Overwrite == false)
                             {
-                                return;
+                                continue;
                             }
 
                         }
@@ -116,18 +116,30 @@ namespace Communications.Client.ClientJob
                     var fullPath = _rfi[index].RemotePath;
                     fullFilePaths.Add(fullPath);
 
-                    if (!transferFiles.Contains(fullPath))
+                    lock (transferFiles)
                     {
-                        transferFiles.Add(fullPath);
-                    }
-                    else
-                    {
-                        OnError?.Invoke(destFileName, RemotePath, "File " + destFileName + " is already being transmitted.");
-                        OnComplete?.Invoke();
-                        return;
+                        if (!transferFiles.Contains(fullPath))
+                        {
+                            transferFiles.Add(fullPath);
+                        }
+                        else
+                        {
+                            // The file belongs to the other job; the ones this job took are freed.
+                            fullFilePaths.RemoveAt(fullFilePaths.Count - 1);
+                            transferFiles.RemoveAll(fullFilePaths.Contains);
+                            OnError?.Invoke(destFileName, RemotePath, "File " + destFileName + " is already being transmitted.");
+                            OnComplete?.Invoke();
+                            return;
+                        }
                     }
                 }
 
+            }
+
+            if (remfiles.Count == 0)
+            {
+                OnComplete?.Invoke();
+                return;
             }
 
             try
@@ -169,9 +181,12 @@ namespace Communications.Client.ClientJob
             }
             finally
             {
-                foreach (var s in fullFilePaths)
+                lock (transferFiles)
                 {
-                    transferFiles.Remove(s);
+                    foreach (var s in fullFilePaths)
+                    {
+                        transferFiles.Remove(s);
+                    }
                 }
             }
         }
