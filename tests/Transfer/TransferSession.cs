@@ -154,7 +154,7 @@ namespace Tests.Transfer
 
         private static string Quote(string path) => "\"" + path + "\"";
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -169,7 +169,8 @@ namespace Communications.Dialogs
             {
                 if (ctrl is Label label)
                 {
-                    e.Graphics.DrawString(label.Text, label.Font, new SolidBrush(label.ForeColor), label.Location);
+                    using (var brush = new SolidBrush(label.ForeColor))
+                        e.Graphics.DrawString(label.Text, label.Font, brush, label.Location);
                 }   
             }
         }

@@ -47,20 +47,23 @@ namespace Communications.Handlers
         {
             Thread thread = new Thread(()=>
             {
-                try
+                lock (tmpFiles)
                 {
-                    if (tmpFiles.Count > 0)
+                    try
                     {
-                        Clipboard.SetFileDropList(tmpFiles);
+                        if (tmpFiles.Count > 0)
+                        {
+                            Clipboard.SetFileDropList(tmpFiles);
+                        }
                     }
+                    catch (Exception e)
+                    {
+                        Log.Error(e.Message, e);
+                    }
+
+
+                    tmpFiles.Clear();
                 }
-                catch (Exception e)
-                {
-                    Log.Error(e.Message, e);
-                }
-                
-                
-                tmpFiles.Clear();
             });
             thread.SetApartmentState(ApartmentState.STA);
             
@@ -82,7 +85,8 @@ namespace Communications.Handlers
                 Log.Error("Clipboard file name resolves outside the temp folder: " + msg.Name);
                 return ExchangeMessageResponse.CreateResponse(false, msg.MsgId, "");
             }
-            tmpFiles.Add(toFile);
+            lock (tmpFiles)
+                tmpFiles.Add(toFile);
             try
             {
                 File.WriteAllBytes(toFile, Convert.FromBase64String(msg.Data ?? ""));

@@ -49,7 +49,7 @@ namespace Communications.Layers
                     res = await ReceiveJsonAsync<ExchangeMessageResponse>(token).ConfigureAwait(false);
                     Log.Info("SendMessageAsync|Response|" + msg?.GetType() + "|MsgId:" + msg?.MsgId + "|IsOK:" +
                              res?.IsOK + "|rx-msgid:" + res?.MsgId + "|response lenght:" + res?.Length);
-                    if (_interactionSocket._ws.State != WebSocketState.Open)
+                    if (res == null && _interactionSocket._ws.State != WebSocketState.Open)
                     {
                         // retry connect and resend
                         await ConnectAsync(true, token).ConfigureAwait(false);

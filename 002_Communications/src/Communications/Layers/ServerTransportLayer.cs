@@ -90,8 +90,8 @@ namespace Communications.Layers
                         continue;
                     }
 
-                    CancellationTokenSource cts = new CancellationTokenSource(100000);
-                    var commandSource =
+                    using CancellationTokenSource cts = new CancellationTokenSource(100000);
+                    using var commandSource =
                         CancellationTokenSource.CreateLinkedTokenSource(token, cts.Token);
 
                     var received = await _interactionSocket.ReceiveAsync(commandSource.Token, Consts.MAXIMUM_TRANSMIT_UNIT);

@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -69,7 +70,8 @@ namespace Communications.LogRecordAPI
         public string ToQueryString()
         {
             return string.Format("connection_type={0}&is_performance_session={1}&username={2}&host_machine_id={3}&host_name={4}&host_public_ip={5}&viewer_ip={6}&viewer_type={7}&token={8}&token_owner={9}&host_machine_owner_pt={10}&ft_log={11}&start_time={12}",
-    connection_type, is_performance_session, viewer_username, machine_id, host_name, host_ip, viewer_ip, viewer_type, token, host_username, host_username, ft_log, start_time);
+    new object[] { connection_type, is_performance_session, viewer_username, machine_id, host_name, host_ip, viewer_ip, viewer_type, token, host_username, host_username, ft_log, start_time }
+        .Select(value => (object)Uri.EscapeDataString(Convert.ToString(value))).ToArray());
         }
     }
 
@@ -132,7 +134,7 @@ namespace Communications.LogRecordAPI
                                 token = Settings.Instance.Token
                             };
                             string query = fTUFetchSessionRequest.ToQueryString();
-                            Log.Debug("FetchSessionId||" + (string.IsNullOrEmpty(fTUFetchSessionRequest.token) ? query : query.Replace("token=" + fTUFetchSessionRequest.token, "token=***")));
+                            Log.Debug("FetchSessionId||" + (string.IsNullOrEmpty(fTUFetchSessionRequest.token) ? query : query.Replace("token=" + Uri.EscapeDataString(fTUFetchSessionRequest.token), "token=***")));
                             requestMessage.Version = HttpVersion.Version11;
                             requestMessage.RequestUri = new Uri(Settings.Instance.SessionIdFetchUrl + "?" + fTUFetchSessionRequest.ToQueryString());
                             requestMessage.Method = HttpMethod.Post;
@@ -148,7 +150,7 @@ namespace Communications.LogRecordAPI
                                     Settings.Instance.Session_id = fTUFetchSessionIdResponse.message.log_session_id;
                                 }
                             }
-                            Log.Debug("FetchSessionId|" + requestMessage_Task.Result.StatusCode.ToString());
+                            Log.Debug("FetchSessionId|" + (requestMessage_Task.IsCompleted ? requestMessage_Task.Result.StatusCode.ToString() : "timeout"));
                         }
                     }
                     List<FTULogMessage> list = new List<FTULogMessage>();
@@ -175,7 +177,7 @@ namespace Communications.LogRecordAPI
                         try
                         {
                             string url = Settings.Instance.LogApiUrl ?? apiUrl;
-                            using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, url.Replace("<file_session_id>", Settings.Instance.Session_id).Replace("<token>", !string.IsNullOrWhiteSpace(Settings.Instance.ViewerToken) ? Settings.Instance.ViewerToken : Settings.Instance.Token).Replace("<proxy_topic>", !string.IsNullOrWhiteSpace(Settings.Instance.ViewerProxyTopic) ? Settings.Instance.ViewerProxyTopic : Settings.Instance.Proxy_topic)))
+                            using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, url.Replace("<file_session_id>", Settings.Instance.Session_id).Replace("<token>", Uri.EscapeDataString((!string.IsNullOrWhiteSpace(Settings.Instance.ViewerToken) ? Settings.Instance.ViewerToken : Settings.Instance.Token) ?? "")).Replace("<proxy_topic>", Uri.EscapeDataString((!string.IsNullOrWhiteSpace(Settings.Instance.ViewerProxyTopic) ? Settings.Instance.ViewerProxyTopic : Settings.Instance.Proxy_topic) ?? ""))))
                             {
                                 requestMessage.Version = HttpVersion.Version11;
                                 requestMessage.Content = new StringContent(jsonStr, Encoding.UTF8, "application/json");
@@ -188,6 +190,8 @@ namespace Communications.LogRecordAPI
                         catch (Exception ex)
                         {
                             Log.Error("LogAsync|" + ex.Message, ex);
+                            if (_cancellationTokenSource.Token.WaitHandle.WaitOne(5000))
+                                break;
                         }
                     }
                 }
@@ -199,28 +203,37 @@ namespace Communications.LogRecordAPI
                 catch (Exception ex)
                 {
                     Log.Error("LogAsync|" + ex.Message, ex);
+                    if (_cancellationTokenSource.Token.WaitHandle.WaitOne(5000))
+                        break;
                 }
             }
             if (sessionIdNotAvailable)
             {
-                using (HttpRequestMessage requestMessage = new HttpRequestMessage())
+                try
                 {
-                    Log.Debug("SessionEnd||" + Settings.Instance.Session_id);
-                    requestMessage.Version = HttpVersion.Version11;
-                    requestMessage.RequestUri = new Uri(Settings.Instance.SessionIdEndUrl + $"?log_session_id={Settings.Instance.Session_id}" +
-                        $"&token={Settings.Instance.Token}" +
-                        $"&token_owner={Settings.Instance.Proxy_topic}" +
-                        $"&host_machine_id={FTULogMsg.GetHostMachineId(Settings.Instance.HostMachineId)}" +
-                        $"&end_time={DateTime.Now.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss")}");
-                    requestMessage.Method = HttpMethod.Post;
-                    var requestMessage_Task = client.SendAsync(requestMessage);
-                    requestMessage_Task.Wait(5000);
-                    if (requestMessage_Task.IsCompleted && requestMessage_Task.Result.IsSuccessStatusCode)
+                    using (HttpRequestMessage requestMessage = new HttpRequestMessage())
                     {
-                        requestMessage_Task.Result.Content.ReadAsStringAsync().Wait(5000);
+                        Log.Debug("SessionEnd||" + Settings.Instance.Session_id);
+                        requestMessage.Version = HttpVersion.Version11;
+                        requestMessage.RequestUri = new Uri(Settings.Instance.SessionIdEndUrl + $"?log_session_id={Settings.Instance.Session_id}" +
+                            $"&token={Uri.EscapeDataString(Settings.Instance.Token ?? "")}" +
+                            $"&token_owner={Uri.EscapeDataString(Settings.Instance.Proxy_topic ?? "")}" +
+                            $"&host_machine_id={Uri.EscapeDataString(FTULogMsg.GetHostMachineId(Settings.Instance.HostMachineId))}" +
+                            $"&end_time={DateTime.Now.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss")}");
+                        requestMessage.Method = HttpMethod.Post;
+                        var requestMessage_Task = client.SendAsync(requestMessage);
+                        requestMessage_Task.Wait(5000);
+                        if (requestMessage_Task.IsCompleted && requestMessage_Task.Result.IsSuccessStatusCode)
+                        {
+                            requestMessage_Task.Result.Content.ReadAsStringAsync().Wait(5000);
+                        }
+                        Log.Debug("SessionEnd|" + requestMessage_Task.Result.StatusCode.ToString());
+                        sessionIdNotAvailable = false;
                     }
-                    Log.Debug("SessionEnd|" + requestMessage_Task.Result.StatusCode.ToString());
-                    sessionIdNotAvailable = false;
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("SessionEnd|" + ex.Message, ex);
                 }
             }
             client.Dispose();

@@ -68,10 +68,24 @@ namespace Communications.WebSockets
       _exit = true;
       foreach (var socketWrapper in _wrappers)
       {
-        await socketWrapper.Value.PublicSocket._ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "App Shuting down", CancellationToken.None).ConfigureAwait(false);
+        try
+        {
+          await socketWrapper.Value.PublicSocket._ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "App Shuting down", CancellationToken.None).ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+          Log.Error(e.Message, e);
+        }
         if (socketWrapper.Value.PrivateSocket != null)
         {
-          await socketWrapper.Value.PrivateSocket._ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "App Shuting down", CancellationToken.None).ConfigureAwait(false);
+          try
+          {
+            await socketWrapper.Value.PrivateSocket._ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "App Shuting down", CancellationToken.None).ConfigureAwait(false);
+          }
+          catch (Exception e)
+          {
+            Log.Error(e.Message, e);
+          }
         }
       }
     }
@@ -211,95 +225,102 @@ namespace Communications.WebSockets
       var tempFile = Path.GetTempFileName();
       try
       {
-
-        using (var fileStream = File.Create(tempFile))
+        try
         {
-          var buffer = new byte[1024];
-          foreach (var file in sourceFiles)
+
+          using (var fileStream = File.Create(tempFile))
           {
-            using (var infileStream = file.OpenRead())
+            var buffer = new byte[1024];
+            foreach (var file in sourceFiles)
             {
-              int len;
-              while ((len = await infileStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
+              using (var infileStream = file.OpenRead())
               {
-                await fileStream.WriteAsync(buffer, 0, len).ConfigureAwait(false);
+                int len;
+                while ((len = await infileStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
+                {
+                  await fileStream.WriteAsync(buffer, 0, len).ConfigureAwait(false);
+                }
               }
             }
           }
         }
-      }
-      catch (Exception e)
-      {
-        onOnError(e.InnerException?.Message ?? e.Message);
-        return false;
-      }
-
-      WebSocketSet ws = await _freeSockets.ReceiveAsync(cancellation.Token).ConfigureAwait(false);
-
-      if (ws != null)
-      {
-        try
+        catch (Exception e)
         {
-          if (cancellation.IsCancellationRequested)
+          onOnError(e.InnerException?.Message ?? e.Message);
+          return false;
+        }
+
+        WebSocketSet ws = await _freeSockets.ReceiveAsync(cancellation.Token).ConfigureAwait(false);
+
+        if (ws != null)
+        {
+          try
           {
-            return !cancellation.IsCancellationRequested;
-          }
-          WebSocketWrapper activeWebSocketWrapper;
-          if (ws.PrivateSocket != null && ws.PrivateSocket.IsConnected)
-          {
-            activeWebSocketWrapper = ws.PrivateSocket;
-          }
-          else if (ws.PublicSocket.IsConnected)
-          {
-            activeWebSocketWrapper = ws.PublicSocket;
-          }
-          else
-          {
-            bool connected = await ws.PublicSocket.ConnectAsync(true, _cancellationTokenSource.Token).ConfigureAwait(false);
-            if (connected)
+            if (cancellation.IsCancellationRequested)
+            {
+              return !cancellation.IsCancellationRequested;
+            }
+            WebSocketWrapper activeWebSocketWrapper;
+            if (ws.PrivateSocket != null && ws.PrivateSocket.IsConnected)
+            {
+              activeWebSocketWrapper = ws.PrivateSocket;
+            }
+            else if (ws.PublicSocket.IsConnected)
             {
               activeWebSocketWrapper = ws.PublicSocket;
             }
             else
             {
-              return false;
+              bool connected = await ws.PublicSocket.ConnectAsync(true, _cancellationTokenSource.Token).ConfigureAwait(false);
+              if (connected)
+              {
+                activeWebSocketWrapper = ws.PublicSocket;
+              }
+              else
+              {
+                return false;
+              }
             }
+            job.ChannelId = activeWebSocketWrapper.AddressID;
+            StringBuilder builder = new StringBuilder(remotePath + "|");
+            foreach (FileInfo sourceFile in sourceFiles)
+            {
+              var objFullName = sourceFile.FullName.Replace(currentLocalDirectory.FullName, "");
+              builder.Append(objFullName);
+              builder.Append(">" + sourceFile.Length + "|");
+            }
+            var str = Convert.ToBase64String(Compression.Compress(Encoding.UTF8.GetBytes(builder.ToString()), 0));
+            if (str.Length > 8000)
+            {
+              await activeWebSocketWrapper.SendBytesAsync(Encoding.UTF8.GetBytes("MPUT " + str + " " + msgId), true,
+                CancellationToken.None).ConfigureAwait(false);
+            }
+            else
+            {
+              await activeWebSocketWrapper.SendTextAsync("MPUT " + str + " " + msgId, CancellationToken.None).ConfigureAwait(false);
+            }
+            await activeWebSocketWrapper.SendStreamAsync(tempFile, tempFile,
+              bytesSent, msgId, cancellation).ConfigureAwait(false);
+            return !cancellation.IsCancellationRequested;
           }
-          job.ChannelId = activeWebSocketWrapper.AddressID;
-          StringBuilder builder = new StringBuilder(remotePath + "|");
-          foreach (FileInfo sourceFile in sourceFiles)
+          catch (Exception e)
           {
-            var objFullName = sourceFile.FullName.Replace(currentLocalDirectory.FullName, "");
-            builder.Append(objFullName);
-            builder.Append(">" + sourceFile.Length + "|");
+            Log.Error(e.Message, e);
+            onOnError(e.InnerException?.Message ?? e.Message);
+            return false;
           }
-          var str = Convert.ToBase64String(Compression.Compress(Encoding.UTF8.GetBytes(builder.ToString()), 0));
-          if (str.Length > 8000)
+          finally
           {
-            await activeWebSocketWrapper.SendBytesAsync(Encoding.UTF8.GetBytes("MPUT " + str + " " + msgId), true,
-              CancellationToken.None).ConfigureAwait(false);
+            _freeSockets.Post(ws);
           }
-          else
-          {
-            await activeWebSocketWrapper.SendTextAsync("MPUT " + str + " " + msgId, CancellationToken.None).ConfigureAwait(false);
-          }
-          await activeWebSocketWrapper.SendStreamAsync(tempFile, tempFile,
-            bytesSent, msgId, cancellation).ConfigureAwait(false);
-          return !cancellation.IsCancellationRequested;
         }
-        catch (Exception e)
-        {
-          Log.Error(e.Message, e);
-          onOnError(e.InnerException?.Message ?? e.Message);
-          return false;
-        }
-        finally
-        {
-          _freeSockets.Post(ws);
-        }
-      }
 
-      return false;
+        return false;
+      }
+      finally
+      {
+        File.Delete(tempFile);
+      }
     }
 
     public async Task<bool> UploadFile(ClientTransferJob job, string fullPath, string filePath,

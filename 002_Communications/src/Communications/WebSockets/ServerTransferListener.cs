@@ -49,8 +49,8 @@ namespace Communications.WebSockets
                 bool connected = await _ws.ConnectAsync(false, token).ConfigureAwait(false);
               }
             }
-            var waitingCancellation = new CancellationTokenSource(100000);
-            var resultCancellation = CancellationTokenSource.CreateLinkedTokenSource(token, waitingCancellation.Token);
+            using var waitingCancellation = new CancellationTokenSource(100000);
+            using var resultCancellation = CancellationTokenSource.CreateLinkedTokenSource(token, waitingCancellation.Token);
             var result = await _ws.ReceiveAsync(resultCancellation.Token, Consts.MAXIMUM_TRANSMIT_UNIT);
             if (result != null && result.Count > 0)
             {
@@ -274,6 +274,10 @@ namespace Communications.WebSockets
       {
         await _ws.SendTextAsync("NACKFile changed after transfer started", _cancellation.Token);
         return;
+      }
+      finally
+      {
+        File.Delete(tempFile);
       }
     }
 

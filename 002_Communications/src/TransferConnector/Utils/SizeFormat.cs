@@ -29,7 +29,7 @@ namespace TransferConnector.Utils
             unit = "";
             if (decimalPlaces < 0) { throw new ArgumentOutOfRangeException("decimalPlaces"); }
             if (value < 0) { return "-" + GetSuffix(-value); }
-            if (value == 0) { return string.Format("{0:n" + decimalPlaces + "} bytes", 0); }
+            if (value == 0) { unit = SizeSuffixes[0].Replace("B", "b") + "ps"; return string.Format("{0:n" + decimalPlaces + "}", 0); }
 
             int mag = (int)Math.Log(value, 1024);
             decimal adjustedSize = (decimal)value / (1L << (mag * 10));
