@@ -16,7 +16,7 @@
 
 typedef struct {
     void *hIcon;
-    void *iIcon;
+    int32_t iIcon;
     uint32_t dwAttributes;
     char szDisplayName[260];
     char szTypeName[80];

@@ -64,6 +64,7 @@ namespace Tests.Library
             Assert.Equal("/home/u/a.txt", PathEx.Combine("/home/u/", "/a.txt"));
             Assert.Equal("/a", DirectoryEx.GetParent("/a/b/"));
             Assert.Equal("", DirectoryEx.GetParent("/a"));
+            Assert.Equal("", DirectoryEx.GetParent("a"));
         }
 
         [Fact]

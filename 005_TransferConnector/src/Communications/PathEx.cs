@@ -26,12 +26,12 @@ namespace Communications
         public static string GetParent(string path)
         {
             if (path.Contains("\\"))
-                return Directory.GetParent(path).FullName;
+                return Directory.GetParent(path)?.FullName ?? "";
 
-            // Slash paths: "/a/b/" gives "/a", and "/a" gives "".
+            // Slash paths: "/a/b/" gives "/a", and "/a", "a" and "/" give "".
             int startIndex = path.TrimEnd('/').LastIndexOf('/');
 
-            if (startIndex == 0) return "";
+            if (startIndex <= 0) return "";
 
             return path.TrimEnd('/').Substring(0, startIndex);
         }

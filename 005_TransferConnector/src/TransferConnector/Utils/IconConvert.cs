@@ -15,9 +15,9 @@ namespace TransferConnector.Utils
         {
             using (var stream = new MemoryStream())
             {
-                // PNG keeps the bitmap's transparency; the temporary bitmap from ToBitmap is not
-                // disposed.
-                icon.ToBitmap().Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                // PNG keeps the bitmap's transparency.
+                using (var bitmap = icon.ToBitmap())
+                    bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                 return Convert.ToBase64String(stream.ToArray());
             }
         }
@@ -26,9 +26,9 @@ namespace TransferConnector.Utils
         {
             using (var stream = new MemoryStream(Convert.FromBase64String(rdiIcon)))
             {
-                // The Bitmap is decoded from a stream disposed right after, but GetHicon copies
-                // the pixels into a new icon handle first.
-                return Icon.FromHandle(((Bitmap)System.Drawing.Image.FromStream(stream)).GetHicon());
+                // GetHicon copies the pixels into a new icon handle, which is cloned into the
+                // returned Icon and then destroyed, as is the decoded Bitmap.
+                return IconService.GetIconFromBitmap((Bitmap)System.Drawing.Image.FromStream(stream));
             }
         }
     }

@@ -117,12 +117,18 @@ namespace TransferConnector.Utils
         }
 
         /// <summary>
-        /// Icon.FromHandle does not take ownership of the HICON from GetHicon, so the handle is not
-        /// released when the Icon is disposed.
+        /// Icon.FromHandle does not take ownership of the HICON from GetHicon, so the icon is
+        /// cloned and the handle destroyed. The bitmap, a new copy from the resources, is disposed.
         /// </summary>
         public static Icon GetIconFromBitmap(Bitmap bmp)
         {
-            return Icon.FromHandle(bmp.GetHicon());
+            using (bmp)
+            {
+                IntPtr hIcon = bmp.GetHicon();
+                Icon icon = (Icon)Icon.FromHandle(hIcon).Clone();
+                Win32.DestroyIcon(hIcon);
+                return icon;
+            }
         }
 
         public static Icon GetLargeIcon(string fileName)
@@ -222,7 +228,7 @@ namespace TransferConnector.Utils
         public struct SHFILEINFO
         {
             public IntPtr hIcon;
-            public IntPtr iIcon;
+            public int iIcon;
             public uint dwAttributes;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
             public string szDisplayName;
@@ -290,10 +296,10 @@ namespace TransferConnector.Utils
                 [MarshalAs(UnmanagedType.LPStruct)]
                 Guid rfid, uint dwFlags, IntPtr hToken, out IntPtr ppszPath);
 
-            [DllImport("shell32")]
+            [DllImport("shell32", CharSet = CharSet.Auto)]
             public static extern int SHGetFileInfo(IntPtr pidl, uint dwFileAttributes, out SHFILEINFO psfi, uint cbFileInfo, uint flags);
 
-            [DllImport("shell32.dll")]
+            [DllImport("shell32.dll", CharSet = CharSet.Auto)]
             public static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, ref SHFILEINFO psfi, uint cbSizeFileInfo, uint uFlags);
 
             [DllImport("User32.dll")]
