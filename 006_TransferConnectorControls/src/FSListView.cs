@@ -164,8 +164,8 @@ namespace TransferConnector.Controls
         /// </summary>
         private void FSListView_Paint(object sender, PaintEventArgs e)
         {
-            Pen p = new Pen(Color.Silver);
-            e.Graphics.DrawRectangle(p, new Rectangle(0, 0, panel2.Width - 2, panel2.Height - 1));
+            using (Pen p = new Pen(Color.Silver))
+                e.Graphics.DrawRectangle(p, new Rectangle(0, 0, panel2.Width - 2, panel2.Height - 1));
         }
 
         private void ListView1_MouseClick(object sender, MouseEventArgs e)
@@ -295,6 +295,8 @@ namespace TransferConnector.Controls
         private void ListView1_BeforeLabelEdit(object sender, LabelEditEventArgs e)
         {
             editingItem = null;
+            // An Escape pressed while no label was being edited does not cancel this edit.
+            cancelEdit = false;
             if (e.Item >= 0 && e.Item < listView1.Items.Count)
             {
                 ListViewItem lvi = listView1.Items[e.Item];
@@ -434,17 +436,22 @@ namespace TransferConnector.Controls
         }
 
         /// <summary>
-        /// Edits the first selected row. BeginEdit raises BeforeLabelEdit, which cancels the edit
-        /// for disks and similar items.
+        /// Edits the new-folder placeholder while one is pending, else the first selected row.
+        /// BeginEdit raises BeforeLabelEdit, which cancels the edit and clears editingItem for
+        /// disks and similar items.
         /// </summary>
         private void StartRename()
         {
             try
             {
-                if (listView1.SelectedItems.Count > 0)
+                if (newFolderItem != null)
                 {
-                    listView1.SelectedItems[0].BeginEdit();
+                    newFolderItem.BeginEdit();
+                }
+                else if (listView1.SelectedItems.Count > 0)
+                {
                     editingItem = listView1.SelectedItems[0];
+                    listView1.SelectedItems[0].BeginEdit();
                 }
             }
             catch (Exception exc)
@@ -641,6 +648,10 @@ namespace TransferConnector.Controls
                                 if (renameFlag)
                                 {
                                     renameFlag = await ProceedRenameItem(newFolderName);
+                                    // After an awaited remote call, CancelEdit below comes too
+                                    // late, so a failed rename puts the old name back itself.
+                                    if (!renameFlag && editingItem != null)
+                                        editingItem.Text = folderNameBeforeEdit;
                                 }
                                 if (renameFlag)
                                 {
@@ -663,11 +674,14 @@ namespace TransferConnector.Controls
                         }
                     }
                 }
-                listView1.SelectedIndexChanged += ListView1_SelectedIndexChanged;
             }
             catch (Exception exc)
             {
                 Log.Error(exc.Message, exc);
+            }
+            finally
+            {
+                listView1.SelectedIndexChanged += ListView1_SelectedIndexChanged;
             }
         }
 
@@ -783,7 +797,8 @@ namespace TransferConnector.Controls
                         Bitmap bmp = new Bitmap(24, 24); // Createing a New Bitmap Image
                         using (Graphics g = Graphics.FromImage(bmp))
                         {
-                            g.DrawImage(icon.ToBitmap(), new PointF(4, 4));
+                            using (Bitmap iconBitmap = icon.ToBitmap())
+                                g.DrawImage(iconBitmap, new PointF(4, 4));
                         }
                         imageList1.Images.Add(imgKey, bmp);
                     }
@@ -1024,7 +1039,10 @@ namespace TransferConnector.Controls
                                             Application.DoEvents();
                                         }
                                     }
-                                    catch { }
+                                    catch (Exception exf)
+                                    {
+                                        Log.Error(exf.Message, exf);
+                                    }
                                 }
                             }
                         }
@@ -1106,7 +1124,7 @@ namespace TransferConnector.Controls
                         int folderCount = shellItem.SubFolders.Count();
                         int fileCount = shellItem.SubFiles.Count();
 
-                        string foldersInfo = (folderCount > 0 ? (folderCount.ToString() + " " + ResourceLoader.Instance.LoadString("Folders")) : " ") + (fileCount > 0 ? (fileCount.ToString() + " " + ResourceLoader.Instance.LoadString("Files")) : "");
+                        string foldersInfo = (folderCount > 0 ? (folderCount.ToString() + " " + ResourceLoader.Instance.LoadString("Folders")) : " ") + (folderCount > 0 && fileCount > 0 ? ", " : "") + (fileCount > 0 ? (fileCount.ToString() + " " + ResourceLoader.Instance.LoadString("Files")) : "");
 
                         selectionLabel.Text = foldersInfo;
                     }
@@ -1793,59 +1811,65 @@ namespace TransferConnector.Controls
                     {
                         NavigateStart();
                     }
-                    foreach (var selItem in listView1.SelectedItems)
+                    try
                     {
-                        IShellItem shi = (selItem as ListViewItem).Tag as IShellItem;
-                        if (shi == null) continue;
-                        if (IsRemote && RemoteClient != null)
+                        foreach (var selItem in listView1.SelectedItems)
                         {
-                            if (shi.IsFolder)
+                            IShellItem shi = (selItem as ListViewItem).Tag as IShellItem;
+                            if (shi == null) continue;
+                            if (IsRemote && RemoteClient != null)
                             {
-                                await RemoteClient.DeleteFolderAsync(shi.Path, cancelToken);
+                                if (shi.IsFolder)
+                                {
+                                    await RemoteClient.DeleteFolderAsync(shi.Path, cancelToken);
+                                }
+                                else
+                                {
+                                    await RemoteClient.DeleteFileAsync(shi.Path, cancelToken);
+                                }
                             }
                             else
                             {
-                                await RemoteClient.DeleteFileAsync(shi.Path, cancelToken);
-                            }
-                        }
-                        else
-                        {
-                            if (shi.IsFolder)
-                            {
-
-                                try
+                                if (shi.IsFolder)
                                 {
-                                    bool success = FileFolderUtils.RecursiveDelete(new DirectoryInfo(shi.Path));
 
-                                    if (!success)
+                                    try
                                     {
-                                        MessageBox.Show(ResourceLoader.Instance.LoadString("CouldNotDeleteFolder") + " " + shi.Text + ".", ResourceLoader.Instance.LoadString("Error"),
-                                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                        bool success = FileFolderUtils.RecursiveDelete(new DirectoryInfo(shi.Path));
+
+                                        if (!success)
+                                        {
+                                            MessageBox.Show(ResourceLoader.Instance.LoadString("CouldNotDeleteFolder") + " " + shi.Text + ".", ResourceLoader.Instance.LoadString("Error"),
+                                                MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                        }
+                                    }
+                                    catch (Exception exc)
+                                    {
+                                        MessageBox.Show(ResourceLoader.Instance.LoadString("CouldNotDeleteFolder") + " " + shi.Text + ": " + exc.Message, ResourceLoader.Instance.LoadString("Error"),
+                                                        MessageBoxButtons.OK, MessageBoxIcon.Error);
                                     }
                                 }
-                                catch (Exception exc)
+                                else
                                 {
-                                    MessageBox.Show(ResourceLoader.Instance.LoadString("CouldNotDeleteFolder") + " " + shi.Text + ": " + exc.Message, ResourceLoader.Instance.LoadString("Error"),
-                                                    MessageBoxButtons.OK, MessageBoxIcon.Error);
-                                }
-                            }
-                            else
-                            {
-                                try
-                                {
-                                    File.Delete(shi.Path);
-                                }
-                                catch (Exception exc)
-                                {
-                                    MessageBox.Show(ResourceLoader.Instance.LoadString("ErrorDeletingFile") + " " + shi.Text + ": " + exc.Message, ResourceLoader.Instance.LoadString("Error"),
-                                                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                    try
+                                    {
+                                        File.Delete(shi.Path);
+                                    }
+                                    catch (Exception exc)
+                                    {
+                                        MessageBox.Show(ResourceLoader.Instance.LoadString("ErrorDeletingFile") + " " + shi.Text + ": " + exc.Message, ResourceLoader.Instance.LoadString("Error"),
+                                                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                    }
                                 }
                             }
                         }
                     }
-                    if (NavigateEnd != null)
+                    finally
                     {
-                        NavigateEnd();
+                        if (NavigateEnd != null)
+                        {
+                            NavigateEnd();
+                        }
                     }
                     RefreshView();
                 }
@@ -2299,14 +2323,11 @@ namespace TransferConnector.Controls
                                 (bytesSent, progress, retryCount) => qc.UpdateStatuse(bytesSent, progress, fi.Name),
                                 () =>
                                 {
-                                    if (_current.Path == tmpPath)
-                                    {
-                                        Invoke(
-                                            new Action(() =>
-                                            {
-                                                MainForm.Completed(qc);
-                                            }));
-                                    }
+                                    Invoke(
+                                        new Action(() =>
+                                        {
+                                            MainForm.Completed(qc);
+                                        }));
                                 },
                                     (localPath, remotePath) =>
                                     {
@@ -2614,9 +2635,10 @@ namespace TransferConnector.Controls
                         new Font("Segoe UI Semibold", 
                                  12,
                         FontStyle.Regular, GraphicsUnit.Pixel))
+                    using (SolidBrush textBrush = new SolidBrush(Color.FromArgb(107, 113, 120)))
                     {
                         e.Graphics.DrawString(e.SubItem.Text,
-                            headerFont, new SolidBrush(Color.FromArgb(107, 113, 120)),
+                            headerFont, textBrush,
                             new RectangleF(
                             e.Bounds.X + 10, // x
                             e.Bounds.Y + 5,  // y
@@ -2666,9 +2688,10 @@ namespace TransferConnector.Controls
 
                     // Draw the header text.
                     using (Font headerFont = new Font(listView1.Font.Name, 9, FontStyle.Bold))
+                    using (SolidBrush textBrush = new SolidBrush(Color.FromArgb(107, 113, 120)))
                     {
                         e.Graphics.DrawString(e.Header.Text,
-                            headerFont, new SolidBrush(Color.FromArgb(107, 113, 120)),
+                            headerFont, textBrush,
                             new RectangleF(
                             e.Bounds.X + 5, // x
                             e.Bounds.Y + 5,  // y

@@ -241,7 +241,7 @@ namespace TransferConnector.Controls
 
                         // Bounds only the root listing to 30 seconds; the later existence check
                         // has no timeout.
-                        CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                        using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                         // An empty path asks for the remote root, whose subfolders become the top
                         // dropdown entries.
                         var d = await remoteClient.GetRemoteDirInfoAsync("", false, false, true, cts.Token);
@@ -341,7 +341,7 @@ namespace TransferConnector.Controls
                                     }
                                     else
                                     {
-                                        pathItem += separator + item;
+                                        pathItem = pathItem.TrimEnd(separator) + separator + item;
                                     }
 
                                     RemoteDirectoryInfo info = new RemoteDirectoryInfo()
@@ -657,11 +657,11 @@ namespace TransferConnector.Controls
         {
             try
             {
-                Pen p = new Pen(Color.Silver);
                 // The rectangle follows ClipRectangle, so it matches the strip outline only on a
                 // full repaint. The MouseLeave handlers call Refresh to force one after a button's
                 // hover repaint.
-                e.Graphics.DrawRectangle(p, new Rectangle(e.ClipRectangle.X + 1, e.ClipRectangle.Y, e.ClipRectangle.Width - 3, e.ClipRectangle.Height - 2));
+                using (Pen p = new Pen(Color.Silver))
+                    e.Graphics.DrawRectangle(p, new Rectangle(e.ClipRectangle.X + 1, e.ClipRectangle.Y, e.ClipRectangle.Width - 3, e.ClipRectangle.Height - 2));
             }
             catch (Exception exe)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -112,6 +113,10 @@ namespace Tests.Window
             });
         }
 
+        /// <summary>
+        /// Ends the label edit of the row with the typed label; as the list view does, the label
+        /// is put on the row unless the handler cancelled the edit before it returned.
+        /// </summary>
         private void EndLabelEdit(FSListView view, string label, string editedRow)
         {
             On(() =>
@@ -119,7 +124,38 @@ namespace Tests.Window
                 var list = Field<ListView>(view, "listView1");
                 var handler = typeof(FSListView).GetMethod("ListView1_AfterLabelEdit", BindingFlags.NonPublic | BindingFlags.Instance);
                 var row = list.Items.Cast<ListViewItem>().First(x => x.Text == editedRow);
-                handler.Invoke(view, new object[] { list, new LabelEditEventArgs(row.Index, label) });
+                var args = new LabelEditEventArgs(row.Index, label);
+                handler.Invoke(view, new object[] { list, args });
+                if (!args.CancelEdit)
+                    row.Text = label;
+                return 0;
+            });
+        }
+
+        /// <summary>
+        /// Types the label into the list view's open label editor and presses Enter in it, as a
+        /// user does.
+        /// </summary>
+        private void TypeLabel(FSListView view, string label)
+        {
+            On(() =>
+            {
+                // Mono's editor is a text box inside the list view's item control.
+                var list = Field<ListView>(view, "listView1");
+                var items = (Control)typeof(ListView).GetField("item_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+                var editor = items.Controls.OfType<TextBox>().Single(x => x.Visible);
+                editor.Text = label;
+                typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, new object[] { new KeyEventArgs(Keys.Enter) });
+                return 0;
+            });
+        }
+
+        private void Key(FSListView view, Keys key)
+        {
+            On(() =>
+            {
+                var handler = typeof(FSListView).GetMethod("ListView1_PreviewKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
+                handler.Invoke(view, new object[] { Field<ListView>(view, "listView1"), new PreviewKeyDownEventArgs(key) });
                 return 0;
             });
         }
@@ -151,6 +187,11 @@ namespace Tests.Window
             WaitFor(() => On(() => Remote.CurrentShellItem.IsPC && !Field<bool>(Remote, "navigateInProgress")));
             Assert.True(Remote.CurrentShellItem.IsPC);
             Assert.Contains("Desktop", Rows(Remote));
+            // F2 on the desktop edits nothing, so Enter still opens it.
+            Select(Remote, "Desktop");
+            Key(Remote, Keys.F2);
+            Key(Remote, Keys.Return);
+            WaitFor(() => On(() => Remote.CurrentShellItem.IsDesktop));
             Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Local.CurrentShellItem.Path);
 
             Directory.CreateDirectory(Path.Combine(_remote, "inner"));
@@ -170,15 +211,28 @@ namespace Tests.Window
         [Fact]
         public void CreatesRenamesAndDeletesOnBothSides()
         {
+            Directory.CreateDirectory(Path.Combine(_remote, "taken"));
+            Directory.CreateDirectory(Path.Combine(_local, "taken"));
             OpenRemote(_remote);
             OpenLocal(_local);
             foreach (var (pane, view, folder) in new[] { ((UserControl)RemotePane, Remote, _remote), (_form.LocalFileSystemControl1, Local, _local) })
             {
                 Click(pane, "newFolderButton");
                 WaitFor(() => Rows(view).Contains("New folder"));
-                EndLabelEdit(view, "made", "New folder");
+                // A name in use is refused, and the new row is edited again.
+                var edited = "";
+                LabelEditEventHandler editStarted = (s, e) => edited = Field<ListView>(view, "listView1").Items[e.Item].Text;
+                On(() => { Field<ListView>(view, "listView1").BeforeLabelEdit += editStarted; return 0; });
+                var refused = Answer("MessageBox", dialog => dialog.DialogResult = DialogResult.OK);
+                TypeLabel(view, "taken");
+                Assert.True(refused.Wait(30000));
+                On(() => { Field<ListView>(view, "listView1").BeforeLabelEdit -= editStarted; return 0; });
+                Assert.Equal("New folder", edited);
+                TypeLabel(view, "made");
                 WaitFor(() => Directory.Exists(Path.Combine(folder, "made")) && Rows(view).Contains("made"));
 
+                // An Escape pressed outside an edit does not cancel the next one.
+                Key(view, Keys.Escape);
                 Select(view, "made");
                 Click(view, "renameToolStripMenuItem");
                 EndLabelEdit(view, "renamed", "made");
@@ -191,6 +245,19 @@ namespace Tests.Window
                 Assert.True(confirm.Wait(30000));
                 WaitFor(() => !Directory.Exists(Path.Combine(folder, "renamed")));
             }
+
+            // A rename that the host refuses keeps the row's name.
+            File.WriteAllText(Path.Combine(_remote, "f.txt"), "f");
+            File.WriteAllText(Path.Combine(_remote, "g.txt"), "g");
+            Click(RemotePane, "refreshViewButton");
+            Select(Remote, "f.txt", "g.txt");
+            Select(Remote, "f.txt");
+            Click(Remote, "renameToolStripMenuItem");
+            var failed = Answer("MessageBox", dialog => dialog.DialogResult = DialogResult.OK);
+            EndLabelEdit(Remote, "g.txt", "f.txt");
+            Assert.True(failed.Wait(30000));
+            WaitFor(() => Rows(Remote).Contains("f.txt"));
+            Assert.Equal("f", File.ReadAllText(Path.Combine(_remote, "f.txt")));
         }
 
         [Fact]
@@ -202,6 +269,7 @@ namespace Tests.Window
             File.WriteAllText(Path.Combine(_local, "up.txt"), "up");
             Directory.CreateDirectory(Path.Combine(_local, "updir"));
             File.WriteAllText(Path.Combine(_local, "updir", "y.txt"), "y");
+            File.WriteAllBytes(Path.Combine(_local, "big.bin"), new byte[64 * 1024 * 1024]);
             OpenRemote(_remote);
             OpenLocal(_local);
 
@@ -224,6 +292,14 @@ namespace Tests.Window
             }
             Assert.Equal("up", File.ReadAllText(Path.Combine(_remote, "up.txt")));
             Assert.Equal("y", File.ReadAllText(Path.Combine(_remote, "updir", "y.txt")));
+
+            // The entry of an upload completes while the pane shows another folder.
+            Select(Local, "big.bin");
+            Click(_form.LocalFileSystemControl1, "uploadButton");
+            WaitFor(() => On(() => Field<Label>(LastQueueEntry(), "nameLabel").Text).StartsWith("big.bin"));
+            OpenRemote(Path.Combine(_remote, "updir"));
+            WaitCompleted(LastQueueEntry());
+            Assert.Equal(64 * 1024 * 1024, new FileInfo(Path.Combine(_remote, "big.bin")).Length);
             Assert.True(_session.RelayPrinted("\"file_name\":\"up.txt\",\"file_size\":\"2\",\"transferred_size\":\"2\",\"transfer_type\":\"UPLOAD\",\"transfer_status\":\"SUCCESS\""));
         }
 
@@ -272,6 +348,75 @@ namespace Tests.Window
             Click(_form.LocalFileSystemControl1, "uploadButton");
             Assert.True(replaceOnHost.Wait(30000));
             WaitFor(() => File.ReadAllText(Path.Combine(_remote, "sent.txt")) == "new");
+        }
+
+        /// <summary>
+        /// "Skip" skips the files that are there already, and only those.
+        /// </summary>
+        [Fact]
+        public void SkippingConflictsKeepsTheOtherFiles()
+        {
+            var mix = Path.Combine(_remote, "mix");
+            Directory.CreateDirectory(mix);
+            for (int i = 0; i < 5; i++)
+                File.WriteAllText(Path.Combine(mix, i + ".txt"), "remote");
+            Directory.CreateDirectory(Path.Combine(_local, "mix"));
+            foreach (var i in new[] { 1, 3 })
+                File.WriteAllText(Path.Combine(_local, "mix", i + ".txt"), "local");
+            // The same names in two folders, some of them taken on the host: as one folder holding
+            // both, answered one by one or once for all, and as a group of both and a taken file.
+            var uploads = new[]
+            {
+                (new[] { "tree" }, new[] { "tree/a/x", "tree/b/y" }, false),
+                (new[] { "tree2" }, new[] { "tree2/b/x", "tree2/b/y" }, true),
+                (new[] { "g1", "g2", "top.txt" }, new[] { "g2/x", "g2/y", "top" }, true),
+            };
+            foreach (var (first, second) in new[] { ("tree/a", "tree/b"), ("tree2/a", "tree2/b"), ("g1", "g2") })
+            {
+                foreach (var name in new[] { "x", "y", "p", "q" })
+                    Write(_local, first, name, "new");
+                foreach (var name in new[] { "x", "y", "r", "s" })
+                    Write(_local, second, name, "new");
+            }
+            Write(_local, "", "top", "new");
+            foreach (var taken in uploads.SelectMany(x => x.Item2))
+                Write(_remote, Path.GetDirectoryName(taken), Path.GetFileName(taken), "old");
+            Action<Form, bool> skip = (dialog, forAll) =>
+            {
+                Field<CheckBox>(dialog, "cbDoThisForAllConflicts").Checked = forAll;
+                typeof(OverwriteDialog).GetMethod("button2_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+            };
+            OpenRemote(_remote);
+            OpenLocal(_local);
+
+            Select(Remote, "mix");
+            var skipped = Answer("OverwriteDialog", dialog => skip(dialog, true));
+            Click(RemotePane, "downloadButton");
+            Assert.True(skipped.Wait(30000));
+            WaitCompleted(LastQueueEntry());
+            for (int i = 0; i < 5; i++)
+                Assert.Equal(i % 2 == 1 ? "local" : "remote", File.ReadAllText(Path.Combine(_local, "mix", i + ".txt")));
+
+            foreach (var (items, taken, forAll) in uploads)
+            {
+                Select(Local, items);
+                Click(_form.LocalFileSystemControl1, "uploadButton");
+                for (int i = 0; i < (forAll ? 1 : taken.Length); i++)
+                    Assert.True(Answer("OverwriteDialog", dialog => skip(dialog, forAll)).Wait(30000));
+                WaitCompleted(LastQueueEntry());
+                var files = items.Select(x => Path.Combine(_local, x)).SelectMany(x => Directory.Exists(x) ? Directory.GetFiles(x, "*", SearchOption.AllDirectories) : new[] { x });
+                foreach (var file in files.Select(x => x.Substring(_local.Length + 1)))
+                    Assert.Equal(taken.Contains(file.Replace(".txt", "")) ? "old" : "new", File.ReadAllText(Path.Combine(_remote, file)));
+            }
+            // The skipped file is not left open by the window.
+            var fds = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.DoesNotContain(Path.Combine(_local, "top.txt"), fds.StandardOutput.ReadToEnd());
+        }
+
+        private static void Write(string root, string folder, string name, string text)
+        {
+            Directory.CreateDirectory(Path.Combine(root, folder));
+            File.WriteAllText(Path.Combine(root, folder, name + ".txt"), text);
         }
 
         [Fact]
