@@ -22,7 +22,7 @@ namespace JalveraAccessNotifier
                 {
                     string key = valuePair[0];
                     string value = valuePair[1];
-                    newDictionary.Add(key, value);
+                    newDictionary[key] = value;
                 }
             }
             try

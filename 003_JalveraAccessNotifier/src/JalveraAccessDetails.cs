@@ -286,8 +286,9 @@ namespace JalveraAccessNotifier
         }
 
         /// <summary>
-        /// Reads one message per line. A blank line or a null result only causes a 10 ms pause
-        /// before the next read. The loop ends once closePipe sets IsPipeThreadExit.
+        /// Reads one message per line. A blank line only causes a 10 ms pause before the next
+        /// read. The loop ends once closePipe sets IsPipeThreadExit, or when the host's end of the
+        /// pipe closes, which is taken as its Close message.
         /// </summary>
         private void ReadPipe()
         {
@@ -296,6 +297,11 @@ namespace JalveraAccessNotifier
                 while (IsPipeThreadExit == false)
                 {
                     var message = sr.ReadLine();
+                    if (message == null)
+                    {
+                        ReadAccesspipe(((int)AccessViewStatus.Close).ToString());
+                        break;
+                    }
                     if (!string.IsNullOrWhiteSpace(message))
                     {
                         ReadAccesspipe(message);
@@ -376,7 +382,8 @@ namespace JalveraAccessNotifier
 
         /// <summary>
         /// The first argument is the whole line written, not only an id. Nothing is written while
-        /// the pipe is not connected, but CloseAllSessions still leads to ExitApp.
+        /// the pipe is not connected or the write fails, but CloseAllSessions still leads to
+        /// ExitApp.
         /// </summary>
         public void WriteAccesspipe(string machineId, int closeType)
         {
@@ -388,14 +395,14 @@ namespace JalveraAccessNotifier
                     writer.WriteLine(machineId);
                     writer.Flush();
                 }
-                if (closeType == (int)AccessDetailsCommands.CloseAllSessions)
-                {
-                    ExitApp();
-                }
             }
             catch
             {
 
+            }
+            if (closeType == (int)AccessDetailsCommands.CloseAllSessions)
+            {
+                ExitApp();
             }
         }
         /// <summary>

@@ -138,11 +138,12 @@ namespace JalveraAccessNotifier
         }
 
         /// <summary>
-        /// Otherwise the static delegate would keep a reference to this window.
+        /// Otherwise the static delegates would keep a reference to this window.
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
             EventListener.SetTopmost -= OnSetTopmost;
+            SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         /// <summary>

@@ -184,7 +184,8 @@ namespace JalveraAccessNotifier
                 {
                     if (WaitHandle.WaitAny(waitHandles, 1000) == (eventWaitHandle == null ? -1 : 0))
                     {
-                        LangTestSupport();
+                        // The application's resources take a new dictionary on the UI thread only.
+                        Application.Current.Dispatcher.Invoke(LangTestSupport);
                     }
                 }
             }
@@ -195,7 +196,7 @@ namespace JalveraAccessNotifier
         /// <summary>
         /// A file named "pt-br.lng" splits into "pt" and "BR", and parts after a second hyphen are
         /// ignored. Subscribers are notified after either branch so bound text is re-read.
-        /// ResourceLoadNotify runs on this listener thread, not the UI thread.
+        /// The listener thread runs this on the UI thread, so ResourceLoadNotify runs there too.
         /// </summary>
         public void LangTestSupport()
         {

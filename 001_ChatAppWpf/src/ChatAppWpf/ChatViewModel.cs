@@ -84,7 +84,7 @@ namespace ChatAppWpf
             // The name ties this window to whatever other process creates or signals the same
             // named event for this machine id. The event is auto-reset, so each Set releases one
             // wait and is then cleared.
-            var ev = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, "JALVERA-Chat-Close-" + Settings.Instance.MachineId);
+            using var ev = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, "JALVERA-Chat-Close-" + Settings.Instance.MachineId);
             var evs = new System.Threading.WaitHandle[] { ev };
 
             while (!BackgroundWorkerClose.CancellationPending && !_exit)
@@ -370,7 +370,7 @@ namespace ChatAppWpf
                 objSaveFileDialog.AddExtension = true;
                 objSaveFileDialog.Filter = "Text file (*.txt)|*.txt";
                 objSaveFileDialog.DefaultExt = ".txt";
-                objSaveFileDialog.FileName = Settings.Instance.LocalMachineName + "-" + DateTime.Now.ToString("yyyyMMddhhmmss");
+                objSaveFileDialog.FileName = Settings.Instance.LocalMachineName + "-" + DateTime.Now.ToString("yyyyMMddHHmmss");
                 // Cancelling the dialog leaves saved false without touching the file system.
                 if (objSaveFileDialog.ShowDialog() == true)
                 {

@@ -747,7 +747,14 @@ namespace DorviRio.ViewModel
                 this.SelectAll = false;
                 this.Copy = false;
                 // Paste starts enabled when the clipboard already holds text from another program.
-                this.Paste = System.Windows.Clipboard.ContainsText();
+                try
+                {
+                    this.Paste = System.Windows.Clipboard.ContainsText();
+                }
+                catch (Exception ex)
+                {
+                    // Another program holds the clipboard open; the timer asks again.
+                }
 
                 this.RegisterEvents(true);
                 // Matches the Color6 palette applied at the top of this method.
@@ -826,14 +833,21 @@ namespace DorviRio.ViewModel
 
         private void ClipboardTimer_Tick(object sender, EventArgs e)
         {
-            // After an in-app copy, copyPressed keeps Paste enabled even if the clipboard check
-            // fails. It stays set until the next paste clears it.
-            this.Paste = Clipboard.ContainsText() || copyPressed ? true : false;
-
-            // Copy is only turned off here. Selection changes and Select All turn it back on.
-            if (IsRtdEditorEmpty())
+            try
             {
-                this.Copy = false;
+                // After an in-app copy, copyPressed keeps Paste enabled even if the clipboard check
+                // fails. It stays set until the next paste clears it.
+                this.Paste = Clipboard.ContainsText() || copyPressed ? true : false;
+
+                // Copy is only turned off here. Selection changes and Select All turn it back on.
+                if (IsRtdEditorEmpty())
+                {
+                    this.Copy = false;
+                }
+            }
+            catch (Exception ex)
+            {
+                // Another program holds the clipboard open; the next tick asks again.
             }
         }
 
@@ -979,6 +993,7 @@ namespace DorviRio.ViewModel
             }
             catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -1072,36 +1087,40 @@ namespace DorviRio.ViewModel
                 string machineName = splitArray.Length > 1 ? (string.IsNullOrWhiteSpace(splitArray[1]) ? ResourceLoader.Instance.LoadString("Unknown") : splitArray[1]) : string.Empty;
                 string machineId = splitArray.Length > 2 ? splitArray[2] : string.Empty;
 
-                if (Convert.ToInt32(readpipe) == (int)StickyNotesViewStatus.Add)
+                // The window lets WPF take these changes from the pipe thread under this lock.
+                lock (ViewerLists)
                 {
-                    // Open the stickynote.
-                    MachineName = machineName;
-                    // Add also unlocks an editor that an earlier Disable had locked.
-                    EnableRtbEditor = true;
-                    // Entries are keyed by MachineId. A repeated Add for a known id still updates
-                    // MachineName, but leaves the stored entry and its name as they were.
-                    if (!(ViewerLists.Any(x => x.MachineId == machineId)))
+                    if (Convert.ToInt32(readpipe) == (int)StickyNotesViewStatus.Add)
                     {
-                        ViewerLists.Add(
-                        new ViewerList()
+                        // Open the stickynote.
+                        MachineName = machineName;
+                        // Add also unlocks an editor that an earlier Disable had locked.
+                        EnableRtbEditor = true;
+                        // Entries are keyed by MachineId. A repeated Add for a known id still updates
+                        // MachineName, but leaves the stored entry and its name as they were.
+                        if (!(ViewerLists.Any(x => x.MachineId == machineId)))
                         {
-                            MachineName = machineName,
-                            MachineId = machineId
-                        });
+                            ViewerLists.Add(
+                            new ViewerList()
+                            {
+                                MachineName = machineName,
+                                MachineId = machineId
+                            });
+                        }
                     }
-                }
-                else if (Convert.ToInt32(readpipe) == (int)StickyNotesViewStatus.Remove)
-                {
-                    // Remove the view
-                    this.RemoveDetail(machineId);
-                }
-                else if (Convert.ToInt32(readpipe) == (int)StickyNotesViewStatus.Disable)
-                {
-                    // Disable StickyNote
-                    EnableRtbEditor = false;
-                    // Disable locks the editor, which also hides the menu button, and forgets
-                    // every viewer. A later Add unlocks it again.
-                    ViewerLists.Clear();
+                    else if (Convert.ToInt32(readpipe) == (int)StickyNotesViewStatus.Remove)
+                    {
+                        // Remove the view
+                        this.RemoveDetail(machineId);
+                    }
+                    else if (Convert.ToInt32(readpipe) == (int)StickyNotesViewStatus.Disable)
+                    {
+                        // Disable StickyNote
+                        EnableRtbEditor = false;
+                        // Disable locks the editor, which also hides the menu button, and forgets
+                        // every viewer. A later Add unlocks it again.
+                        ViewerLists.Clear();
+                    }
                 }
             }
             catch (Exception ex)
