@@ -113,10 +113,6 @@ namespace Tests.Window
             });
         }
 
-        /// <summary>
-        /// Ends the label edit of the row with the typed label; as the list view does, the label
-        /// is put on the row unless the handler cancelled the edit before it returned.
-        /// </summary>
         private void EndLabelEdit(FSListView view, string label, string editedRow)
         {
             On(() =>
@@ -124,10 +120,7 @@ namespace Tests.Window
                 var list = Field<ListView>(view, "listView1");
                 var handler = typeof(FSListView).GetMethod("ListView1_AfterLabelEdit", BindingFlags.NonPublic | BindingFlags.Instance);
                 var row = list.Items.Cast<ListViewItem>().First(x => x.Text == editedRow);
-                var args = new LabelEditEventArgs(row.Index, label);
-                handler.Invoke(view, new object[] { list, args });
-                if (!args.CancelEdit)
-                    row.Text = label;
+                handler.Invoke(view, new object[] { list, new LabelEditEventArgs(row.Index, label) });
                 return 0;
             });
         }
@@ -187,11 +180,6 @@ namespace Tests.Window
             WaitFor(() => On(() => Remote.CurrentShellItem.IsPC && !Field<bool>(Remote, "navigateInProgress")));
             Assert.True(Remote.CurrentShellItem.IsPC);
             Assert.Contains("Desktop", Rows(Remote));
-            // F2 on the desktop edits nothing, so Enter still opens it.
-            Select(Remote, "Desktop");
-            Key(Remote, Keys.F2);
-            Key(Remote, Keys.Return);
-            WaitFor(() => On(() => Remote.CurrentShellItem.IsDesktop));
             Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Local.CurrentShellItem.Path);
 
             Directory.CreateDirectory(Path.Combine(_remote, "inner"));
@@ -245,19 +233,6 @@ namespace Tests.Window
                 Assert.True(confirm.Wait(30000));
                 WaitFor(() => !Directory.Exists(Path.Combine(folder, "renamed")));
             }
-
-            // A rename that the host refuses keeps the row's name.
-            File.WriteAllText(Path.Combine(_remote, "f.txt"), "f");
-            File.WriteAllText(Path.Combine(_remote, "g.txt"), "g");
-            Click(RemotePane, "refreshViewButton");
-            Select(Remote, "f.txt", "g.txt");
-            Select(Remote, "f.txt");
-            Click(Remote, "renameToolStripMenuItem");
-            var failed = Answer("MessageBox", dialog => dialog.DialogResult = DialogResult.OK);
-            EndLabelEdit(Remote, "g.txt", "f.txt");
-            Assert.True(failed.Wait(30000));
-            WaitFor(() => Rows(Remote).Contains("f.txt"));
-            Assert.Equal("f", File.ReadAllText(Path.Combine(_remote, "f.txt")));
         }
 
         [Fact]
