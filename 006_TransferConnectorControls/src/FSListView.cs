@@ -2316,7 +2316,6 @@ namespace TransferConnector.Controls
                         qc.SetTransmitName(fi.Name, false);
 
                         qc.Invalidate();
-                        string tmpPath = _current.Path;
                         try
                         {
                             qc.Job = RemoteClient.StartUploadSingleFileJob(fi, destPath,

@@ -260,15 +260,6 @@ namespace Communications.WebSockets
         _cancellation = new CancellationTokenSource();
         await _ws.SendStreamAsync(tempFile, tempFile,
           null, msgId, _cancellation).ConfigureAwait(false);
-
-        try
-        {
-          File.Delete(tempFile);
-        }
-        catch (Exception ex)
-        {
-          Log.Error(ex.Message, ex);
-        }
       }
       catch (Exception)
       {
@@ -277,7 +268,14 @@ namespace Communications.WebSockets
       }
       finally
       {
-        File.Delete(tempFile);
+        try
+        {
+          File.Delete(tempFile);
+        }
+        catch (Exception ex)
+        {
+          Log.Error(ex.Message, ex);
+        }
       }
     }
 

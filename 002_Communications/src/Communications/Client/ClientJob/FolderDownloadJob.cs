@@ -146,13 +146,15 @@ namespace Communications.Client.ClientJob
         private void NotifyProgress(string fileName, int bytesReceived)
         {
             int progress;
+            long bytesReceivedTotal;
             lock (jobs)
             {
                 progress = (int)(((_bytesReceivedTotal + bytesReceived) * 1f / TotalLength) * 100);
                 _bytesReceivedTotal += bytesReceived;
+                bytesReceivedTotal = _bytesReceivedTotal;
                 BytesReceivedTotal = _bytesReceivedTotal;
             }
-            OnProgress?.Invoke(fileName, _bytesReceivedTotal, progress, bytesReceived);
+            OnProgress?.Invoke(fileName, bytesReceivedTotal, progress, bytesReceived);
         }
 
         private List<ClientTransferJob> jobs = new List<ClientTransferJob>();
