@@ -289,7 +289,7 @@ namespace Tests.Window
                 for (int i = 0; i < 5; i++)
                     File.WriteAllText(Path.Combine(side, "many", i + ".txt"), side == _remote ? "remote" : "local");
             }
-            Action<Form> replace = dialog => typeof(OverwriteDialog).GetMethod("button1_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+            Action<Form> replace = dialog => typeof(OverwriteDialog).GetMethod("Replace_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
             OpenRemote(_remote);
             OpenLocal(_local);
 
@@ -359,7 +359,7 @@ namespace Tests.Window
             Action<Form, bool> skip = (dialog, forAll) =>
             {
                 Field<CheckBox>(dialog, "cbDoThisForAllConflicts").Checked = forAll;
-                typeof(OverwriteDialog).GetMethod("button2_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+                typeof(OverwriteDialog).GetMethod("Skip_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
             };
             OpenRemote(_remote);
             OpenLocal(_local);

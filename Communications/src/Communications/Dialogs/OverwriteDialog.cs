@@ -42,8 +42,8 @@ namespace Communications.Dialogs
         /// </summary>
         public static OverwriteDialog Instance;
         public static AutoResetEvent IsFormClosed = new AutoResetEvent(false);
-        private delegate void ShowForm(string srcname, DateTime srcdate, long srcsize, string destinationPath, DateTime destinationDate, long destnationSize, ClientTransferJob job);
-        public static void Show(string srcname, DateTime srcDate, long srcSize, string destinationPath, DateTime destinationDate, long destnationSize, ClientTransferJob job)
+        private delegate void ShowForm(string srcname, DateTime srcdate, long srcsize, string destinationPath, DateTime destinationDate, long destinationSize, ClientTransferJob job);
+        public static void Show(string srcname, DateTime srcDate, long srcSize, string destinationPath, DateTime destinationDate, long destinationSize, ClientTransferJob job)
         {
             // From a worker thread, the call is re-posted to the UI thread. The worker then blocks
             // until the dialog closes, so Instance holds the answer once this returns. A dialog shown
@@ -52,7 +52,7 @@ namespace Communications.Dialogs
             if (ParentForm.InvokeRequired)
             {
                 IsFormClosed.Reset();
-                ParentForm.BeginInvoke(new ShowForm(Show), srcname, srcDate, srcSize, destinationPath, destinationDate, destnationSize, job);
+                ParentForm.BeginInvoke(new ShowForm(Show), srcname, srcDate, srcSize, destinationPath, destinationDate, destinationSize, job);
                 IsFormClosed.WaitOne();
                 return;
             }          
@@ -69,11 +69,11 @@ namespace Communications.Dialogs
             res.lblSourceFileName.Text = "Name: "+srcname;
             // Equal dates or sizes mark neither side, because both comparisons are strict.
             res.lblSourceDate.Text = "Date: "+srcDate.ToString()+(srcDate > destinationDate ? "(newer)" : "");
-            res.lblSourceSize.Text = "Size: "+ TransferConnector.Utils.SizeFormat.GetSuffix(srcSize, 1)+(srcSize > destnationSize ? "(larger)" : "");
+            res.lblSourceSize.Text = "Size: "+ TransferConnector.Utils.SizeFormat.GetSuffix(srcSize, 1)+(srcSize > destinationSize ? "(larger)" : "");
             
             res.lblDestinationName.Text = "Name: "+ srcname + "("+destinationPath+")";
             res.lblDestinationDate.Text = "Date: "+destinationDate.ToString()+(srcDate < destinationDate ? "(newer)" : "");
-            res.lblDestinationSize.Text = "Size: "+TransferConnector.Utils.SizeFormat.GetSuffix(destnationSize, 1) + (srcSize < destnationSize  ? "(larger)" : "");
+            res.lblDestinationSize.Text = "Size: "+TransferConnector.Utils.SizeFormat.GetSuffix(destinationSize, 1) + (srcSize < destinationSize  ? "(larger)" : "");
 
             // Set only after the modal dialog closes, which releases the single worker waiting at
             // WaitOne.
@@ -86,7 +86,7 @@ namespace Communications.Dialogs
         /// <summary>
         /// Also wired to clicks anywhere on the replace panel, its labels and its picture.
         /// </summary>
-        private void button1_Click(object sender, EventArgs e)
+        private void Replace_Click(object sender, EventArgs e)
         {
             Overwrite = true;
             if (this.cbDoThisForAllConflicts.Checked)
@@ -100,7 +100,7 @@ namespace Communications.Dialogs
         /// <summary>
         /// Also wired to clicks anywhere on panel2 and its children.
         /// </summary>
-        private void button2_Click(object sender, EventArgs e)
+        private void Skip_Click(object sender, EventArgs e)
         {
             Overwrite = false;
             if (this.cbDoThisForAllConflicts.Checked)
@@ -237,7 +237,7 @@ namespace Communications.Dialogs
 			this.pnlReplace.Controls.Add(this.label2);
 			this.pnlReplace.Controls.Add(this.pictureBox1);
 			this.pnlReplace.Name = "pnlReplace";
-			this.pnlReplace.Click += new System.EventHandler(this.button1_Click);
+			this.pnlReplace.Click += new System.EventHandler(this.Replace_Click);
 			this.pnlReplace.Paint += new System.Windows.Forms.PaintEventHandler(this.pnlReplace_Paint);
 			this.pnlReplace.Enter += new System.EventHandler(this.pnlReplace_MouseEnter);
 			this.pnlReplace.MouseEnter += new System.EventHandler(this.pnlReplace_MouseEnter);
@@ -248,7 +248,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.lblSourceSize, "lblSourceSize");
 			this.lblSourceSize.BackColor = System.Drawing.Color.Transparent;
 			this.lblSourceSize.Name = "lblSourceSize";
-			this.lblSourceSize.Click += new System.EventHandler(this.button1_Click);
+			this.lblSourceSize.Click += new System.EventHandler(this.Replace_Click);
 			this.lblSourceSize.MouseEnter += new System.EventHandler(this.pnlReplace_MouseEnter);
 			// 
 			// lblSourceDate
@@ -256,7 +256,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.lblSourceDate, "lblSourceDate");
 			this.lblSourceDate.BackColor = System.Drawing.Color.Transparent;
 			this.lblSourceDate.Name = "lblSourceDate";
-			this.lblSourceDate.Click += new System.EventHandler(this.button1_Click);
+			this.lblSourceDate.Click += new System.EventHandler(this.Replace_Click);
 			this.lblSourceDate.MouseEnter += new System.EventHandler(this.pnlReplace_MouseEnter);
 			// 
 			// lblSourceFileName
@@ -264,7 +264,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.lblSourceFileName, "lblSourceFileName");
 			this.lblSourceFileName.BackColor = System.Drawing.Color.Transparent;
 			this.lblSourceFileName.Name = "lblSourceFileName";
-			this.lblSourceFileName.Click += new System.EventHandler(this.button1_Click);
+			this.lblSourceFileName.Click += new System.EventHandler(this.Replace_Click);
 			this.lblSourceFileName.MouseEnter += new System.EventHandler(this.pnlReplace_MouseEnter);
 			// 
 			// label3
@@ -272,7 +272,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.label3, "label3");
 			this.label3.BackColor = System.Drawing.Color.Transparent;
 			this.label3.Name = "label3";
-			this.label3.Click += new System.EventHandler(this.button1_Click);
+			this.label3.Click += new System.EventHandler(this.Replace_Click);
 			this.label3.MouseEnter += new System.EventHandler(this.pnlReplace_MouseEnter);
 			// 
 			// label2
@@ -280,7 +280,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.label2, "label2");
 			this.label2.BackColor = System.Drawing.Color.Transparent;
 			this.label2.Name = "label2";
-			this.label2.Click += new System.EventHandler(this.button1_Click);
+			this.label2.Click += new System.EventHandler(this.Replace_Click);
 			this.label2.MouseEnter += new System.EventHandler(this.pnlReplace_MouseEnter);
 			// 
 			// pictureBox1
@@ -290,7 +290,7 @@ namespace Communications.Dialogs
 			this.pictureBox1.Image = global::Communications.Properties.Resources.Replace;
 			this.pictureBox1.Name = "pictureBox1";
 			this.pictureBox1.TabStop = false;
-			this.pictureBox1.Click += new System.EventHandler(this.button1_Click);
+			this.pictureBox1.Click += new System.EventHandler(this.Replace_Click);
 			this.pictureBox1.MouseEnter += new System.EventHandler(this.pnlReplace_MouseEnter);
 			// 
 			// panel2
@@ -303,7 +303,7 @@ namespace Communications.Dialogs
 			this.panel2.Controls.Add(this.label11);
 			this.panel2.Controls.Add(this.pictureBox2);
 			this.panel2.Name = "panel2";
-			this.panel2.Click += new System.EventHandler(this.button2_Click);
+			this.panel2.Click += new System.EventHandler(this.Skip_Click);
 			this.panel2.Paint += new System.Windows.Forms.PaintEventHandler(this.pnlReplace_Paint);
 			this.panel2.MouseEnter += new System.EventHandler(this.panel2_MouseEnter);
 			this.panel2.MouseLeave += new System.EventHandler(this.panel2_MouseLeave);
@@ -313,7 +313,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.lblDestinationSize, "lblDestinationSize");
 			this.lblDestinationSize.BackColor = System.Drawing.Color.Transparent;
 			this.lblDestinationSize.Name = "lblDestinationSize";
-			this.lblDestinationSize.Click += new System.EventHandler(this.button2_Click);
+			this.lblDestinationSize.Click += new System.EventHandler(this.Skip_Click);
 			this.lblDestinationSize.MouseEnter += new System.EventHandler(this.panel2_MouseEnter);
 			// 
 			// lblDestinationDate
@@ -321,7 +321,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.lblDestinationDate, "lblDestinationDate");
 			this.lblDestinationDate.BackColor = System.Drawing.Color.Transparent;
 			this.lblDestinationDate.Name = "lblDestinationDate";
-			this.lblDestinationDate.Click += new System.EventHandler(this.button2_Click);
+			this.lblDestinationDate.Click += new System.EventHandler(this.Skip_Click);
 			this.lblDestinationDate.MouseEnter += new System.EventHandler(this.panel2_MouseEnter);
 			// 
 			// lblDestinationName
@@ -329,7 +329,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.lblDestinationName, "lblDestinationName");
 			this.lblDestinationName.BackColor = System.Drawing.Color.Transparent;
 			this.lblDestinationName.Name = "lblDestinationName";
-			this.lblDestinationName.Click += new System.EventHandler(this.button2_Click);
+			this.lblDestinationName.Click += new System.EventHandler(this.Skip_Click);
 			this.lblDestinationName.MouseEnter += new System.EventHandler(this.panel2_MouseEnter);
 			// 
 			// label10
@@ -337,7 +337,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.label10, "label10");
 			this.label10.BackColor = System.Drawing.Color.Transparent;
 			this.label10.Name = "label10";
-			this.label10.Click += new System.EventHandler(this.button2_Click);
+			this.label10.Click += new System.EventHandler(this.Skip_Click);
 			this.label10.MouseEnter += new System.EventHandler(this.panel2_MouseEnter);
 			// 
 			// label11
@@ -345,7 +345,7 @@ namespace Communications.Dialogs
 			resources.ApplyResources(this.label11, "label11");
 			this.label11.BackColor = System.Drawing.Color.Transparent;
 			this.label11.Name = "label11";
-			this.label11.Click += new System.EventHandler(this.button2_Click);
+			this.label11.Click += new System.EventHandler(this.Skip_Click);
 			this.label11.MouseEnter += new System.EventHandler(this.panel2_MouseEnter);
 			// 
 			// pictureBox2
@@ -355,7 +355,7 @@ namespace Communications.Dialogs
 			this.pictureBox2.Image = global::Communications.Properties.Resources.stopCopy;
 			this.pictureBox2.Name = "pictureBox2";
 			this.pictureBox2.TabStop = false;
-			this.pictureBox2.Click += new System.EventHandler(this.button2_Click);
+			this.pictureBox2.Click += new System.EventHandler(this.Skip_Click);
 			this.pictureBox2.MouseEnter += new System.EventHandler(this.panel2_MouseEnter);
 			// 
 			// cbDoThisForAllConflicts

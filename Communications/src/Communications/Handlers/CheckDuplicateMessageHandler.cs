@@ -62,14 +62,14 @@ namespace Communications.Handlers
                 if (msg.BatchFiles != null && msg.BatchFiles.Count>0)
                 {
                     LocalDirectoryInfo existingFiles = new LocalDirectoryInfo();
-                    LocalFileSystemBrowser lfsb=  new LocalFileSystemBrowser();
+                    LocalFileSystemBrowser browser = new LocalFileSystemBrowser();
                                       
                     foreach (var batchFile in msg.BatchFiles)
                     {
                         string toPath = PathEx.Combine(msg.Path, batchFile.RemotePath);
                         if (File.Exists(toPath))
                         {
-                            var localFileInfo = lfsb.GetLocalFileInfo(toPath);
+                            var localFileInfo = browser.GetLocalFileInfo(toPath);
                             existingFiles.SubFiles.Add(localFileInfo);
                         }
                                  

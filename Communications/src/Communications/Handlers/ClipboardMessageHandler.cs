@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Communications.Messages;
 using Communications.Utils;
 using TransferConnector.Utils;
-using Logger = log4net.Repository.Hierarchy.Logger;
 
 namespace Communications.Handlers
 {

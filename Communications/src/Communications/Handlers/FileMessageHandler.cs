@@ -14,7 +14,7 @@ namespace Communications.Handlers
             return new MessageType[] { MessageType.FILE_DELETE, MessageType.FILE_RENAME };
         }
 
-        public override async Task<ExchangeMessageResponse> HandleMessage(ExchangeMessage message, CancellationToken b)
+        public override async Task<ExchangeMessageResponse> HandleMessage(ExchangeMessage message, CancellationToken token)
         {
             switch (message.MessageType)
             {

@@ -15,7 +15,7 @@ namespace Communications.Handlers
         {
             return new MessageType[] { MessageType.GET_INFO };
         }
-        public override async Task<ExchangeMessageResponse> HandleMessage(ExchangeMessage message, CancellationToken b)
+        public override async Task<ExchangeMessageResponse> HandleMessage(ExchangeMessage message, CancellationToken token)
         {
             if (message.MessageType == MessageType.GET_INFO)
                 return await ProceedGetItemAsync(message);

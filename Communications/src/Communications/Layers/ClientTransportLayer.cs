@@ -98,7 +98,7 @@ namespace Communications.Layers
 
             using (MemoryStream ms = new MemoryStream())
             {
-                int totalReceied = 0;
+                int totalReceived = 0;
                 while (true)
                 {
                     ReceivedMessage received = await _interactionSocket.ReceiveAsync(token, Consts.MAXIMUM_TRANSMIT_UNIT)
@@ -110,7 +110,7 @@ namespace Communications.Layers
                         break;
                     }
 
-                    totalReceied += received.Count;
+                    totalReceived += received.Count;
                     await ms.WriteAsync(received.Buffer, 0, received.Count, token).ConfigureAwait(false);
 
                     if (received.IsFinal || received.MessageType == WebSocketMessageType.Close)
@@ -120,7 +120,7 @@ namespace Communications.Layers
                     }
                 }
 
-                if (totalReceied > 0)
+                if (totalReceived > 0)
                 {
 
                     var d = Compression.Decompress(ms.ToArray());

@@ -136,7 +136,7 @@ namespace Communications.LogRecordAPI
                             string query = fTUFetchSessionRequest.ToQueryString();
                             Log.Debug("FetchSessionId||" + (string.IsNullOrEmpty(fTUFetchSessionRequest.token) ? query : query.Replace("token=" + Uri.EscapeDataString(fTUFetchSessionRequest.token), "token=***")));
                             requestMessage.Version = HttpVersion.Version11;
-                            requestMessage.RequestUri = new Uri(Settings.Instance.SessionIdFetchUrl + "?" + fTUFetchSessionRequest.ToQueryString());
+                            requestMessage.RequestUri = new Uri(Settings.Instance.SessionIdFetchUrl + "?" + query);
                             requestMessage.Method = HttpMethod.Post;
                             var requestMessage_Task = client.SendAsync(requestMessage);
                             requestMessage_Task.Wait(5000);

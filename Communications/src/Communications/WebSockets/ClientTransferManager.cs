@@ -100,7 +100,7 @@ namespace Communications.WebSockets
       {
         if (cancellation.IsCancellationRequested)
         {
-          return !cancellation.IsCancellationRequested;
+          return false;
         }
         WebSocketWrapper activeWebSocketWrapper;
         if (ws.PrivateSocket != null && ws.PrivateSocket.IsConnected)
@@ -141,7 +141,7 @@ namespace Communications.WebSockets
       }
     }
 
-    public async Task<bool> DownloadMutipleFile(ClientTransferJob job,
+    public async Task<bool> DownloadMultipleFiles(ClientTransferJob job,
       string remoteFolderPath, List<string> remotePaths, List<int> fileSizes, List<string> fileName, List<FileInformation> info,
       Action<long> bytesReceived, long totalLength, CancellationTokenSource cancellation, Action<string> onErrorAction)
     {
@@ -151,7 +151,7 @@ namespace Communications.WebSockets
       {
         if (cancellation.IsCancellationRequested)
         {
-          return !cancellation.IsCancellationRequested;
+          return false;
         }
         WebSocketWrapper activeWebSocketWrapper;
         if (ws.PrivateSocket != null && ws.PrivateSocket.IsConnected)
@@ -220,7 +220,7 @@ namespace Communications.WebSockets
 
     public async Task<bool> UploadMultipleFiles(Client.ClientJob.MultipleFileUploadJob job, string remotePath,
       DirectoryInfo currentLocalDirectory, List<FileInfo> sourceFiles,
-      Action<int> bytesSent, string msgId, CancellationTokenSource cancellation, Action<string> onOnError)
+      Action<int> bytesSent, string msgId, CancellationTokenSource cancellation, Action<string> onErrorAction)
     {
       var tempFile = Path.GetTempFileName();
       try
@@ -246,7 +246,7 @@ namespace Communications.WebSockets
         }
         catch (Exception e)
         {
-          onOnError(e.InnerException?.Message ?? e.Message);
+          onErrorAction(e.InnerException?.Message ?? e.Message);
           return false;
         }
 
@@ -258,7 +258,7 @@ namespace Communications.WebSockets
           {
             if (cancellation.IsCancellationRequested)
             {
-              return !cancellation.IsCancellationRequested;
+              return false;
             }
             WebSocketWrapper activeWebSocketWrapper;
             if (ws.PrivateSocket != null && ws.PrivateSocket.IsConnected)
@@ -306,7 +306,7 @@ namespace Communications.WebSockets
           catch (Exception e)
           {
             Log.Error(e.Message, e);
-            onOnError(e.InnerException?.Message ?? e.Message);
+            onErrorAction(e.InnerException?.Message ?? e.Message);
             return false;
           }
           finally
@@ -324,7 +324,7 @@ namespace Communications.WebSockets
     }
 
     public async Task<bool> UploadFile(ClientTransferJob job, string fullPath, string filePath,
-      Action<int> bytesSent, string msgId, CancellationTokenSource cancellation, Action<string> onOnError)
+      Action<int> bytesSent, string msgId, CancellationTokenSource cancellation, Action<string> onErrorAction)
     {
       WebSocketSet ws = await _freeSockets.ReceiveAsync(cancellation.Token).ConfigureAwait(false);
       if (ws != null)
@@ -333,7 +333,7 @@ namespace Communications.WebSockets
         {
           if (cancellation.IsCancellationRequested)
           {
-            return !cancellation.IsCancellationRequested;
+            return false;
           }
           WebSocketWrapper activeWebSocketWrapper;
           if (ws.PrivateSocket != null && ws.PrivateSocket.IsConnected)
@@ -365,7 +365,7 @@ namespace Communications.WebSockets
         catch (Exception e)
         {
           Log.Error(e.Message, e);
-          onOnError(e.InnerException?.Message ?? e.Message);
+          onErrorAction(e.InnerException?.Message ?? e.Message);
           return false;
         }
         finally

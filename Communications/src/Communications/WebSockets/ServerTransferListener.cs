@@ -46,7 +46,7 @@ namespace Communications.WebSockets
               if (!_isStopped && !token.IsCancellationRequested)
               {
                 pingTimeoutStopwatch.Restart();
-                bool connected = await _ws.ConnectAsync(false, token).ConfigureAwait(false);
+                await _ws.ConnectAsync(false, token).ConfigureAwait(false);
               }
             }
             using var waitingCancellation = new CancellationTokenSource(100000);
@@ -58,19 +58,18 @@ namespace Communications.WebSockets
               if (result.MessageType == WebSocketMessageType.Text || result.MessageType == WebSocketMessageType.Binary)
               {
                 string cmd = Encoding.UTF8.GetString(result.Buffer, 0, result.Count);
-                var cmdText = cmd;
-                Log.Info(_ws.AddressID + "|Received: " + cmdText);
-                if (cmdText.Contains("No Pong message received in response"))
+                Log.Info(_ws.AddressID + "|Received: " + cmd);
+                if (cmd.Contains("No Pong message received in response"))
                 {
-                  Log.Error(cmdText);
+                  Log.Error(cmd);
                 }
-                else if (cmdText.Contains("Host disconnected"))
+                else if (cmd.Contains("Host disconnected"))
                 {
-                  Log.Error(cmdText);
+                  Log.Error(cmd);
                 }
-                else if (cmdText.Contains("Connection established with "))
+                else if (cmd.Contains("Connection established with "))
                 {
-                  var message = JsonConvert.DeserializeObject<ProxyMessage>(cmdText);
+                  var message = JsonConvert.DeserializeObject<ProxyMessage>(cmd);
                   if (message != null)
                   {
                     _ws.CurrentConnectionId = message.connection_id;
@@ -111,14 +110,14 @@ namespace Communications.WebSockets
 
                   var filepaths = rest.Substring(0, lastSpace);
                   var msgId = rest.Substring(lastSpace + 1);
-                  var test = Encoding.UTF8.GetString(Compression.Decompress(Convert.FromBase64String(filepaths)));
+                  var fileList = Encoding.UTF8.GetString(Compression.Decompress(Convert.FromBase64String(filepaths)));
                   var files = new List<string>();
                   var fileSizes = new List<int>();
                   var fileInfo = new List<FileInformation>();
                   var isError = false;
                   long totalLength = 0;
                   string basePath = null;
-                  foreach (var path in test.Split('|'))
+                  foreach (var path in fileList.Split('|'))
                   {
                     if (basePath == null)
                     {
@@ -167,13 +166,13 @@ namespace Communications.WebSockets
 
                   var filepaths = rest.Substring(0, lastSpace);
                   var downloadId = rest.Substring(lastSpace + 1);
-                  var test = Encoding.UTF8.GetString(Compression.Decompress(Convert.FromBase64String(filepaths)));
+                  var fileList = Encoding.UTF8.GetString(Compression.Decompress(Convert.FromBase64String(filepaths)));
                   var files = new List<string>();
                   var fileSizes = new List<int>();
                   var isError = false;
                   long totalLength = 0;
                   string basePath = null;
-                  foreach (var path in test.Split('|'))
+                  foreach (var path in fileList.Split('|'))
                   {
                     if (basePath == null)
                     {
@@ -279,12 +278,12 @@ namespace Communications.WebSockets
       }
     }
 
-    private async Task ProceedUpload(List<string> files, List<int> fileSizes, List<FileInformation> fileInfo, long totalLenght, string msgId)
+    private async Task ProceedUpload(List<string> files, List<int> fileSizes, List<FileInformation> fileInfo, long totalLength, string msgId)
     {
       _cancellation = new CancellationTokenSource();
       try
       {
-        await _ws.ReceiveStreamAsync(files, fileSizes, fileInfo, null, totalLenght,
+        await _ws.ReceiveStreamAsync(files, fileSizes, fileInfo, null, totalLength,
           false, msgId, _cancellation).ConfigureAwait(false);
       }
       catch (Exception e)

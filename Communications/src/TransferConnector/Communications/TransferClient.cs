@@ -192,7 +192,6 @@ namespace TransferConnector.Communications
         public FileUploadJob StartUploadSingleFileJob(FileInfo fi, string remotePath, Action<long, int, int> onProgress, Action onComplete, Action<string, string> uploadStarted, Action<string, string, string> uploadFailed)
         {
 
-            string srcDirectory = fi.DirectoryName;
             string fileName = fi.Name;
             long totalLength = fi.Length;
 
@@ -223,7 +222,7 @@ namespace TransferConnector.Communications
         /// Group jobs report progress with three values, unlike the four used by single file and
         /// folder jobs.
         /// </summary>
-        public GroupDownloadJob StartDownloadGroupJob(string destPath, List<IShellItem> list, Action<string, long, int> onProgress, Action onComplete, Action<string, string> uploadStarted, Action<string, string, string> uploadFailed)
+        public GroupDownloadJob StartDownloadGroupJob(string destPath, List<IShellItem> list, Action<string, long, int> onProgress, Action onComplete, Action<string, string> downloadStarted, Action<string, string, string> downloadFailed)
         {
             var job = new GroupDownloadJob(this, destPath, list);
             job.OnProgress += onProgress;
@@ -231,8 +230,8 @@ namespace TransferConnector.Communications
             {
                 onComplete();
             };
-            job.OnError += uploadFailed;
-            job.OnFileStart += uploadStarted;
+            job.OnError += downloadFailed;
+            job.OnFileStart += downloadStarted;
             return job;
         }
 

@@ -62,7 +62,7 @@ namespace Communications.Client.ClientJob
 
                 var folderName = _di?.Name ?? "";
                 UploadFolderRecursively(DestPath, _di, folderBatch, fileBatch);
-                var createFolderRes = await _transportLayer.SendMessageAsync(ExchangeMessage.CreateFolder(folderBatch), System.Threading.CancellationToken.None, true);
+                await _transportLayer.SendMessageAsync(ExchangeMessage.CreateFolder(folderBatch), System.Threading.CancellationToken.None, true);
                 var ack = await _transportLayer.SendMessageAsync(ExchangeMessage.UploadBatch(fileBatch, PathEx.Combine(DestPath, folderName)), System.Threading.CancellationToken.None, true);
                 var ignoreAll = false;
                 if (ack != null && ack.IsOK && ack.Description == "ACK" && ack.Info != null)
@@ -200,11 +200,11 @@ namespace Communications.Client.ClientJob
             return;
         }
 
-        private string RemoveBasePath(string objFullName, string destPath)
+        private string RemoveBasePath(string fullName, string destPath)
         {
-            if (objFullName.StartsWith(destPath))
-                return objFullName.Remove(0, destPath.Length);
-            return objFullName;
+            if (fullName.StartsWith(destPath))
+                return fullName.Remove(0, destPath.Length);
+            return fullName;
         }
 
         public override void Cancel()
@@ -257,20 +257,20 @@ namespace Communications.Client.ClientJob
             var newFolderOnServer = RemoveBasePath(ldi.FullName, _di.Parent?.FullName ?? "");
             var newFolderPath = PathEx.Combine(destPath, newFolderOnServer.TrimStart(new[] { '\\', '/' }));
             folderBatch.Add(newFolderPath);
-            FileInfo[] fi = ldi.GetFiles();
-            FilesDownloaded += fi.Length;
+            FileInfo[] files = ldi.GetFiles();
+            FilesDownloaded += files.Length;
             int i = 0;
-            while (i < fi.Length)
+            while (i < files.Length)
             {
                 try
                 {
                     long batchSize = 0;
                     int count = i;
-                    for (; count < fi.Length && (count - i) < 500; count++)
+                    for (; count < files.Length && (count - i) < 500; count++)
                     {
-                        if (batchSize + fi[count].Length >= Consts.MAXIMUM_TRANSMIT_UNIT)
+                        if (batchSize + files[count].Length >= Consts.MAXIMUM_TRANSMIT_UNIT)
                             break;
-                        batchSize += fi[count].Length;
+                        batchSize += files[count].Length;
                     }
 
                     if (count - i > 3)
@@ -281,7 +281,7 @@ namespace Communications.Client.ClientJob
                         batchSize = 0;
                         for (int j = i; j < count; j++)
                         {
-                            file = fi[j];
+                            file = files[j];
                             var fInfo = new FileInformation()
                             {
                                 CreateDateTime = file.CreationTime,
@@ -315,10 +315,10 @@ namespace Communications.Client.ClientJob
                                 TransferConnector.Utils.Logger.Instance.Log("File sent: " + fileInfos[0].Name);
                             }
                         };
-                        multipleJob.OnError += (ag1, ag2, ag3) =>
+                        multipleJob.OnError += (localPath, remotePath, errorMsg) =>
                         {
                             _isError = true;
-                            OnError?.Invoke(ag1, ag2, ag3);
+                            OnError?.Invoke(localPath, remotePath, errorMsg);
                         };
                         multipleJob.UploadStarted += OnFileStart;
                         lock (jobs)
@@ -332,9 +332,7 @@ namespace Communications.Client.ClientJob
                     else
                     {
 
-                        var file = fi[i];
-                        var subFolderUri = new Uri(file.DirectoryName);
-                        var destFolderUri = new Uri((ldi.Parent ?? ldi).FullName);
+                        var file = files[i];
                         var fileInfo = new FileInformation()
                         {
                             CreateDateTime = file.CreationTime,
@@ -361,10 +359,10 @@ namespace Communications.Client.ClientJob
                                 TransferConnector.Utils.Logger.Instance.Log("File sent: " + file.Name);
                             }
                         };
-                        job.OnError += (ag1, ag2, ag3) =>
+                        job.OnError += (localPath, remotePath, errorMsg) =>
                         {
                             _isError = true;
-                            OnError?.Invoke(ag1, ag2, ag3);
+                            OnError?.Invoke(localPath, remotePath, errorMsg);
                         };
                         job.UploadStarted += OnFileStart;
                         lock (jobs)
@@ -379,10 +377,10 @@ namespace Communications.Client.ClientJob
                 }
                 catch (IOException ioe)
                 {
-                    TransferConnector.Utils.Logger.Instance.Log("File " + fi[i].Name + " read failure!");
+                    TransferConnector.Utils.Logger.Instance.Log("File " + files[i].Name + " read failure!");
                     Cancel();
                     _isError = true;
-                    OnError?.Invoke($"{fi[i].Name}", "", "Fail to read File " + fi[i].Name + "." + ioe.Message);
+                    OnError?.Invoke(files[i].Name, "", "Fail to read File " + files[i].Name + "." + ioe.Message);
                     return;
                 }
             }

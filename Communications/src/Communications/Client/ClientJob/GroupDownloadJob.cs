@@ -97,17 +97,17 @@ namespace Communications.Client.ClientJob
                 var pendingJobs = new List<Task>();
                 // Iterates a snapshot because the cancelled branch removes entries from jobs
                 // during the loop.
-                foreach (var statusControl in jobs.ToArray())
+                foreach (var job in jobs.ToArray())
                 {
                     if (IsCancelled == false)
                     {
-                        pendingJobs.Add(statusControl.RunJobAsync());
+                        pendingJobs.Add(job.RunJobAsync());
                     }
                     else
                     {
                         lock (jobs)
                         {
-                            jobs.Remove(statusControl);
+                            jobs.Remove(job);
                         }
                     }
                     

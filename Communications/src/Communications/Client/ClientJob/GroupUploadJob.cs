@@ -168,7 +168,7 @@ namespace Communications.Client.ClientJob
                             // throws.
                             await FileUploadJob.msgBoxEvent.WaitOne();
                             OverwriteDialog.Show(file.Name, file.ModifiedDateTime, file.Length,
-                                (rfi).Name, rfi.Attributes.ModifiedDateTime, rfi.Length, this);
+                                rfi.Name, rfi.Attributes.ModifiedDateTime, rfi.Length, this);
 
                             // "Overwrite all" ends the checks: remaining conflicts stay queued and
                             // are uploaded over the server copies.
@@ -201,13 +201,13 @@ namespace Communications.Client.ClientJob
                                                 var multipleFileUploadJob = job as MultipleFileUploadJob;
                                                 if (multipleFileUploadJob != null)
                                                 {
-                                                    bool rm = false;
+                                                    bool removed = false;
                                                     foreach (FileInfo fileInfo in multipleFileUploadJob.FileInfo)
                                                     {
                                                         if (PathEx.Combine(multipleFileUploadJob.RemotePath, fileInfo.Name) == file.FullName)
                                                         {
                                                             multipleFileUploadJob.FileInfo.Remove(fileInfo);
-                                                            rm = true;
+                                                            removed = true;
                                                             break;
                                                         }
                                                     }
@@ -215,7 +215,7 @@ namespace Communications.Client.ClientJob
                                                     {
                                                         Jobs.Remove(multipleFileUploadJob);
                                                     }
-                                                    if (rm)
+                                                    if (removed)
                                                     {
                                                         break;
                                                     }
@@ -257,19 +257,19 @@ namespace Communications.Client.ClientJob
             if (IsCancelled == false)
             {
                 var pendingJobs = new List<Task>();
-                foreach (var statusControl in Jobs.ToArray())
+                foreach (var job in Jobs.ToArray())
                 {
                     // After any child error, remaining unstarted jobs are discarded instead of
                     // started.
                     if (!_isError && IsCancelled == false)
                     {
-                        pendingJobs.Add(statusControl.RunJobAsync());
+                        pendingJobs.Add(job.RunJobAsync());
                     }
                     else
                     {
                         lock (Jobs)
                         {
-                            Jobs.Remove(statusControl);
+                            Jobs.Remove(job);
                         }
                     }
 
@@ -301,15 +301,15 @@ namespace Communications.Client.ClientJob
         /// Strips a leading base path by plain ordinal prefix; a path outside the base is returned
         /// unchanged.
         /// </summary>
-        private string RemoveBasePath(string objFullName, string destPath)
+        private string RemoveBasePath(string fullName, string destPath)
         {
-            if (objFullName.StartsWith(destPath))
+            if (fullName.StartsWith(destPath))
             {
-                return objFullName.Remove(0, destPath.Length);
+                return fullName.Remove(0, destPath.Length);
             }
             else
             {
-                return objFullName;
+                return fullName;
             }
         }
         public override void Cancel()
@@ -408,10 +408,10 @@ namespace Communications.Client.ClientJob
                             };
                             // Flags the group as failed so Run starts no more jobs and skips
                             // OnComplete.
-                            job.OnError += (ag1, ag2, ag3) =>
+                            job.OnError += (localPath, remotePath, errorMsg) =>
                             {
                                 this._isError = true;
-                                OnError?.Invoke(ag1, ag2, ag3);
+                                OnError?.Invoke(localPath, remotePath, errorMsg);
                             };
                             job.UploadStarted += OnFileStart;
                             lock (Jobs)
@@ -454,18 +454,18 @@ namespace Communications.Client.ClientJob
             {
                 try
                 {
-                    long distx = 0;
+                    long batchSize = 0;
                     int batchEnd = batchStart;
                     // A batch holds at most 500 files whose sizes sum below MAXIMUM_TRANSMIT_UNIT;
                     // a file that would reach the limit ends the batch.
                     while (batchEnd < files.Length && batchEnd - batchStart < 500)
                     {
 
-                        if (distx + files[batchEnd].Length >= Utils.Consts.MAXIMUM_TRANSMIT_UNIT)
+                        if (batchSize + files[batchEnd].Length >= Utils.Consts.MAXIMUM_TRANSMIT_UNIT)
                         {
                             break;
                         }
-                        distx += files[batchEnd].Length;
+                        batchSize += files[batchEnd].Length;
                         batchEnd++;
                     }
 
@@ -477,7 +477,7 @@ namespace Communications.Client.ClientJob
                     {
                         List<FileInfo> fileInfos = new List<FileInfo>();
                         List<FileInformation> fileInformations = new List<FileInformation>();
-                        distx = 0;
+                        batchSize = 0;
                         for (int i = batchStart; i < batchEnd; i++)
                         {
                             FileInfo file = files[i];
@@ -493,16 +493,16 @@ namespace Communications.Client.ClientJob
                                 RemotePath = destFolder,
                                 Length = file.Length
                             };
-                            distx += file.Length;
+                            batchSize += file.Length;
                             fileInfos.Add(file);
                             fileInformations.Add(fi);
                             fileBatch.Add(fi);
                         }
                         // Batch size is added here and passed in as int, so a batch must stay
                         // within int range.
-                        totalLength += distx;
+                        totalLength += batchSize;
                         MultipleFileUploadJob job = new MultipleFileUploadJob(_transportLayer, this, destFolder,
-                            fileInformations, fileInfos, ldi, (int)distx);
+                            fileInformations, fileInfos, ldi, (int)batchSize);
                         job.OnProgress += (x, y, z) =>
                         {
                             // Progress and log entries for a batch are all reported under its
@@ -520,10 +520,10 @@ namespace Communications.Client.ClientJob
                                 Logger.Instance.Log("File sent: " + fileInfos[0].Name);
                             }
                         };
-                        job.OnError += (ag1, ag2, ag3) =>
+                        job.OnError += (localPath, remotePath, errorMsg) =>
                         {
                             this._isError = true;
-                            OnError?.Invoke(ag1, ag2, ag3);
+                            OnError?.Invoke(localPath, remotePath, errorMsg);
                         };
                         job.UploadStarted += OnFileStart;
                         lock (jobs)
@@ -536,8 +536,6 @@ namespace Communications.Client.ClientJob
                     else
                     {
                         FileInfo file = files[batchStart];
-                        var uri1 = new Uri(file.DirectoryName);
-                        var uri2 = new Uri(ldi.Parent.FullName);
                         FileInformation fi = new FileInformation
                         {
                             CreateDateTime = file.CreationTime,
@@ -569,10 +567,10 @@ namespace Communications.Client.ClientJob
                                 Logger.Instance.Log("File sent: " + file.Name);
                             }
                         };
-                        job.OnError += (ag1, ag2, ag3) =>
+                        job.OnError += (localPath, remotePath, errorMsg) =>
                         {
                             this._isError = true;
-                            OnError?.Invoke(ag1, ag2, ag3);
+                            OnError?.Invoke(localPath, remotePath, errorMsg);
                         };
                         job.UploadStarted += OnFileStart;
                         lock (jobs)

@@ -45,13 +45,13 @@ namespace Communications.Client.ClientJob
 
         public string RemotePath { get; set; }
 
-        public MultipleFileDownloadJob(List<FileInformation> rfi, ClientTransportLayer transportLayer, ClientTransferJob parentJob, string remotePath, List<string> destFileName, long destLength)
+        public MultipleFileDownloadJob(List<FileInformation> rfi, ClientTransportLayer transportLayer, ClientTransferJob parentJob, string remotePath, List<string> destFileNames, long destLength)
         {
             _rfi = rfi;
             _transportLayer = transportLayer;
             _parentJob = parentJob;
             RemotePath = remotePath;
-            DestFileNames = destFileName;
+            DestFileNames = destFileNames;
             _destLength = destLength;
             TotalJobs = rfi.Count;
             TotalLength = destLength;
@@ -61,11 +61,11 @@ namespace Communications.Client.ClientJob
 
         protected override async Task Run()
         {
-            var remfiles = new List<string>();
+            var remoteFiles = new List<string>();
             var newRfi = new List<FileInformation>();
             var destFiles = new List<string>();
             var fullFilePaths = new List<string>();
-            var lenU = new List<int>();
+            var fileSizes = new List<int>();
             for (int index = 0; index < DestFileNames.Count; index++)
             {
                 var destFileName = DestFileNames[index];
@@ -109,10 +109,10 @@ namespace Communications.Client.ClientJob
 
                 if (!IsCancelled)
                 {
-                    remfiles.Add(_rfi[index].RemotePath);
+                    remoteFiles.Add(_rfi[index].RemotePath);
                     destFiles.Add(destFileName);
                     newRfi.Add(_rfi[index]);
-                    lenU.Add((int)_rfi[index].Length);
+                    fileSizes.Add((int)_rfi[index].Length);
                     var fullPath = _rfi[index].RemotePath;
                     fullFilePaths.Add(fullPath);
 
@@ -136,7 +136,7 @@ namespace Communications.Client.ClientJob
 
             }
 
-            if (remfiles.Count == 0)
+            if (remoteFiles.Count == 0)
             {
                 OnComplete?.Invoke();
                 return;
@@ -147,7 +147,7 @@ namespace Communications.Client.ClientJob
                 var rc = true;
                 try
                 {
-                    rc = await ClientTransferManager.Instance.DownloadMutipleFile(this, RemotePath, remfiles, lenU, destFiles, newRfi, n =>
+                    rc = await ClientTransferManager.Instance.DownloadMultipleFiles(this, RemotePath, remoteFiles, fileSizes, destFiles, newRfi, n =>
                     {
                         BytesReceivedTotal += n;
                         OnProgress?.Invoke(Path.GetFileName(DestFileNames[0]), BytesReceivedTotal, (int)Math.Min(100, Math.Max((BytesReceivedTotal * 100) / Math.Max(_destLength, 1), 0)), (int)n);
