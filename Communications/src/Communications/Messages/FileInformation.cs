@@ -14,57 +14,57 @@ namespace Communications.Messages
         {
             // Invariant culture on both sides lets each end parse what the other wrote; an unset
             // slot throws.
-            get { return DateTime.Parse(Fields[0], System.Globalization.DateTimeFormatInfo.InvariantInfo); }
-            set { Fields[0] = value.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo); }
+            get { return DateTime.Parse(Fields[(int)FileInfoIndex.CREATED_DATE], System.Globalization.DateTimeFormatInfo.InvariantInfo); }
+            set { Fields[(int)FileInfoIndex.CREATED_DATE] = value.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo); }
         }
 
         [JsonIgnore]
         public DateTime ModifiedDateTime
         {
-            get { return DateTime.Parse(Fields[1], System.Globalization.DateTimeFormatInfo.InvariantInfo); }
-            set { Fields[1] = value.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo); }
+            get { return DateTime.Parse(Fields[(int)FileInfoIndex.MODIFIED_DATE], System.Globalization.DateTimeFormatInfo.InvariantInfo); }
+            set { Fields[(int)FileInfoIndex.MODIFIED_DATE] = value.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo); }
         }
 
         [JsonIgnore]
         public bool IsArchive
         {
             // Flags are stored as "1" or "0"; any other text, including null, reads as false.
-            get { return Fields[2] == "1"; }
-            set { Fields[2] = (value) ? ("1") : ("0"); }
+            get { return Fields[(int)FileInfoIndex.IS_ARCHIVE] == "1"; }
+            set { Fields[(int)FileInfoIndex.IS_ARCHIVE] = value ? "1" : "0"; }
         }
 
         [JsonIgnore]
         public bool IsHidden
         {
-            get { return Fields[3] == "1"; }
-            set { Fields[3] = (value) ? ("1") : ("0"); }
+            get { return Fields[(int)FileInfoIndex.IS_HIDDEN] == "1"; }
+            set { Fields[(int)FileInfoIndex.IS_HIDDEN] = value ? "1" : "0"; }
         }
 
         [JsonIgnore]
         public bool IsReadonly
         {
-            get { return Fields[4] == "1"; }
-            set { Fields[4] = (value) ? ("1") : ("0"); }
+            get { return Fields[(int)FileInfoIndex.IS_READONLY] == "1"; }
+            set { Fields[(int)FileInfoIndex.IS_READONLY] = value ? "1" : "0"; }
         }
 
         [JsonIgnore]
         public Int64 Length
         {
-            get { return Int64.Parse(Fields[5]); }
-            set { Fields[5] = value.ToString(); }
+            get { return Int64.Parse(Fields[(int)FileInfoIndex.LENGTH]); }
+            set { Fields[(int)FileInfoIndex.LENGTH] = value.ToString(); }
         }
 
         [JsonIgnore]
         public string FullName
         {
-            get { return Fields[6]; }
-            set { Fields[6] = value; }
+            get { return Fields[(int)FileInfoIndex.FULL_NAME]; }
+            set { Fields[(int)FileInfoIndex.FULL_NAME] = value; }
         }
 
         [JsonIgnore]
         public string Name { get; set; }
         [JsonIgnore]
         public string RemotePath { get; set; }
-        public string[] Fields { get; set; } = new string[7];
+        public string[] Fields { get; set; } = new string[(int)FileInfoIndex.MAX];
     }
 }

@@ -89,7 +89,7 @@ namespace Communications.Utils
             // A negative HRESULT means failure, so the path falls back to a Downloads folder under
             // Personal. On success the shell allocates the string, and it must be freed with
             // FreeCoTaskMem once it has been copied.
-            int res = IconService.Win32.SHGetKnownFolderPath(new Guid(downloadsFolderUID), 0x4000, IntPtr.Zero, out p);
+            int res = IconService.Win32.SHGetKnownFolderPath(new Guid(downloadsFolderUID), (uint)IconService.KnownFolderFlags.DontVerify, IntPtr.Zero, out p);
             if (res >= 0)
             {
                 path = Marshal.PtrToStringUni(p);
@@ -534,23 +534,23 @@ namespace Communications.Utils
             }
             
             DirectoryInfo[] dirs = dir.GetDirectories();
-            foreach (DirectoryInfo dir2 in dirs)
+            foreach (DirectoryInfo subDir in dirs)
             {
                 try
                 {
                     // Recursively listed folders carry no icon.
                     LocalDirectoryInfo newElement = new LocalDirectoryInfo
                     {
-                        FullName = dir2.FullName,
-                        Name = dir2.Name,
+                        FullName = subDir.FullName,
+                        Name = subDir.Name,
                         Icon = null,
-                        AccessTime = dir2.LastWriteTime
+                        AccessTime = subDir.LastWriteTime
                     };
                     // The folder is added before its recursion runs. If an error occurs deeper
                     // down, the error is logged and the folder stays in the tree with whatever
                     // contents were filled before the failure.
                     result.SubFolders.Add(newElement);
-                    RecursiveFill(dir2, newElement);
+                    RecursiveFill(subDir, newElement);
                 }
                 catch (Exception e)
                 {

@@ -51,10 +51,10 @@ namespace TransferConnector.LocalModel
                 _fileExtension = "";
                 if (info.Name.Contains('.'))
                 {
-                    var fe = info.Name.Split('.').LastOrDefault();
-                    if (fe != null)
+                    var extension = info.Name.Split('.').LastOrDefault();
+                    if (extension != null)
                     {
-                        _fileExtension = fe.Trim().ToUpper();
+                        _fileExtension = extension.Trim().ToUpper();
                     }
                 }
             }

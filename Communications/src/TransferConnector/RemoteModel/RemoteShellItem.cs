@@ -46,9 +46,9 @@ namespace TransferConnector.RemoteModel
                 _fileExtension = "";
                 if (info.Name.Contains('.'))
                 {
-                    var lastname = info.Name.Split('.').LastOrDefault();
-                    if (lastname != null)
-                        _fileExtension = lastname.Trim().ToUpper();
+                    var extension = info.Name.Split('.').LastOrDefault();
+                    if (extension != null)
+                        _fileExtension = extension.Trim().ToUpper();
                 }
             }
         }

@@ -32,14 +32,14 @@ namespace TransferConnector.Utils
                     return null;
 
                 SHFILEINFO info;
-                var imageListHandle = Win32.SHGetFileInfo(pidl,
+                var result = Win32.SHGetFileInfo(pidl,
                     FILE_ATTRIBUTE_NORMAL,
                     out info,
                     (uint)Marshal.SizeOf(typeof(SHFILEINFO)),
                     (uint)
                     (IconService.SHGFI.DisplayName | IconService.SHGFI.PIDL));
                 // This overload returns int; nonzero means the call succeeded.
-                if (imageListHandle != 0)
+                if (result != 0)
                     return info.szDisplayName;
                 return null;
             }
