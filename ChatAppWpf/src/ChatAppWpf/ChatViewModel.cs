@@ -111,7 +111,7 @@ namespace ChatAppWpf
 
         private void setEmojiViewModel()
         {
-            EmojiPickerViewModel = new EmojiPickerViewModel(setEmojiSource());
+            EmojiPickerViewModel = new EmojiPickerViewModel(createEmojiSource());
             EmojiPickerViewModel.SelectAction = OnEmojiSelected;
         }
 
@@ -184,16 +184,16 @@ namespace ChatAppWpf
         void sendTimeUpdateNotification_Tick(object sender, EventArgs e)
         {
             double minutes = 0;
-            double mode = 0;
+            double hours = 0;
             // Works on a copy, so adding a message during the tick cannot break the enumeration.
             Messages.ToList().ForEach(x =>
                 {
                     minutes = (DateTime.Now - x.Message.MessageDate).TotalMinutes;
                     if (minutes >= 1)
                     {
-                        mode = minutes / 60;
-                        x.SendTimeString = mode >= 1 ?
-                            Convert.ToInt32(mode) + " " + Properties.Resources.Hr + " " + Properties.Resources.Ago :
+                        hours = minutes / 60;
+                        x.SendTimeString = hours >= 1 ?
+                            Convert.ToInt32(hours) + " " + Properties.Resources.Hr + " " + Properties.Resources.Ago :
                             Convert.ToInt32(minutes) + " " + Properties.Resources.Min + " " + Properties.Resources.Ago;
                     }
                 });
@@ -333,11 +333,11 @@ namespace ChatAppWpf
             {
                 if (msg is ChatMessageTextItemOthers)
                 {
-                    strBuilder.AppendLine(((ChatMessageTextItemOthers)msg).Message.Sender + " : " + ((ChatMessageTextItemOthers)msg).Message.Message);
+                    strBuilder.AppendLine(msg.Message.Sender + " : " + msg.Message.Message);
                 }
                 else if (msg is ChatMessageTextItemMine)
                 {
-                    strBuilder.AppendLine(((ChatMessageTextItemMine)msg).Message.Sender + " : " + ((ChatMessageTextItemMine)msg).Message.Message);
+                    strBuilder.AppendLine(msg.Message.Sender + " : " + msg.Message.Message);
                 }
             }
             return strBuilder.ToString();
@@ -498,7 +498,7 @@ namespace ChatAppWpf
         #endregion
         #region Emoji Picker
 
-        private List<Emojis> setEmojiSource()
+        private List<Emojis> createEmojiSource()
         {
             // UtfValue values are consecutive decimal code points, from 128512 (U+1F600) to 128567
             // (U+1F637), one per image.
@@ -681,7 +681,7 @@ namespace ChatAppWpf
             btnSaveClose.IsEnabled = this.chatViewModel.HasMessage();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void SaveAndClose_Click(object sender, RoutedEventArgs e)
         {
             bool saved = false;
             try
@@ -703,7 +703,7 @@ namespace ChatAppWpf
             }
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void CloseWithoutSaving_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
             IsClosed = true;
