@@ -52,7 +52,7 @@ namespace JalveraAccessNotifier
                     // Index 0 means the event fired, while a timeout returns
                     // WaitHandle.WaitTimeout. The one-second timeout lets the loop see
                     // Global.isAppExit.
-                    if (WaitHandle.WaitAny(waitHandles, 1000) == (eventWaitHandle == null ? -1 : 0))
+                    if (WaitHandle.WaitAny(waitHandles, 1000) == 0)
                     {
                         onScribblerLaunched();
                     }

@@ -74,7 +74,7 @@ namespace JalveraAccessNotifier
         string closemessage = String.Empty;
         string closeToolTip = String.Empty;
 
-        private ObservableCollection<AccessDetails> _accessmchinelist;
+        private ObservableCollection<AccessDetails> _accessMachineList;
 
         public DelegateCommand EndSessionCommand { get; set; }
 
@@ -91,7 +91,7 @@ namespace JalveraAccessNotifier
             // below is created.
             StartAccessDetailPipeClient("AcessDetailsNotificationPipe");
             RegisterEvents(true);
-            _accessmchinelist = new ObservableCollection<AccessDetails>();
+            _accessMachineList = new ObservableCollection<AccessDetails>();
             ShowWhiteboard = Global.CanShowWhiteboard == true ? Visibility.Visible : Visibility.Collapsed;
             ResourceLoader.Instance.ResourceLoadNotify += this.OnResourceLoadNotified;
             EventListener.StartWaitforScribblerLaunchThread();
@@ -130,8 +130,8 @@ namespace JalveraAccessNotifier
         public enum AccessViewStatus { Add = 1001, Remove = 1002, Close = 1003, WhiteboardClose = 1004 };
         public ObservableCollection<AccessDetails> AccessMachineList
         {
-            get { return _accessmchinelist; }
-            set { _accessmchinelist = value; }
+            get { return _accessMachineList; }
+            set { _accessMachineList = value; }
         }
         public string TotalSessionCount
         {
@@ -242,7 +242,6 @@ namespace JalveraAccessNotifier
         {
             string machineList = "";
             int status = (int)AccessDetailsCommands.CloseAllSessions;
-            AccessDetails accessinfo = (AccessDetails)x;
             foreach (AccessDetails acc in AccessMachineList)
             {
                 machineList = machineList + "|" + acc.MachineId;
@@ -381,18 +380,17 @@ namespace JalveraAccessNotifier
         }
 
         /// <summary>
-        /// The first argument is the whole line written, not only an id. Nothing is written while
-        /// the pipe is not connected or the write fails, but CloseAllSessions still leads to
-        /// ExitApp.
+        /// Nothing is written while the pipe is not connected or the write fails, but
+        /// CloseAllSessions still leads to ExitApp.
         /// </summary>
-        public void WriteAccesspipe(string machineId, int closeType)
+        public void WriteAccesspipe(string message, int command)
         {
             try
             {
                 if (pipeClientStream != null && pipeClientStream.IsConnected == true)
                 {
                     StreamWriter writer = new StreamWriter(pipeClientStream);
-                    writer.WriteLine(machineId);
+                    writer.WriteLine(message);
                     writer.Flush();
                 }
             }
@@ -400,7 +398,7 @@ namespace JalveraAccessNotifier
             {
 
             }
-            if (closeType == (int)AccessDetailsCommands.CloseAllSessions)
+            if (command == (int)AccessDetailsCommands.CloseAllSessions)
             {
                 ExitApp();
             }

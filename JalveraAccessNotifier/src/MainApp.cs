@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Interop;
-using Event = System.Windows.Visibility;
 using System.Threading;
 using System.Security.Policy;
 using System.Security.AccessControl;

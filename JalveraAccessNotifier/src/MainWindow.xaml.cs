@@ -42,7 +42,7 @@ namespace JalveraAccessNotifier
             this.DataContext = this;
             SystemEvents.DisplaySettingsChanged += new EventHandler(SystemEvents_DisplaySettingsChanged);
             EventListener.SetTopmost += OnSetTopmost;
-            this.KeyDown += Window1_KeyDown;
+            this.KeyDown += MainWindow_KeyDown;
 
             getLogoImage();
         }
@@ -102,7 +102,7 @@ namespace JalveraAccessNotifier
         /// <summary>
         /// Swallows Alt+F4 so the widget cannot be closed from the keyboard.
         /// </summary>
-        void Window1_KeyDown(object sender, KeyEventArgs e)
+        void MainWindow_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.System && e.SystemKey == Key.F4)
                 e.Handled = true;

@@ -64,8 +64,8 @@ namespace JalveraAccessNotifier
         {
             try
             {
-                var assemblieName = Assembly.GetExecutingAssembly().GetName().Name;
-                var path = "pack://application:,,,/" + assemblieName + ";component/Resources/";
+                var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
+                var path = "pack://application:,,,/" + assemblyName + ";component/Resources/";
                 string uriString = String.Empty;
                 switch (language)
                 {
@@ -182,7 +182,7 @@ namespace JalveraAccessNotifier
                 WaitHandle[] waitHandles = new WaitHandle[] { eventWaitHandle };
                 while (Global.isAppExit == false)
                 {
-                    if (WaitHandle.WaitAny(waitHandles, 1000) == (eventWaitHandle == null ? -1 : 0))
+                    if (WaitHandle.WaitAny(waitHandles, 1000) == 0)
                     {
                         // The application's resources take a new dictionary on the UI thread only.
                         Application.Current.Dispatcher.Invoke(LangTestSupport);
@@ -202,15 +202,13 @@ namespace JalveraAccessNotifier
         {
             try
             {
-                string newPrimaryLang = String.Empty;
-                newPrimaryLang = SwitchLanguageTesting();
+                string newPrimaryLang = SwitchLanguageTesting();
                 if (newPrimaryLang.Contains("-"))
                 {
-                    string[] cmptsParts = newPrimaryLang.Split(new char[] { '-' });
-                    string prmLang = cmptsParts[0];
-                    string countrylang = cmptsParts[1].ToUpper();
-                    string uriString = prmLang + "-" + countrylang;
-                    SetCulture(prmLang, countrylang);
+                    string[] parts = newPrimaryLang.Split(new char[] { '-' });
+                    string language = parts[0];
+                    string country = parts[1].ToUpper();
+                    SetCulture(language, country);
 
                     if (ResourceLoadNotify != null)
                     {
