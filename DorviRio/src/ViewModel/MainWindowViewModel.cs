@@ -660,7 +660,7 @@ namespace DorviRio.ViewModel
         /// Gets or sets the title text
         /// </summary>
         /// <value>
-        /// TThe title text.
+        /// The title text.
         /// </value>
         public string Titletext
         {
@@ -837,10 +837,10 @@ namespace DorviRio.ViewModel
             {
                 // After an in-app copy, copyPressed keeps Paste enabled even if the clipboard check
                 // fails. It stays set until the next paste clears it.
-                this.Paste = Clipboard.ContainsText() || copyPressed ? true : false;
+                this.Paste = Clipboard.ContainsText() || copyPressed;
 
                 // Copy is only turned off here. Selection changes and Select All turn it back on.
-                if (IsRtdEditorEmpty())
+                if (IsRtbEditorEmpty())
                 {
                     this.Copy = false;
                 }
@@ -891,8 +891,7 @@ namespace DorviRio.ViewModel
                 // before ClosePipe, because WriteStickyNotepipe writes only while the stream is
                 // connected.
                 this.RegisterEvents(false);
-                string readpipe = ((int)StickyNotesCommands.CloseApp).ToString();
-                this.WriteStickyNotepipe(readpipe);
+                this.WriteStickyNotepipe(((int)StickyNotesCommands.CloseApp).ToString());
                 this.ClosePipe();
                 EventListener.IsAppExit = true;
             }
@@ -973,7 +972,7 @@ namespace DorviRio.ViewModel
             try
             {
                 // Whitespace-only notes are not saved, and no dialog appears.
-                if (!this.IsRtdEditorEmpty())
+                if (!this.IsRtbEditorEmpty())
                 {
                     Microsoft.Win32.SaveFileDialog savefile = new Microsoft.Win32.SaveFileDialog();
                     savefile.Filter = "Rich Text Format (*.rtf)|*.rtf|All files (*.*)|*.*";
@@ -1071,7 +1070,7 @@ namespace DorviRio.ViewModel
         /// <summary>
         /// Read the messages from the server and does  the required action.
         /// </summary>
-        /// <param name="message">Thee message.</param>
+        /// <param name="message">The message.</param>
         public void ReadStickyNotespipe(string message)
         {
             try
@@ -1080,7 +1079,7 @@ namespace DorviRio.ViewModel
                 // adds machine "PC-7" with id "42". A non-numeric code makes int.Parse throw, and
                 // the line is ignored.
                 var splitArray = message.Split('|');
-                int readpipe = int.Parse(splitArray[0]);
+                int status = int.Parse(splitArray[0]);
 
                 // A present but blank name becomes the localized "Unknown". A missing name field
                 // gives an empty name, and a missing id field an empty id.
@@ -1090,7 +1089,7 @@ namespace DorviRio.ViewModel
                 // The window lets WPF take these changes from the pipe thread under this lock.
                 lock (ViewerLists)
                 {
-                    if (Convert.ToInt32(readpipe) == (int)StickyNotesViewStatus.Add)
+                    if (status == (int)StickyNotesViewStatus.Add)
                     {
                         // Open the stickynote.
                         MachineName = machineName;
@@ -1108,12 +1107,12 @@ namespace DorviRio.ViewModel
                             });
                         }
                     }
-                    else if (Convert.ToInt32(readpipe) == (int)StickyNotesViewStatus.Remove)
+                    else if (status == (int)StickyNotesViewStatus.Remove)
                     {
                         // Remove the view
                         this.RemoveDetail(machineId);
                     }
-                    else if (Convert.ToInt32(readpipe) == (int)StickyNotesViewStatus.Disable)
+                    else if (status == (int)StickyNotesViewStatus.Disable)
                     {
                         // Disable StickyNote
                         EnableRtbEditor = false;
@@ -1131,14 +1130,14 @@ namespace DorviRio.ViewModel
         private void RemoveDetail(string machineId)
         {
             // Only the first entry with a matching id is removed. An unknown id changes nothing.
-            var removedstickynoteshowpanel = ViewerLists.ToList().Find(i => i.MachineId == machineId);
+            var removedViewer = ViewerLists.ToList().Find(i => i.MachineId == machineId);
 
-            if (removedstickynoteshowpanel != null)
+            if (removedViewer != null)
             {
-                ViewerLists.Remove(removedstickynoteshowpanel);
+                ViewerLists.Remove(removedViewer);
                 // The header falls back to the first remaining viewer. When none remain, it keeps
                 // showing the removed machine's name.
-                MachineName = ViewerLists.Any() ? ViewerLists.FirstOrDefault().MachineName : removedstickynoteshowpanel.MachineName;
+                MachineName = ViewerLists.Any() ? ViewerLists.FirstOrDefault().MachineName : removedViewer.MachineName;
             }
         }
 
@@ -1162,7 +1161,7 @@ namespace DorviRio.ViewModel
         /// Writes the given value as one line. Current_Exit passes the CloseApp code in this
         /// parameter.
         /// </summary>
-        public void WriteStickyNotepipe(string machineId)
+        public void WriteStickyNotepipe(string message)
         {
             try
             {
@@ -1171,7 +1170,7 @@ namespace DorviRio.ViewModel
                     // The writer is flushed but not disposed, because disposing it would also
                     // close the pipe stream.
                     StreamWriter streamWriter = new StreamWriter(this.pipeClientStream);
-                    streamWriter.WriteLine(machineId);
+                    streamWriter.WriteLine(message);
                     streamWriter.Flush();
                 }
             }
@@ -1202,7 +1201,7 @@ namespace DorviRio.ViewModel
 
         private void rtbEditor_PreviewExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            if (!this.IsRtdEditorEmpty())
+            if (!this.IsRtbEditorEmpty())
             {
                 // Keyboard or menu copy updates the buttons the same way OnCopyClicked does, but
                 // leaves copyPressed unchanged.
@@ -1218,7 +1217,7 @@ namespace DorviRio.ViewModel
         {
             // With an empty editor these shortcuts are not intercepted, so Ctrl+V falls through to
             // the RichTextBox's own paste.
-            if (!this.IsRtdEditorEmpty())
+            if (!this.IsRtbEditorEmpty())
             {
                 // Ctrl+A needs Control alone. Ctrl+V below also matches with Shift or Alt held.
                 if (e.Key == Key.A && Keyboard.Modifiers == ModifierKeys.Control)
@@ -1330,7 +1329,7 @@ namespace DorviRio.ViewModel
             try
             {
                 // Select All is enabled only when the note holds non-whitespace text.
-                this.SelectAll = this.IsRtdEditorEmpty() ? false : true;
+                this.SelectAll = !this.IsRtbEditorEmpty();
                 // The time is local, day-first and 24-hour. In a custom format, "/" is replaced by
                 // the current culture's date separator.
                 this.Updatetimetxt = " " + ResourceLoader.Instance.LoadString("LastUpadtedOn") + " " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
@@ -1369,7 +1368,7 @@ namespace DorviRio.ViewModel
             this.IsOpenContextmenu = true;
         }
 
-        private bool IsRtdEditorEmpty()
+        private bool IsRtbEditorEmpty()
         {
             // Whitespace-only content counts as empty.
             return string.IsNullOrWhiteSpace(new TextRange(this.rtbEditor?.Document.ContentStart, this.rtbEditor?.Document.ContentEnd).Text);
