@@ -64,7 +64,7 @@ namespace Tests.Transfer
         public Process StartHost(string topic)
         {
             var arguments = string.Join(" ", _settings.Select(x => "\"" + x.Replace(_topic, topic) + "\""));
-            var host = Start("mono", Quote(Built("006_TransferConnectorControls/src", "net48", "TransferConnector.exe")) + " mode=host " + arguments, HostHome);
+            var host = Start("mono", Quote(Built("TransferConnector/src", "net48", "TransferConnector.exe")) + " mode=host " + arguments, HostHome);
             host.BeginOutputReadLine();
             foreach (var channel in new[] { "command", "transfer0", "transfer1" })
                 Assert.True(RelayPrinted("/" + topic + "/" + channel + "/host connected"), channel + " of the host did not connect");
