@@ -577,9 +577,7 @@ namespace TransferConnector.Controls
                 }
                 else
                 {
-                    string tmpNewValue = newName ?? "";
-
-                    if (ContainsInvalidCharacters(tmpNewValue))
+                    if (ContainsInvalidCharacters(newName ?? ""))
                     {
                         ShowInvalidFileNameMsgBox();
                         e.CancelEdit = true;
@@ -640,20 +638,20 @@ namespace TransferConnector.Controls
                             }
                             else
                             {
-                                // When the name is unchanged, renameFlag stays false and the row
+                                // When the name is unchanged, renamed stays false and the row
                                 // follows the same path as a failed rename: the edit is cancelled
                                 // and the editor reopened.
-                                bool renameFlag = newFolderName != editingItem.Text;
+                                bool renamed = newFolderName != editingItem.Text;
 
-                                if (renameFlag)
+                                if (renamed)
                                 {
-                                    renameFlag = await ProceedRenameItem(newFolderName);
+                                    renamed = await ProceedRenameItem(newFolderName);
                                     // After an awaited remote call, CancelEdit below comes too
                                     // late, so a failed rename puts the old name back itself.
-                                    if (!renameFlag && editingItem != null)
+                                    if (!renamed && editingItem != null)
                                         editingItem.Text = folderNameBeforeEdit;
                                 }
-                                if (renameFlag)
+                                if (renamed)
                                 {
                                     // RefreshView rebuilds the listing from source, so the row
                                     // removed by ProceedRenameItem returns under its new name.
@@ -692,16 +690,16 @@ namespace TransferConnector.Controls
         /// extension so one image serves every file of a type, and files without an extension share
         /// "empty". Returns null if anything throws.
         /// </summary>
-        private ListViewItem createListViewItem(IShellItem sh_item, string extension, string fullPath, string text, Icon icon, string size, long nSize, DateTime modifiedDate, DateTime dtDate, ListViewItem existing = null)
+        private ListViewItem createListViewItem(IShellItem shellItem, string extension, string fullPath, string text, Icon icon, string size, long nSize, DateTime modifiedDate, DateTime dtDate, ListViewItem existing = null)
         {
             try
             {
                 bool isFolder = false;
                 try
                 {
-                    if (sh_item.IsRemote)
+                    if (shellItem.IsRemote)
                     {
-                        isFolder = sh_item.IsFolder;
+                        isFolder = shellItem.IsFolder;
                     }
                     else
                     {
@@ -718,9 +716,9 @@ namespace TransferConnector.Controls
                 // Examples: a folder "C:\Data" uses the key "C:\Data", "report.pdf" with extension
                 // ".pdf" uses ".pdf", and "README" uses "empty".
                 string imgKey = isFolder ? fullPath : (extension == "" ? "empty" : extension);
-                if (sh_item.IsRemote)
+                if (shellItem.IsRemote)
                 {
-                    RemoteItemInfo rii = (sh_item as RemoteShellItem).Target;
+                    RemoteItemInfo rii = (shellItem as RemoteShellItem).Target;
                     if (rii.IsFolder)
                     {
                         RemoteDirectoryInfo rdi = rii as RemoteDirectoryInfo;
@@ -729,7 +727,7 @@ namespace TransferConnector.Controls
                             // Ordinary remote folders with no image under their own path share the
                             // "folder" key. Disks, the desktop, "my computer" and direct children
                             // of the PC entry keep the path key so each can show its own icon.
-                            if (!(sh_item.ParentItem?.IsPC ?? false) && !rdi.IsDesktop && !rdi.IsDisk && !rdi.IsMyComp)
+                            if (!(shellItem.ParentItem?.IsPC ?? false) && !rdi.IsDesktop && !rdi.IsDisk && !rdi.IsMyComp)
                             {
                                 imgKey = "folder";
                             }
@@ -740,9 +738,9 @@ namespace TransferConnector.Controls
                 {
                     if (icon == null)
                     {
-                        if (sh_item.IsRemote)
+                        if (shellItem.IsRemote)
                         {
-                            RemoteItemInfo rii = (sh_item as RemoteShellItem).Target;
+                            RemoteItemInfo rii = (shellItem as RemoteShellItem).Target;
                             if (rii.IsFolder)
                             {
                                 RemoteDirectoryInfo rdi = rii as RemoteDirectoryInfo;
@@ -766,17 +764,17 @@ namespace TransferConnector.Controls
                             {
                                 icon = IconService.GetSmallIconFromExtension(((RemoteFileInfo)rii).Extension);
                             }
-                            (sh_item as RemoteShellItem).Icon = icon;
+                            (shellItem as RemoteShellItem).Icon = icon;
                         }
                         else
                         {
-                            if (sh_item.Icon != null)
+                            if (shellItem.Icon != null)
                             {
-                                icon = sh_item.Icon;
+                                icon = shellItem.Icon;
                             }
                             else
                             {
-                                LocalItemInfo lii = (sh_item as LocalShellItem).Target;
+                                LocalItemInfo lii = (shellItem as LocalShellItem).Target;
 
                                 if (lii.IsFolder)
                                 {
@@ -812,19 +810,19 @@ namespace TransferConnector.Controls
                     lvi.Text = text;
                     lvi.ImageKey = imgKey;
                 }
-                string dt = string.Empty;
+                string dateText = string.Empty;
                 if (modifiedDate != default(DateTime))
                 {
                     // Milliseconds are removed before formatting. A default DateTime, meaning no
                     // date is known, leaves the date cell empty.
-                    dt = modifiedDate.AddMilliseconds(-modifiedDate.Millisecond).ToString(CultureInfo.CurrentUICulture);
+                    dateText = modifiedDate.AddMilliseconds(-modifiedDate.Millisecond).ToString(CultureInfo.CurrentUICulture);
                 }
                 // Each cell keeps the formatted text for display and the raw long size or DateTime
                 // in its Tag.
                 ListViewItem.ListViewSubItem[] subItems = new[]
                 {
                  new ListViewItem.ListViewSubItem(lvi, size){Tag = nSize},
-                new ListViewItem.ListViewSubItem(lvi, dt){Tag = dtDate}
+                new ListViewItem.ListViewSubItem(lvi, dateText){Tag = dtDate}
               };
                 // Name equals the displayed text so Items.ContainsKey(fileName) in
                 // AddNewItemInListView and AddNewItemInListViewLocal can find an existing row by
@@ -833,8 +831,8 @@ namespace TransferConnector.Controls
                 lvi.SubItems.AddRange(subItems);
                 // SubItems[0] is the row's own first column. Its Tag gets "!FOLDER!" or "!FILE!"
                 // in front of the item's text, e.g. "!FILE!report.pdf".
-                lvi.SubItems[0].Tag = (isFolder ? "!FOLDER!" : "!FILE!") + sh_item.Text;
-                lvi.Tag = sh_item;
+                lvi.SubItems[0].Tag = (isFolder ? "!FOLDER!" : "!FILE!") + shellItem.Text;
+                lvi.Tag = shellItem;
                 return lvi;
             }
             catch (Exception exc)
@@ -988,11 +986,10 @@ namespace TransferConnector.Controls
                                         // For folders this text is passed as the extension
                                         // argument, but createListViewItem only uses that argument
                                         // for items it sees as files.
-                                        string safeDisp = shi.IsDisk ? ResourceLoader.Instance.LoadString("Disk") :
+                                        string itemType = shi.IsDisk ? ResourceLoader.Instance.LoadString("Disk") :
                                             shi.IsFolder ? ResourceLoader.Instance.LoadString("Folder") :
                                             shi.IsLink ? ResourceLoader.Instance.LoadString("Link") : "";
-                                        DateTime dt;
-                                        dt = default(DateTime);
+                                        DateTime dt = default(DateTime);
                                         // modifiedTime becomes the raw Tag of the date cell. If
                                         // reading a local folder throws, it stays at the current
                                         // time while the displayed date stays empty.
@@ -1028,9 +1025,7 @@ namespace TransferConnector.Controls
                                                     Log.Error(exd.Message, exd);
                                                 }
                                             }
-                                            Icon ic = shi.Icon;
-
-                                            items.Add(createListViewItem(shi, safeDisp, shi.Path, shi.Text, ic,
+                                            items.Add(createListViewItem(shi, itemType, shi.Path, shi.Text, shi.Icon,
                                                 nSize != 0 ? SizeFormat.GetSuffix(nSize, 1) : "",
                                                 nSize, dt, modifiedTime));
                                             // DoEvents keeps the window responsive during long
@@ -1615,7 +1610,7 @@ namespace TransferConnector.Controls
         /// </summary>
         private void ListView1_DragOver(object sender, DragEventArgs e)
         {
-            bool gooddata = false;
+            bool acceptable = false;
             if (e.Data.GetDataPresent(typeof(List<ListViewItem>)))
             {
                 var files = (List<ListViewItem>)e.Data.GetData(typeof(List<ListViewItem>));
@@ -1623,15 +1618,15 @@ namespace TransferConnector.Controls
                 {
                     if (files.All(x => x.Tag is IShellItem))
                     {
-                        gooddata = true;
+                        acceptable = true;
                     }
                 }
             }
             if (e.Data.GetDataPresent(DataFormats.FileDrop) && IsRemote)
             {
-                gooddata = true;
+                acceptable = true;
             }
-            if (gooddata)
+            if (acceptable)
             {
                 Point cp = listView1.PointToClient(new Point(e.X, e.Y));
                 ListViewItem dragToItem = listView1.GetItemAt(cp.X, cp.Y);
@@ -1701,14 +1696,11 @@ namespace TransferConnector.Controls
                         if (files != null && files.Count > 0)
                         {
                             List<IShellItem> shItems = new List<IShellItem>();
-                            foreach (var path in files)
+                            foreach (var item in files)
                             {
-                                if (path.Tag != null)
+                                if (item.Tag != null)
                                 {
-                                    var tagValue = path.Tag;
-
-
-                                    IShellItem shItem = tagValue as IShellItem;
+                                    IShellItem shItem = item.Tag as IShellItem;
                                     if (shItem != null)
                                     {
                                         shItems.Add(shItem);
@@ -1720,22 +1712,22 @@ namespace TransferConnector.Controls
                             {
                                 if (IsRemote)
                                 {
-                                    var tsk = Task.Run(() => UploadSingleItem((LocalShellItem)shItems[0], destPath));
+                                    Task.Run(() => UploadSingleItem((LocalShellItem)shItems[0], destPath));
                                 }
                                 else
                                 {
-                                    var tsk = Task.Run(() => DownloadSingleItem((RemoteShellItem)shItems[0], destPath));
+                                    Task.Run(() => DownloadSingleItem((RemoteShellItem)shItems[0], destPath));
                                 }
                             }
                             else if (shItems.Count > 1)
                             {
                                 if (IsRemote)
                                 {
-                                    var tsk = Task.Run(() => UploadItemGroup(shItems, destPath));
+                                    Task.Run(() => UploadItemGroup(shItems, destPath));
                                 }
                                 else
                                 {
-                                    var tsk = Task.Run(() => DownloadItemGroup(shItems, destPath));
+                                    Task.Run(() => DownloadItemGroup(shItems, destPath));
                                 }
                             }
                         }
@@ -1750,8 +1742,7 @@ namespace TransferConnector.Controls
                 List<IShellItem> list = new List<IShellItem>();
                 for (int i = 0; i < files.Length; i++)
                 {
-                    string fn = files[i];
-                    FileInfo fileInfo = new FileInfo(fn);
+                    FileInfo fileInfo = new FileInfo(files[i]);
                     if (fileInfo.Exists)
                     {
                         list.Add(new LocalShellItem(new LocalFileInfo()
@@ -1768,11 +1759,11 @@ namespace TransferConnector.Controls
                 }
                 if (list.Count == 1)
                 {
-                    var tsk = Task.Run(() => UploadSingleItem((LocalShellItem)list[0], destPath));
+                    Task.Run(() => UploadSingleItem((LocalShellItem)list[0], destPath));
                 }
                 else if (list.Count > 1)
                 {
-                    var tsk = Task.Run(() => UploadItemGroup(list, destPath));
+                    Task.Run(() => UploadItemGroup(list, destPath));
                 }
                 // The refresh runs as soon as the uploads are started, not after they finish. New
                 // files are added to the list later by NewFileUploaded.
@@ -2035,7 +2026,7 @@ namespace TransferConnector.Controls
                         string tmpPath = _current.Path;
 
                         qc.Job = RemoteClient.StartDownloadFolderJob(destPath, di,
-                            (fileName, bytesReceived, progress, retryCount) => qc.UpdateStatuse(bytesReceived, progress, fileName),
+                            (fileName, bytesReceived, progress, chunkSize) => qc.UpdateStatus(bytesReceived, progress, fileName),
                                     () =>
                                     {
                                         this.Invoke(new Action(
@@ -2075,7 +2066,7 @@ namespace TransferConnector.Controls
                     {
                         IQueueControl qc = MainForm.AddQueueControl();
                         qc.SetCustomText(fi.Name);
-                        qc.UpdateStatuse(0, 0, "");
+                        qc.UpdateStatus(0, 0, "");
 
                         qc.SetTransmitName(fi.Name, true);
 
@@ -2086,7 +2077,7 @@ namespace TransferConnector.Controls
                         {
                             string tmpPath = _current.Path;
                             qc.Job = RemoteClient.StartDownloadSingleFileJob(fi, destPath, fileName, localPath, fi.FullName, fi.Length,
-                                (fileName2, bytesReceived, progress, retryCount) => qc.UpdateStatuse(bytesReceived, progress, fileName),
+                                (fileName2, bytesReceived, progress, chunkSize) => qc.UpdateStatus(bytesReceived, progress, fileName),
                                 () =>
                                 {
                                     this.BeginInvoke(new Action(
@@ -2175,7 +2166,7 @@ namespace TransferConnector.Controls
                 qc.Invalidate();
                 string tmpPath = _current.Path;
                 qc.Job = RemoteClient.StartDownloadGroupJob(destPath, list,
-                                (fileName, bytesReceived, progress) => qc.UpdateStatuse(bytesReceived, progress, fileName),
+                                (fileName, bytesReceived, progress) => qc.UpdateStatus(bytesReceived, progress, fileName),
                                 () =>
                                 {
                                     this.Invoke(
@@ -2224,7 +2215,7 @@ namespace TransferConnector.Controls
                     int fileCounts = 0;
                     FileFolderUtils.PopulateWithFiles(di, files, ref fileCounts, ref folderCounts);
                     // Example: files of 1,000 and 2,500 bytes give a total of 3,500.
-                    long totalSize4Folder = files.Sum(x => x.Length);
+                    long folderSize = files.Sum(x => x.Length);
 
                     string foldersInfo = "";
                     if (folderCounts > 0)
@@ -2245,15 +2236,15 @@ namespace TransferConnector.Controls
 
                     qc.SetTransmitName(di.Name, false);
 
-                    qc.UpdateStatuse(0, 0, "");
+                    qc.UpdateStatus(0, 0, "");
                     qc.Invalidate();
                     string tmpPath = _current.Path;
 
                     bool refreshed = false;
                     try
                     {
-                        qc.Job = RemoteClient.StartUploadFolderJob(destPath, di, totalSize4Folder,
-                            (fileName, bytesSent, progress, retryCount) =>
+                        qc.Job = RemoteClient.StartUploadFolderJob(destPath, di, folderSize,
+                            (fileName, bytesSent, progress, chunkSize) =>
                             {
                                 if (!refreshed)
                                 {
@@ -2270,7 +2261,7 @@ namespace TransferConnector.Controls
                                             }
                                         }));
                                 }
-                                qc.UpdateStatuse(bytesSent, progress, fileName);
+                                qc.UpdateStatus(bytesSent, progress, fileName);
                             },
                             () =>
                             {
@@ -2311,7 +2302,7 @@ namespace TransferConnector.Controls
                     {
                         IQueueControl qc = MainForm.AddQueueControl();
                         qc.SetCustomText(fi.Name + " Files");
-                        qc.UpdateStatuse(0, 0, "");
+                        qc.UpdateStatus(0, 0, "");
 
                         qc.SetTransmitName(fi.Name, false);
 
@@ -2319,7 +2310,7 @@ namespace TransferConnector.Controls
                         try
                         {
                             qc.Job = RemoteClient.StartUploadSingleFileJob(fi, destPath,
-                                (bytesSent, progress, retryCount) => qc.UpdateStatuse(bytesSent, progress, fi.Name),
+                                (bytesSent, progress, chunkSize) => qc.UpdateStatus(bytesSent, progress, fi.Name),
                                 () =>
                                 {
                                     Invoke(
@@ -2380,7 +2371,7 @@ namespace TransferConnector.Controls
                                                     }
                                                 }));
                                         }
-                                        qc.UpdateStatuse(bytesSent, progress, fileName);
+                                        qc.UpdateStatus(bytesSent, progress, fileName);
                                     },
                                     () =>
                                     {
@@ -2443,7 +2434,7 @@ namespace TransferConnector.Controls
                         if (!existing)
                         {
                             ListViewItem lvi = null;
-                            string safeDisp = "Folder";
+                            string itemType = "Folder";
                             if (localPath != null && Directory.Exists(localPath))
                             {
                                 DirectoryInfo di = new DirectoryInfo(localPath);
@@ -2455,8 +2446,8 @@ namespace TransferConnector.Controls
                                 rdi.Name = di.Name;
                                 RemoteShellItem rshi = new RemoteShellItem(rdi);
                                 rshi.ParentItem = _current;
-                                safeDisp = "Folder";
-                                lvi = createListViewItem(rshi, safeDisp, remotePath, di.Name,
+                                itemType = "Folder";
+                                lvi = createListViewItem(rshi, itemType, remotePath, di.Name,
                                     IconService.GetSmallFolderIcon(), "",
                                     0, di.LastWriteTime, di.LastWriteTime);
                             }
@@ -2471,9 +2462,9 @@ namespace TransferConnector.Controls
                                 rfi.Name = fi.Name;
                                 rfi.Length = fi.Length;
                                 RemoteShellItem rshi = new RemoteShellItem(rfi);
-                                safeDisp = fi.Extension;
-                                lvi = createListViewItem(rshi, safeDisp, remotePath, fi.Name,
-                                    IconService.GetSmallIconFromExtension(safeDisp), SizeFormat.GetSuffix(fi.Length, 1),
+                                itemType = fi.Extension;
+                                lvi = createListViewItem(rshi, itemType, remotePath, fi.Name,
+                                    IconService.GetSmallIconFromExtension(itemType), SizeFormat.GetSuffix(fi.Length, 1),
                                     fi.Length, fi.LastWriteTime, fi.LastWriteTime);
                             }
                             if (lvi != null)
@@ -2506,7 +2497,7 @@ namespace TransferConnector.Controls
                         if (!existing)
                         {
                             ListViewItem lvi = null;
-                            string safeDisp = "Folder";
+                            string itemType = "Folder";
                             if (Directory.Exists(localPath))
                             {
                                 DirectoryInfo di = new DirectoryInfo(localPath);
@@ -2517,8 +2508,8 @@ namespace TransferConnector.Controls
                                 ldi.IsFolder = true;
                                 ldi.Name = di.Name;
                                 LocalShellItem lshi = new LocalShellItem(ldi, _browser);
-                                safeDisp = "Folder";
-                                lvi = createListViewItem(lshi, safeDisp, localPath, di.Name,
+                                itemType = "Folder";
+                                lvi = createListViewItem(lshi, itemType, localPath, di.Name,
                                     IconService.GetSmallFolderIcon(), "",
                                     0, di.LastWriteTime, di.LastWriteTime);
                             }
@@ -2533,10 +2524,10 @@ namespace TransferConnector.Controls
                                 lfi.IsFolder = false;
                                 lfi.Name = fi.Name;
 
-                                LocalShellItem rshi = new LocalShellItem(lfi, _browser);
-                                safeDisp = fi.Extension;
-                                lvi = createListViewItem(rshi, safeDisp, localPath, fi.Name,
-                                    IconService.GetSmallIconFromExtension(safeDisp), SizeFormat.GetSuffix(fi.Length, 1),
+                                LocalShellItem lshi = new LocalShellItem(lfi, _browser);
+                                itemType = fi.Extension;
+                                lvi = createListViewItem(lshi, itemType, localPath, fi.Name,
+                                    IconService.GetSmallIconFromExtension(itemType), SizeFormat.GetSuffix(fi.Length, 1),
                                     fi.Length, fi.LastWriteTime, fi.LastWriteTime);
                             }
                             if (lvi != null)

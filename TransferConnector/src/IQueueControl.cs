@@ -12,7 +12,7 @@ namespace TransferConnector.Interfaces
         Task Proceed();
         void SetCustomText(string text);
         void SetTransmitName(string name, bool isDownload);
-        void UpdateStatuse(long bytesTransferred, int progress, string fileName);
+        void UpdateStatus(long bytesTransferred, int progress, string fileName);
         void SetErrorState(string errorMsg);
         void Invalidate();
     }

@@ -82,9 +82,9 @@ namespace TransferConnector.Controls
                 homeItem = CreateFolderItem(path);
                 Open(homeItem);
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -132,9 +132,9 @@ namespace TransferConnector.Controls
                 deleteButton.Enabled =
                     selectedItems.Count > 0 && !selectedItems.All(x => x.IsDisk || x.IsSystemFolder);
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -172,9 +172,9 @@ namespace TransferConnector.Controls
                 RemoteFileSystemControl1?.RefreshSelectionOptions();
                 RefreshSelectionOptions();
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -232,9 +232,9 @@ namespace TransferConnector.Controls
                 RefreshSelectionOptions();
                 RemoteFileSystemControl1?.RefreshSelectionOptions();
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 

@@ -55,10 +55,10 @@ namespace TransferConnector.Controls
             {
                 await Job.RunJobAsync().ConfigureAwait(false);
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
-                SetErrorState(exe.Message);
+                Log.Error(ex.Message, ex);
+                SetErrorState(ex.Message);
             }
         }
 
@@ -78,7 +78,7 @@ namespace TransferConnector.Controls
         /// Posts to the window only when the percentage or the file name changes, so per-chunk
         /// calls do not queue up ahead of the user's input.
         /// </summary>
-        public void UpdateStatuse(long bytesTransferred, int progress, string fileName)
+        public void UpdateStatus(long bytesTransferred, int progress, string fileName)
         {
             if (progress == _shownProgress && fileName == _shownFileName)
                 return;
@@ -140,9 +140,9 @@ namespace TransferConnector.Controls
                 if (Job != null && Job.ChannelId >= 0)
                     await Client.CancelTransferAsync(Job.ChannelId, CancellationToken.None);
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 

@@ -109,9 +109,9 @@ namespace TransferConnector.Controls
                         break;
                 }
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
 
             return base.ProcessCmdKey(ref msg, keyData);
@@ -190,9 +190,9 @@ namespace TransferConnector.Controls
                     return;
                 }
 
-                var v = fsListView1.GetSelectedItems();
+                var selection = fsListView1.GetSelectedItems();
                 var selectedItems = new List<IShellItem>();
-                foreach (var item in v)
+                foreach (var item in selection)
                 {
                     var shi = item.Tag as IShellItem;
                     if (shi != null)
@@ -214,9 +214,9 @@ namespace TransferConnector.Controls
                 deleteButton.Enabled =
                     selectedItems.Count > 0 && !selectedItems.All(x => x.IsDisk || x.IsSystemFolder);
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -244,52 +244,53 @@ namespace TransferConnector.Controls
                         using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                         // An empty path asks for the remote root, whose subfolders become the top
                         // dropdown entries.
-                        var d = await remoteClient.GetRemoteDirInfoAsync("", false, false, true, cts.Token);
-                        if (d != null)
+                        var root = await remoteClient.GetRemoteDirInfoAsync("", false, false, true, cts.Token);
+                        if (root != null)
                         {
-                            var navItem = new RemoteShellItem(d as RemoteItemInfo);
+                            var navItem = new RemoteShellItem(root);
                             navItem.Icon = localBrowser.DesktopItem.Icon;
                             // Root at indent 0, its subfolders at indent 1.
                             navAddressBox.Items.Add(new BrowserComboItem(navItem, 0));
                             homeItem = navItem;
-                            Icon nasIcon = null, myComp = null;
-                            var safecopyIcon = IconService.GetSmallFolderIcon();
+                            Icon diskIcon = null, myCompIcon = null;
+                            var folderIcon = IconService.GetSmallFolderIcon();
                             localBrowser.DesktopItem.Expand(false, true);
-                            myComp = navItem.Icon;
+                            myCompIcon = navItem.Icon;
                             navItem.Expand(false, true);
                             foreach (var item in navItem.SubFolders)
                             {
                                 if (item.IsDisk)
                                 {
-                                    nasIcon = item.Icon;
+                                    diskIcon = item.Icon;
                                     break;
                                 }
                             }
-                            // myComp was taken from navItem.Icon, so the first two entries are the
-                            // same icon. nasIcon stays null when the root has no disk subfolder.
-                            fsListView1.CachedIcons = new Icon[] { navItem.Icon, myComp, nasIcon, safecopyIcon };
+                            // myCompIcon was taken from navItem.Icon, so the first two entries are
+                            // the same icon. diskIcon stays null when the root has no disk
+                            // subfolder.
+                            fsListView1.CachedIcons = new Icon[] { navItem.Icon, myCompIcon, diskIcon, folderIcon };
 
-                            foreach (var subitem in d.SubFolders)
+                            foreach (var subitem in root.SubFolders)
                             {
-                                var navItem1 = new RemoteShellItem(subitem as RemoteItemInfo);
-                                navItem1.ParentItem = navItem;
+                                var subNavItem = new RemoteShellItem(subitem);
+                                subNavItem.ParentItem = navItem;
                                 // Home becomes the IsMyComp subfolder if one exists (the last one
                                 // if several), otherwise the root.
                                 if (subitem.IsMyComp)
                                 {
-                                    homeItem = navItem1;
+                                    homeItem = subNavItem;
                                 }
                                 if (subitem.Icon == null)
                                 {
-                                    navItem1.Icon = subitem.IsMyComp ? myComp : (subitem.IsDisk ? nasIcon : safecopyIcon);
+                                    subNavItem.Icon = subitem.IsMyComp ? myCompIcon : (subitem.IsDisk ? diskIcon : folderIcon);
                                 }
                                 else
                                 {
                                     // The server sends icons as base64; entries without one get a
                                     // fallback by kind.
-                                    navItem1.Icon = IconConvert.FromBase64(subitem.Icon);
+                                    subNavItem.Icon = IconConvert.FromBase64(subitem.Icon);
                                 }
-                                navAddressBox.Items.Add(new BrowserComboItem(navItem1, 1));
+                                navAddressBox.Items.Add(new BrowserComboItem(subNavItem, 1));
                             }
 
                         }
@@ -303,7 +304,7 @@ namespace TransferConnector.Controls
                         if (string.IsNullOrWhiteSpace(mraPath) ||
                             (await client.GetRemoteDirInfoAsync(mraPath, false, false, false, CancellationToken.None)) == null)
                         {
-                            homeButton1_Click(null, EventArgs.Empty);
+                            homeButton_Click(null, EventArgs.Empty);
                         }
                         else
                         {
@@ -319,16 +320,16 @@ namespace TransferConnector.Controls
                                 separator = '/';
                             }
 
-                            var v = mraPath.Split(separator);
+                            var segments = mraPath.Split(separator);
                             // Detached while the chain of segments is added. Otherwise each
                             // SelectedItem change in setComboItem would navigate to every
                             // intermediate folder. Navigation then happens once, explicitly, after
                             // re-attaching.
                             navAddressBox.SelectedIndexChanged -= NavAddressBox_SelectedIndexChanged;
 
-                            for (int i = 0; i < v.Length; i++)
+                            for (int i = 0; i < segments.Length; i++)
                             {
-                                var item = v[i];
+                                var item = segments[i];
 
                                 if (!string.IsNullOrEmpty(item))
                                 {
@@ -357,7 +358,7 @@ namespace TransferConnector.Controls
                                     currentItem.Icon = IconService.GetSmallFolderIcon();
                                     // Only the last segment is selected; earlier ones are just
                                     // inserted as ancestors.
-                                    setComboItem(mraPath, currentItem, i == v.Length - 1);
+                                    setComboItem(mraPath, currentItem, i == segments.Length - 1);
 
                                 }
 
@@ -365,16 +366,16 @@ namespace TransferConnector.Controls
 
                             navAddressBox.SelectedIndexChanged += NavAddressBox_SelectedIndexChanged;
 
-                            var cs = ((BrowserComboItem)navAddressBox.SelectedItem).ShellItem;
-                            fsListView1.Navigate(cs, true);
-                            RefreshButtonState(cs);
+                            var shellItem = ((BrowserComboItem)navAddressBox.SelectedItem).ShellItem;
+                            fsListView1.Navigate(shellItem, true);
+                            RefreshButtonState(shellItem);
                         }
                     }
                 }
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
 
         }
@@ -385,16 +386,16 @@ namespace TransferConnector.Controls
             {
                 if(navAddressBox.SelectedItem != null)
                 {
-                    var cs = ((BrowserComboItem)navAddressBox.SelectedItem).ShellItem;
+                    var shellItem = ((BrowserComboItem)navAddressBox.SelectedItem).ShellItem;
                     // Remembers the chosen folder so MraPath tracks the user's last location.
-                    _mraPath = cs.Path;
-                    fsListView1.Navigate(cs, true);
-                    RefreshButtonState(cs);
+                    _mraPath = shellItem.Path;
+                    fsListView1.Navigate(shellItem, true);
+                    RefreshButtonState(shellItem);
                 }
             }
-            catch(Exception exe)
+            catch(Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -415,9 +416,9 @@ namespace TransferConnector.Controls
                 MainForm?.LocalFileSystemControl1.RefreshSelectionOptions();
                 RefreshSelectionOptions();
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -431,9 +432,9 @@ namespace TransferConnector.Controls
                 newFolderButton.Enabled = !obj.IsPC;
                 homeButton.Enabled = !obj.IsPC;
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -449,16 +450,16 @@ namespace TransferConnector.Controls
             {
                 var pathItems = (navAddressBox.Items.Cast<BrowserComboItem>().Select(x => x.ShellItem)).ToList();
 
-                var c = navAddressBox.Items.Cast<BrowserComboItem>().FirstOrDefault(x => x.ShellItem.Path.ToUpper() == path.ToUpper());
+                var match = navAddressBox.Items.Cast<BrowserComboItem>().FirstOrDefault(x => x.ShellItem.Path.ToUpper() == path.ToUpper());
 
                 if (navItem != null)
                 {
-                    c = navAddressBox.Items.Cast<BrowserComboItem>().FirstOrDefault(x => x.ShellItem.Path == navItem.Path);
+                    match = navAddressBox.Items.Cast<BrowserComboItem>().FirstOrDefault(x => x.ShellItem.Path == navItem.Path);
                 }
 
-                if (c != null)
+                if (match != null)
                 {
-                    navAddressBox.SelectedItem = c;
+                    navAddressBox.SelectedItem = match;
                 }
                 else
                 {
@@ -522,9 +523,9 @@ namespace TransferConnector.Controls
                     }
                 }
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
 
         }
@@ -570,9 +571,9 @@ namespace TransferConnector.Controls
                 }
 
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -585,9 +586,9 @@ namespace TransferConnector.Controls
                     fsListView1.CreateFolder(fsListView1.CurrentShellItem.Path);
                 }
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -600,9 +601,9 @@ namespace TransferConnector.Controls
                 downloadButton.Enabled = false;
                 OnReceive?.Invoke();
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -610,7 +611,7 @@ namespace TransferConnector.Controls
         /// Matches by reference to the stored home item. Setting SelectedItem raises
         /// SelectedIndexChanged, which performs the navigation.
         /// </summary>
-        private void homeButton1_Click(object sender, EventArgs e)
+        private void homeButton_Click(object sender, EventArgs e)
         {
             try
             {
@@ -623,9 +624,9 @@ namespace TransferConnector.Controls
                     }
                 }
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -663,9 +664,9 @@ namespace TransferConnector.Controls
                 using (Pen p = new Pen(Color.Silver))
                     e.Graphics.DrawRectangle(p, new Rectangle(e.ClipRectangle.X + 1, e.ClipRectangle.Y, e.ClipRectangle.Width - 3, e.ClipRectangle.Height - 2));
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -680,9 +681,9 @@ namespace TransferConnector.Controls
                     await remoteClient.Disconnect(closeHost, CancellationToken.None).ConfigureAwait(false);
                 }
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
 
         }
@@ -693,9 +694,9 @@ namespace TransferConnector.Controls
             {
                 fsListView1.UploadItems(items);
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
 
         }
@@ -744,12 +745,12 @@ namespace TransferConnector.Controls
                     RemoteShellItem parentItem = null;
 
                     var fullAddress = navAddressBox.Text;
-                    var v = fullAddress.Split(separator);
+                    var segments = fullAddress.Split(separator);
                     navAddressBox.SelectedIndexChanged -= NavAddressBox_SelectedIndexChanged;
                     
-                    for (int i = 0; i < v.Length; i++)
+                    for (int i = 0; i < segments.Length; i++)
                     {
-                        var item = v[i];
+                        var item = segments[i];
 
                        
                         if (pathItem == "")
@@ -777,22 +778,22 @@ namespace TransferConnector.Controls
                             currentItem.ParentItem = parentItem;
                             parentItem = currentItem;
                             currentItem.Icon = IconService.GetSmallFolderIcon();
-                            setComboItem(fullAddress, currentItem, i == v.Length - 2);
+                            setComboItem(fullAddress, currentItem, i == segments.Length - 2);
                         }
                     }
 
 
                     navAddressBox.SelectedIndexChanged += NavAddressBox_SelectedIndexChanged;
 
-                    var cs = ((BrowserComboItem)navAddressBox.SelectedItem).ShellItem;
-                    fsListView1.Navigate(cs, true);
-                    RefreshButtonState(cs);
+                    var shellItem = ((BrowserComboItem)navAddressBox.SelectedItem).ShellItem;
+                    fsListView1.Navigate(shellItem, true);
+                    RefreshButtonState(shellItem);
 
                 }
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                Log.Error(exe.Message, exe);
+                Log.Error(ex.Message, ex);
             }
         }
 
@@ -885,7 +886,7 @@ namespace TransferConnector.Controls
             homeButton.Image = Properties.Resources.home;
             homeButton.Margin = new Padding(7, 1, 1, 2);
             homeButton.Name = "homeButton";
-            homeButton.Click += homeButton1_Click;
+            homeButton.Click += homeButton_Click;
             homeButton.MouseLeave += homeButton_MouseLeave;
             // 
             // toolStripSeparator1
