@@ -206,15 +206,15 @@ namespace Communications.WebSockets
       }
     }
 
-    string RemoveBasePath(string objFullName, string destPath)
+    string RemoveBasePath(string fullName, string destPath)
     {
-      if (objFullName.StartsWith(destPath))
+      if (fullName.StartsWith(destPath))
       {
-        return objFullName.Remove(0, destPath.Length);
+        return fullName.Remove(0, destPath.Length);
       }
       else
       {
-        return objFullName;
+        return fullName;
       }
     }
 
@@ -285,8 +285,8 @@ namespace Communications.WebSockets
             StringBuilder builder = new StringBuilder(remotePath + "|");
             foreach (FileInfo sourceFile in sourceFiles)
             {
-              var objFullName = sourceFile.FullName.Replace(currentLocalDirectory.FullName, "");
-              builder.Append(objFullName);
+              var relativeName = sourceFile.FullName.Replace(currentLocalDirectory.FullName, "");
+              builder.Append(relativeName);
               builder.Append(">" + sourceFile.Length + "|");
             }
             var str = Convert.ToBase64String(Compression.Compress(Encoding.UTF8.GetBytes(builder.ToString()), 0));

@@ -273,7 +273,7 @@ namespace Communications.WebSockets
 
     private static void ApplyFileInformation(string file, FileInformation info)
     {
-      if (info?.Fields[0] == null)
+      if (info?.Fields[(int)FileInfoIndex.CREATED_DATE] == null)
         return;
       File.SetCreationTime(file, info.CreateDateTime);
       File.SetLastWriteTime(file, info.ModifiedDateTime);
